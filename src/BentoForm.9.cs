@@ -128,7 +128,7 @@ internal sealed partial class BentoForm : Form
     void ShowTab(Slot s, BoxTab t)
     {
         if (t.Docked is { } d && d.Alive)
-        { d.ShowForTab(); d.FitTo(ContentOnScreen(s), focus: false, animate: false); _lastFocused = d.Hwnd; }
+        { d.ShowForTab(); d.FitTo(ContentOnScreen(s), false, false); _lastFocused = d.Hwnd; }
         PlaceWebViews();
     }
 

@@ -65,7 +65,7 @@ sealed class DockedWindow
         get { var p = OrigPlacement; return new Size(Math.Max(200, p.rcNormalPosition.Width), Math.Max(150, p.rcNormalPosition.Height)); }
     }
 
-    public enum FullscreenState { Off, Requested, Active, Failed }
+    public enum FullscreenState { Off, Requested, Active, Failed, Pending = Requested, F11 = Active, InFullscreen = Active, FromFullscreen = Requested }
     public FullscreenState F11 { get; set; } = FullscreenState.Off;
     public DateTime F11Since { get; set; }
 
@@ -266,7 +266,7 @@ sealed class DockedWindow
         if (Alive) Native.ShowWindow(Hwnd, Native.SW_SHOWNOACTIVATE);
     }
 
-    public void Release(bool restorePlacement, Point? dropAt = null)
+    public void Release(bool restorePlacement = true, Point? dropAt = null)
     {
         if (!Alive) return;
         // A tab-hidden window would otherwise stay invisible after release.
@@ -363,7 +363,7 @@ sealed class DockedWindow
         Native.SetWindowPlacement(Hwnd, ref p);
     }
 
-    public bool FitTo(Rectangle target, bool async, bool live = false)
+    public bool FitTo(Rectangle target, bool async = false, bool live = false)
     {
         // Targets under 10 px on either side are refused.
         if (!Alive || target.Width < 10 || target.Height < 10) return false;
