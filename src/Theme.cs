@@ -27,6 +27,8 @@ internal sealed class SurfacePalette
     public int BlurPx96;
 
     public Color Highlight(int a) => Color.FromArgb(Math.Clamp(a, 0, 255), HighlightRgb);
+    /// <summary>The surface's top fill made opaque: the frame colour where a solid line is drawn.</summary>
+    public Color FrameBase => Color.FromArgb(255, FillTop);
 }
 
 /// <summary>
@@ -80,6 +82,10 @@ internal sealed class ThemePalette
     public readonly bool MenuLight;
     public readonly int MenuSheenA;
     public readonly int MenuGrainMax;
+
+    /// <summary>A dark outline for bright frames, which would otherwise fade into a light desktop; null on dark frames.</summary>
+    public Color? Outline => BrightFrame ? Color.FromArgb(255, FrameInkRgb) : null;
+    public Color TextA(int a) => Color.FromArgb(Math.Clamp(a, 0, 255), MenuText);
 
     public bool BlurWanted => Border.BlurPx96 > 0 || Slots.BlurPx96 > 0;
 
