@@ -32,7 +32,7 @@ internal sealed partial class BentoForm : Form
         if (_slots[slot].Tabs.Full) { ShowAlert($"That box already has {6} tabs. Close one first (Ctrl+W).", 6000); return; }
         // A null result means no tab was created, so no opener is recorded and no address box is
         // shown.
-        var t = CreateWebSlot(slot, SearchEngines.Home(_settings.SearchEngine), false, 1.0, at, focusBox: true);
+        var t = CreateWebSlot(slot, SearchEngines.Home(_settings.SearchEngine), false, 1.0, at);
         if (t == null) return;
         t.Opener = opener;
         DoLayout(); Invalidate();
@@ -109,7 +109,7 @@ internal sealed partial class BentoForm : Form
             var opt = BrowserExtensions.OptionsUrl(bundled);
             if (opt != null)
                 rows.Add(MenuRow.Item("uBlock Origin Lite settings…",
-                    () => OpenExtensionPage(opt), "Filtering mode, filter lists, per-site off (opens in a web tab)", plus: true, enabled: false));
+                    () => OpenExtensionPage(opt), "Filtering mode, filter lists, per-site off (opens in a web tab)", enabled: true, keepOpen: false));
         }
         // This loops over a copy of the list. The Remove and On/Off chips change the settings
         // later, and each chip's closure keeps its own ext.
@@ -121,14 +121,14 @@ internal sealed partial class BentoForm : Form
             var chips = new List<Chip> { new(ext.Enabled ? "On" : "Off", () => { ext.Enabled = !ext.Enabled; ExtensionsChanged(); }, true, true, ext.Enabled) };
             var opt = BrowserExtensions.OptionsUrl(ext.Path);
             if (opt != null) chips.Add(new Chip("Options", () => OpenExtensionPage(opt)));
-            chips.Add(new Chip("Remove", () => { _settings.Extensions.Remove(ext); ExtensionsChanged(); }, rose: true));
+            chips.Add(new Chip("Remove", () => { _settings.Extensions.Remove(ext); ExtensionsChanged(); }, keepOpen: true));
             rows.Add(MenuRow.ChipRow(Short(name, 26), chips));
             rows.Add(MenuRow.Caption(Short(BrowserExtensions.StatusOf(ext.Path) + " · " + ext.Path, 60)));
         }
         // The dialog is deferred until the menu has closed, so the folder picker does not open
         // underneath or inside the menu.
         rows.Add(MenuRow.Item("Add unpacked extension folder…", () => BeginInvoke(new Action(AddExtensionFolder)),
-            "A folder with a manifest.json (Manifest V3)", plus: true, enabled: false));
+            "A folder with a manifest.json (Manifest V3)", enabled: true, keepOpen: false));
         rows.Add(MenuRow.Label("Extensions run in every web box. No toolbar buttons or popups: use their settings pages. Chrome Web Store installs aren't supported: unzip the extension and add its folder.", false));
     }
 

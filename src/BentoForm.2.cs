@@ -532,7 +532,7 @@ internal sealed partial class BentoForm : Form
         Native.GetWindowRect(h, out var r) ? Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom) : Rectangle.Empty;
 
     // keeps web slots' config in the workspace
-    void SaveWebSlots() => SaveLayout(suppressRecovery: true);
+    void SaveWebSlots() => SaveLayout(true);
 
     void ShowRuntimeMissing()
     {

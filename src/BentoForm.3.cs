@@ -213,7 +213,7 @@ internal sealed partial class BentoForm
                 {
                     if (_settings.RelaunchApps)
                     {
-                        var t = AddPendingTab(slot.Index, ts.Exe!, ts.Args ?? "", ts.Title, -1, selectIt: false, dormant: true);
+                        var t = AddPendingTab(slot.Index, ts.Exe!, ts.Args ?? "", ts.Title, -1, start: false, adopt: true);
                         if (t != null) relaunches.Add(t);
                     }
                 }
@@ -222,14 +222,14 @@ internal sealed partial class BentoForm
                     // reload at its saved zoom
                     var url = NormalizeUrl(ts.Url);
                     // An invalid saved URL is skipped rather than restored as a blank web tab.
-                    if (url != null) CreateWebSlot(slot.Index, url, dev: true, ts.Zoom, insertAt: -1, selectIt: false, makeVisible: true);
+                    if (url != null) CreateWebSlot(slot.Index, url, quiet: true, ts.Zoom, at: -1, save: false, activate: false);
                 }
             }
             // Stagger the relaunches so the saved apps don't all start at once.
             var delay = 400;
             // Relaunches start 400ms after restore, then every 250ms: three apps start at 400, 650
             // and 900ms.
-            foreach (var t in relaunches) { var tab = t; Later(delay, () => StartRelaunch(tab, initial: true)); delay += 250; }
+            foreach (var t in relaunches) { var tab = t; Later(delay, () => StartRelaunch(tab, adopt: true)); delay += 250; }
             // restore which tab was showing
             if (slot.Tabs.Count > 1)
             {
@@ -285,7 +285,7 @@ internal sealed partial class BentoForm
     }
 
     // Splits a box with a new empty sibling; false when the split didn't happen.
-    private bool SplitBox(Slot box, SplitOrientation o, double ratio, bool newFirst)
+    private bool SplitBox(Slot box, SplitOrientation o, double ratio = 0.5, bool newFirst = false)
         => SplitBoxNew(box, o, ratio, newFirst) != null;
 
     // SplitBox plus the fresh slot, or null when the split failed

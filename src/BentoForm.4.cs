@@ -634,7 +634,7 @@ namespace BentoBox
             return rows;
 
             // The chip is shown selected when its mode is the current one.
-            Chip LockChip(string text, SizeLockMode m) => new Chip(text, m == mode, () => SetBoxLock(s, m));
+            Chip LockChip(string text, SizeLockMode m) => new Chip(text, () => SetBoxLock(s, m), selected: m == mode);
         }
 
         /// <summary>
@@ -670,7 +670,7 @@ namespace BentoBox
             }
             // The slot bounds are used when the leaf hasn't been laid out yet.
             LayoutTree.SetSizeLock(leaf, mode, leaf.Bounds.Size.IsEmpty ? s.Bounds.Size : leaf.Bounds.Size);
-            SaveLayout(hard: true);
+            SaveLayout(true);
             DoLayout();
             Invalidate();
             RefitAll();
@@ -698,12 +698,12 @@ namespace BentoBox
             {
                 if (t.Docked != null)
                 {
-                    UndockTab(idx, t);
+                    UndockTab(idx, t, true);
                     apps++;
                 }
                 else if (t.Web != null)
                 {
-                    CloseWebTab(idx, t, persist: false);   // one save below
+                    CloseWebTab(idx, t, forget: false);   // one save below
                     pages++;
                 }
                 else
@@ -712,7 +712,7 @@ namespace BentoBox
                 }
             }
             // Saved once after all the tabs are handled.
-            SaveLayout(hard: true);
+            SaveLayout(true);
             DockStateChanged();
             return (apps, pages);
         }

@@ -269,7 +269,7 @@ internal sealed partial class BentoForm : Form
                     break;
                 case "box":
                     rows.Add(MenuRow.Sep());
-                    rows.Add(MenuRow.Item("Box options…", () => ShowBoxMenu(s.Index), "Lock size, split, zoom, remove"));
+                    rows.Add(MenuRow.Item("Box options…", () => ShowBoxMenu(s, at), "Lock size, split, zoom, remove"));
                     break;
             }
         return rows;

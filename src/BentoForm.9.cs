@@ -167,10 +167,10 @@ internal sealed partial class BentoForm : Form
         // A tooltip open on this box described the old tab, so it is reset.
         if (_tipSlot == slot) UpdateWebTip(-1, -1);
         DockStateChanged();
-        RefitAll(animate: false);
+        RefitAll(false);
         if (t.Docked is { } d) { _lastFocused = d.Hwnd; StackDocked(d.Hwnd); }
         else StackDocked(_lastFocused);
-        SaveLayout(flush: true);
+        SaveLayout(true);
         Trail.Add($"box {slot}: tab {index + 1}/{s.Tabs.Count} shown");
     }
 
@@ -236,7 +236,7 @@ internal sealed partial class BentoForm : Form
         tab.Web = null;
         try { ws.Dispose(); } catch (Exception ex) { Log.Error(ex); }
         DropTab(_slots[slot], tab);
-        if (forget) SaveLayout(flush: true);
+        if (forget) SaveLayout(true);
         DockStateChanged();
     }
 
@@ -253,7 +253,7 @@ internal sealed partial class BentoForm : Form
         if (t.Docked is not null) UndockTab(slot, t, restorePlacement: true);
         else if (t.Web is not null) CloseWebTab(slot, t);
         else ClosePendingTab(s, t);                  // service-pending web tab: torn down
-        SaveLayout(flush: true);                     // forget closed web tabs across restart
+        SaveLayout(true);                     // forget closed web tabs across restart
     }
 
     void MoveActiveTab(int from, int to)
@@ -280,7 +280,7 @@ internal sealed partial class BentoForm : Form
                 else s.Tabs.Remove(t);                       // service-pending web tab
             }
         // CloseWebTab ran with forget false, so the layout is saved once here.
-        SaveLayout(flush: true);                     // forget the closed web tabs across restart
+        SaveLayout(true);                     // forget the closed web tabs across restart
         DockStateChanged();
     }
 

@@ -127,7 +127,7 @@ internal sealed partial class BentoForm
         switch (cmd)
         {
             case "newtab":
-                NewWebTab(bi, ti + 1);
+                NewWebTab(bi, ti + 1, tab);
                 return;
             case "close":
                 CloseOrUndockTab(bi, ti);
@@ -184,8 +184,8 @@ internal sealed partial class BentoForm
             after++;
         }
 
-        BoxTab? tab = CreateWebSlot(bi, url, newTab: false, zoom: SiteZoom.For(_settings.SiteZoom, url, 1.0),
-            insertAt: after, focus: !background);
+        BoxTab? tab = CreateWebSlot(bi, url, quiet: false, zoom: SiteZoom.For(_settings.SiteZoom, url, 1.0),
+            at: after, activate: !background);
         // Creation can fail, and the caller then handles the link as it would for a full box.
         if (tab == null)
         {

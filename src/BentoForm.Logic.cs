@@ -631,7 +631,7 @@ internal sealed partial class BentoForm : Form
         RefitAll(false, false);
     }
 
-    private bool IsDockCandidate(nint h, bool strict)
+    private bool IsDockCandidate(nint h, bool strict = false)
     {
         if (h == IntPtr.Zero || h == Handle) return false;
         if (!Native.IsWindow(h) || !Native.IsWindowVisible(h)) return false;

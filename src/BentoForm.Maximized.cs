@@ -337,13 +337,13 @@ partial class BentoForm
         if (!s.Tabs.Full)
         {
             // The web box is only closed once its replacement exists, so a failed open loses nothing.
-            if (OpenSmartOffTab(s.Index, url, idx + 1, wasActive) != null) CloseWebTab(s.Index, tab, save: true);
+            if (OpenSmartOffTab(s.Index, url, idx + 1, wasActive) != null) CloseWebTab(s.Index, tab, forget: true);
         }
         else
         {
             // A full box has no room beside the page, so the web tab goes first and the browser
             // tab takes its index, clamped to the count. Saving waits for the single save below.
-            CloseWebTab(s.Index, tab, save: false);
+            CloseWebTab(s.Index, tab, forget: false);
             OpenSmartOffTab(s.Index, url, Math.Min(idx, s.Tabs.Count), wasActive);
         }
         // One save and layout cover both branches.
@@ -359,13 +359,13 @@ partial class BentoForm
         int idx = s.Tabs.IndexOf(tab);
         bool wasActive = ReferenceEquals(s.ActiveTab, tab);
         // Inserted right after the old tab, so once that tab goes the page sits where it was.
-        BoxTab? newTab = CreateWebSlot(s.Index, url, preloaded: false, 1.0, insertAt: idx + 1, activate: wasActive);
+        BoxTab? newTab = CreateWebSlot(s.Index, url, false, 1.0, at: idx + 1, activate: wasActive);
         if (tab.Docked is {} d)
         {
             // The handle is kept before undocking so the window can still be closed afterwards.
             nint hw = d.Hwnd;
             s_chromeDock.Remove(hw);
-            UndockTab(s.Index, tab, returnHome: true);
+            UndockTab(s.Index, tab, restorePlacement: true);
             try { if (Native.IsWindow(hw)) Native.PostMessage(hw, Native.WM_CLOSE, IntPtr.Zero, IntPtr.Zero); }   // was opened for the tab, so it goes too
             catch (Exception e) { Log.Error(e); }
         }

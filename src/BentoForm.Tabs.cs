@@ -174,7 +174,7 @@ partial class BentoForm
         Trail.Add($"swapped box {a.Index} and box {b.Index}");
     }
 
-    private void SetGap(int px, bool save)
+    private void SetGap(int px, bool save = true)
     {
         px = GapRules.Clamp(px);
         // Other workspaces are refitted only when the clamped value actually moved.
@@ -340,7 +340,7 @@ partial class BentoForm
         // Falls back to the first box with room.
         if (si < 0 || si >= _slots.Count || _slots[si].Tabs.Full) si = _slots.FindIndex(x => !x.Tabs.Full);
         if (si < 0) { ShowAlert("Every box has 6 tabs. Close one first.", 6000); return; }
-        CreateWebSlot(si, url, preloaded: false, 1.0, -1, true, true);
+        CreateWebSlot(si, url, false, 1.0, -1, true, true);
         FocusBox(si);
     }
 }

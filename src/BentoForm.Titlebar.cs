@@ -76,10 +76,10 @@ internal sealed partial class BentoForm
         rows.Add(MenuRow.Toggle("Focus highlight", _settings.FocusHighlight,
             () => SetFocusHighlight(!_settings.FocusHighlight), "A subtle accent outline on the box you're working in", true));
         // The slider works in slider units, and GapRules converts in both directions. The first
-        // callback applies the gap with persist: false; the second leaves persist at SetGap's
+        // callback applies the gap with save: false; the second leaves save at SetGap's
         // default.
         MenuRow gap = MenuRow.Slider("gap", "Gap size", GapRules.ToSlider(_settings.GapPx),
-            v => SetGap(GapRules.FromSlider(v), persist: false),
+            v => SetGap(GapRules.FromSlider(v), save: false),
             v => SetGap(GapRules.FromSlider(v)));
         gap.ValueText = v => GapRules.FromSlider(v) + " px";
         rows.Add(gap);
@@ -90,7 +90,7 @@ internal sealed partial class BentoForm
         // refresh after this build returns, so building the menu never waits on it.
         if (_menuExpanded.Contains("integrations"))
         {
-            BeginInvoke(() => Integrations.RefreshAsync(signOutOnFailure: false));
+            BeginInvoke(() => Integrations.RefreshAsync(force: false));
         }
         foreach (IntegrationCategory cat in Integrations.Categories)
         {
@@ -244,10 +244,10 @@ internal sealed partial class BentoForm
             s.Ratio = 0.5;
         }
 
-        SaveLayout(collapseRolledUp: true);
+        SaveLayout(true);
         DoLayout();
         Invalidate();
-        RefitAll(resetLearnedMinima: false, persist: false);
+        RefitAll(false);
     }
 
     // Capitalizes the first letter.
@@ -307,7 +307,7 @@ internal sealed partial class BentoForm
         // yet the URL is still saved as LastWebUrl.
         if (slot >= 0 && slot < _slots.Count)
         {
-            CreateWebSlot(slot, url, newTab: false);
+            CreateWebSlot(slot, url, quiet: false);
         }
     }
 
@@ -490,7 +490,7 @@ internal sealed partial class BentoForm
                 rows.Add(MenuRow.GroupRow(key, cat.Name, ps.Count));
                 foreach (var prov in ps)
                 {
-                    rows.Add(MenuRow.Item(prov.Name, () => CreateWebSlot(slot, prov.Home, newTab: false), null, true).WithIcon(prov.Id).In(key));
+                    rows.Add(MenuRow.Item(prov.Name, () => CreateWebSlot(slot, prov.Home, quiet: false), null, true).WithIcon(prov.Id).In(key));
                 }
             }
 

@@ -118,7 +118,7 @@ internal sealed partial class BentoForm : Form
     /// A no-op while dormant, minimized or before the handle exists. Only synchronous refits
     /// schedule resolve and verify.
     /// </summary>
-    private void RefitAll(bool async, bool live = false)
+    private void RefitAll(bool async = false, bool live = false)
     {
         if (Dormant || WindowState == FormWindowState.Minimized || !IsHandleCreated) return;
         foreach (var s in _slots)
@@ -346,7 +346,7 @@ internal sealed partial class BentoForm : Form
         if (_tabPress != null && !Capture && (Control.MouseButtons & MouseButtons.Left) != 0)
             CancelTabDrag();   // capture pulled away under the button (a docked window grabbed the drag)
         if (_midTab != null && !Capture && (Control.MouseButtons & MouseButtons.Middle) != 0)
-            EndMiddleTab(Point.Empty, open: false);   // drag aborted → close, don't open
+            EndMiddleTab(Point.Empty, commit: false);   // drag aborted → close, don't open
         SyncDragPreview();   // the dragged-out window may have come back / its situation changed: clear the frame
     }
 
