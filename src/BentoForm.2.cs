@@ -347,34 +347,11 @@ internal sealed partial class BentoForm : Form
             try { Native.PostMessage(oldHwnd, Native.WM_CLOSE); }
             finally { _closeInProgress = was; }
 
-            // The dormant tab count is captured before TryDock, which may change the slot's tabs.
-            int dormantBefore = _slots[slot].Tabs.Count;
             int code = TryDock(slot, fresh);
             if (code != 0)
             {
                 ShowAlert(DockErrorMessage(code, $"{_slots[slot]}"), 6000);
                 return;
-            }
-
-            if (dormantBefore > 0 && WorkspaceManager.Current != null)
-            {
-                _slots[slot].Tabs.Clear();
-                // The saved region for this slot comes from the manual list first, then from the
-                // overflow groups' children.
-                var bookmark = WorkspaceManager.Current.Active.Manual.Find(x => x.Position == slot)
-                               ?? WorkspaceManager.Current.Active.Overflow
-                                   ?.SelectMany(o => o.Children ?? new List<SavedRegion>())
-                                   .FirstOrDefault(x => x.Position == slot);
-                foreach (var old in Workspace.MakeTabs(bookmark, dormantBefore))
-                {
-                    // Rebuilt tabs carry no window handle or placement from the saved region.
-                    old.ActualHwnd = 0;
-                    old.Placement = null;
-                    _slots[slot].Tabs.Add(old);
-                }
-
-                _slots[slot].EnsureActivation(Native.IsWindow);
-                UpdateDormant();
             }
 
             Trail.Add($"converted docked window into an app window for slot {slot}");

@@ -49,13 +49,13 @@ internal sealed partial class BentoForm
             {
                 // Every tab other than the active one counts as hidden.
                 foreach (var t in s.Tabs.Items.Where(t => t != s.ActiveTab))
-                    sb.AppendLine($"-- Box {s.Index} hidden tab: {(t.Docked is { } hd ? $"app 0x{hd.Hwnd.ToInt64():X} '{hd.Title}' alive {hd.Alive} visible {Native.IsWindowVisible(hd.Hwnd)} hidden-by-tab {hd.HiddenByTab}" : $"web {t.Web?.Url}")}");
+                    sb.AppendLine($"-- Box {s.Index} hidden tab: {(t.Docked is { } hd ? $"app 0x{(long)hd.Hwnd:X} '{hd.Title}' alive {hd.Alive} visible {Native.IsWindowVisible(hd.Hwnd)} hidden-by-tab {hd.HiddenByTab}" : $"web {t.Web?.Url}")}");
                 sb.AppendLine($"-- Box {s.Index} (id {s.BoxId}, {SlotName(s.Index)}){(s.Hidden ? " [hidden by zoom]" : "")}: bounds(client) {R(s.Bounds)} content(client) {R(s.Content)} "
                     + $"content(screen) {R(ContentOnScreen(s))} min {SlotMinBounds(s.Index).Width}x{SlotMinBounds(s.Index).Height}");
                 var d = s.Docked;
                 if (d == null) { sb.AppendLine("   empty"); continue; }
                 var h = d.Hwnd;
-                sb.AppendLine($"   window 0x{h.ToInt64():X} alive {d.Alive} class {Native.GetClassName(h)} proc {d.ProcName} pid {d.Pid} title \"{d.Title}\"");
+                sb.AppendLine($"   window 0x{(long)h:X} alive {d.Alive} class {Native.GetClassName(h)} proc {d.ProcName} pid {d.Pid} title \"{d.Title}\"");
                 sb.AppendLine($"   style 0x{Native.GetWindowLong(h, Native.GWL_STYLE):X} exstyle 0x{Native.GetWindowLong(h, Native.GWL_EXSTYLE):X} zoomed {Native.IsZoomed(h)} iconic {Native.IsIconic(h)} hung {Native.IsHungAppWindow(h)} stripped {d.Stripped}");
                 sb.AppendLine($"   dpi {Native.GetDpiForWindow(h)} monitor dpi {Native.MonitorDpiOfWindow(h)} awareness {Native.AwarenessName(Native.GetWindowDpiAwarenessContext(h))}");
                 sb.AppendLine($"   browser fullscreen {d.F11} top UI {d.TopUiHeight()}px");

@@ -163,7 +163,7 @@ internal sealed partial class BentoForm : Form
             return "Reopened: " + title;
         }
         // The app's own window, if it's still around and isn't somebody else's now.
-        if (tab.Hwnd != 0 && Native.IsWindow(tab.Hwnd)
+        if (tab.Hwnd != IntPtr.Zero && Native.IsWindow(tab.Hwnd)
             && WorkspaceManager.OwnerOf(tab.Hwnd) == null && IsDockCandidate(tab.Hwnd, false)
             && DockWindow(tab.Hwnd, slot.Index, true, index))
             return "Re-docked: " + title;
@@ -440,7 +440,7 @@ internal sealed partial class BentoForm : Form
             // scan.
             if (!pathsByPid.TryGetValue(pid, out var path)) pathsByPid[pid] = path = ProcessInfo.ImagePath(pid);
             if (AppCommand.SameExe(path, exe))
-                found.Add((h, new RelaunchRules.Candidate(h.ToInt64(), Native.GetWindowText(h), before != null && !before.Contains(h))));
+                found.Add((h, new RelaunchRules.Candidate((long)h, Native.GetWindowText(h), before != null && !before.Contains(h))));
             return true;
         }, 0);
         return found;
@@ -471,7 +471,7 @@ internal sealed partial class BentoForm : Form
         if (adopt && RelaunchRules.PickExisting(RelaunchCandidates(p.Exe, null).Select(x => x.c).ToList(), p.SavedTitle, p.Exe) is { } chosen)
         {
             Trail.Add("relaunch: re-docking running '" + Shorten(p.Name) + "'");
-            CompletePending(tab, new nint(chosen));
+            CompletePending(tab, (nint)chosen);
             return;
         }
         if (!File.Exists(p.Exe)) { FailPending(tab, "not found: " + p.Exe); return; }
@@ -512,7 +512,7 @@ internal sealed partial class BentoForm : Form
             if (RelaunchRules.PickAfterLaunch(found.Select(x => x.c).ToList(), p.SavedTitle, lastChance) is { } picked)
             {
                 timer.Stop(); timer.Dispose();
-                var h = new nint(picked);
+                var h = (nint)picked;
                 s_claimed.Add(h); // no other tab may grab this window in the gap before DockWindow claims it
                 // The window stays in s_claimed for the 350 ms before docking, and is docked then
                 // only if the tab is still waiting on this same attempt.

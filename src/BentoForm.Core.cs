@@ -485,23 +485,6 @@ internal sealed partial class BentoForm
         _ => $"Couldn't dock the new window ({where}).",
     };
 
-    /// <summary>Docked apps follow the window being dormant (minimized or rolled up) or not:
-    /// hidden while it is, fitted back and restacked when it wakes.</summary>
-    private void UpdateDormant()
-    {
-        if (IsDisposed) return;
-        if (Dormant)
-        {
-            foreach (var s in _slots)
-                if (s.ActiveTab is { } t) HideTab(t);
-            return;
-        }
-        foreach (var s in _slots)
-            if (s.ActiveTab is { } t && !s.Hidden) ShowTab(s, t);
-        RefitAll(false);
-        StackDocked(_lastFocused);
-    }
-
     // ------------------------------------------------------------------ window messages
 
     private const int WM_NCHITTEST = 0x0084, WM_NCLBUTTONDBLCLK = 0x00A3, WM_SIZING = 0x0214, WM_MOVING = 0x0216,
