@@ -25,13 +25,15 @@
  * clash with the program's own windows: under Mono a Form's Handle is its X11 client window.
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
  * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window.
- * Monitors: one, the whole X screen, at 96 dpi. Hooks and cross-process messages return a
- * handle or nothing and never call back.
+ * Monitors: one, the whole X screen, at 96 dpi. Hooks, hotkeys and cross-process messages
+ * return a handle or nothing and never call back. GetAsyncKeyState and GetCursorPos read the X
+ * server; processes (OpenProcess, toolhelp snapshots, image path, command line) are read from /proc.
  */
 #define _GNU_SOURCE
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
+#include <dirent.h>
 #include <dlfcn.h>
 #include <errno.h>
 #include <pthread.h>
@@ -708,13 +710,14 @@ API LONG_PTR SetWindowLongPtrW(HWND h, int index, LONG_PTR v) { return set_long(
 
 /* ---------------- gdi objects ---------------- */
 
-enum { O_FREE, O_DC, O_BITMAP, O_RGN, O_PROCESS, O_HOOK, O_WINEVENT };
+enum { O_FREE, O_DC, O_BITMAP, O_RGN, O_PROCESS, O_HOOK, O_WINEVENT, O_SNAPSHOT };
 typedef struct {
     int kind;
     /* DC */ HWND wnd; int screen; HGDIOBJ selected; int stretch_mode;
     /* bitmap */ int w, h, topdown, in_dc; uint8_t *bits;
     /* region */ RECT box; int complex;
     /* process */ uint32_t pid;
+    /* snapshot: PROCESSENTRY32W records */ uint8_t *procs; int nprocs, next;
 } Obj;
 
 #define OBJ_BASE ((intptr_t)0x40000000)
@@ -739,7 +742,7 @@ static Obj *obj(HANDLE h, int kind)
     return &objs[i];
 }
 
-static void free_obj(Obj *o) { free(o->bits); memset(o, 0, sizeof *o); }
+static void free_obj(Obj *o) { free(o->bits); free(o->procs); memset(o, 0, sizeof *o); }
 
 API HDC GetDC(HWND h)
 {
@@ -828,6 +831,29 @@ API HGDIOBJ CreateDIBSection(HDC dc, const BITMAPINFOHEADER *bi, uint32_t usage,
     UNLOCK;
     if (bits) *bits = p;
     return hb;
+}
+
+/* A DIB section's BITMAP (32 bytes) or DIBSECTION (104 bytes); returns the bytes written. */
+API int GetObjectA(HGDIOBJ h, int size, void *out)
+{
+    LOCK;
+    Obj *b = obj(h, O_BITMAP);
+    int n = 0;
+    if (b && out && (size == 32 || size >= 104)) {
+        uint8_t *p = out;
+        int32_t bm[4] = { 0, b->w, b->h, b->w * 4 };
+        uint16_t planes_bpp[2] = { 1, 32 };
+        memset(p, 0, size >= 104 ? 104 : 32);
+        memcpy(p, bm, 16); memcpy(p + 16, planes_bpp, 4); memcpy(p + 24, &b->bits, 8);
+        if (size >= 104) {
+            int32_t hdr[3] = { 40, b->w, b->topdown ? -b->h : b->h };
+            uint32_t img = (uint32_t)(b->w * b->h * 4);
+            memcpy(p + 32, hdr, 12); memcpy(p + 44, planes_bpp, 4); memcpy(p + 52, &img, 4);
+        }
+        n = size >= 104 ? 104 : 32;
+    }
+    UNLOCK;
+    return n;
 }
 
 /* Pixel (x, y) counted from the top of a 32-bit DIB. */
@@ -1120,6 +1146,8 @@ API HANDLE SetWindowsHookExW(int id, void *proc, HANDLE mod, uint32_t thread)
     return h;
 }
 
+API HANDLE SetWindowsHookExA(int id, void *proc, HANDLE mod, uint32_t thread) { return SetWindowsHookExW(id, proc, mod, thread); }
+
 API BOOL UnhookWindowsHookEx(HANDLE h)
 {
     LOCK; Obj *o = obj(h, O_HOOK); if (o) free_obj(o); UNLOCK;
@@ -1141,6 +1169,38 @@ API BOOL UnhookWinEvent(HANDLE h)
 {
     LOCK; Obj *o = obj(h, O_WINEVENT); if (o) free_obj(o); UNLOCK;
     return o != NULL;
+}
+
+/* ---------------- hotkeys: registered, never pressed ---------------- */
+
+typedef struct { HWND hwnd; int id; uint32_t mods, vk; } HotKey;
+static HotKey *hotkeys;
+static int nhotkeys;
+
+API BOOL RegisterHotKey(HWND h, int id, uint32_t mods, uint32_t vk)
+{
+    LOCK;
+    int taken = 0;
+    for (int i = 0; i < nhotkeys; i++)
+        if ((hotkeys[i].mods & 0xF) == (mods & 0xF) && hotkeys[i].vk == vk) taken = 1;   /* MOD_NOREPEAT aside */
+    if (!taken) {
+        hotkeys = realloc(hotkeys, (nhotkeys + 1) * sizeof(HotKey));
+        hotkeys[nhotkeys++] = (HotKey){ h, id, mods, vk };
+    }
+    UNLOCK;
+    if (taken) FAIL(1409, 0);   /* ERROR_HOTKEY_ALREADY_REGISTERED */
+    return 1;
+}
+
+API BOOL UnregisterHotKey(HWND h, int id)
+{
+    LOCK;
+    int found = 0;
+    for (int i = 0; i < nhotkeys; i++)
+        if (hotkeys[i].hwnd == h && hotkeys[i].id == id) { hotkeys[i] = hotkeys[--nhotkeys]; found = 1; break; }
+    UNLOCK;
+    if (!found) FAIL(1419, 0);  /* ERROR_HOTKEY_NOT_REGISTERED */
+    return 1;
 }
 
 /* ---------------- cross-process messages ---------------- */
@@ -1232,9 +1292,31 @@ API int GetDpiForMonitor(HMONITOR m, int type, uint32_t *dx, uint32_t *dy)
 }
 
 /* Awareness contexts are Windows' pseudo handles (-1 unaware ... -5 unaware GDI-scaled). The
- * program asks for per-monitor v2 (Program.cs); listed windows are taken as per-monitor v2 too. */
-API HANDLE GetThreadDpiAwarenessContext(void) { return -4; }
-API HANDLE GetWindowDpiAwarenessContext(HWND h) { return IsWindow(h) ? -4 : 0; }
+ * program's windows have what it set with SetProcessDpiAwarenessContext; listed windows are taken
+ * as per-monitor v2. */
+static HANDLE process_awareness = -1;   /* unaware until the program sets it */
+
+API BOOL SetProcessDpiAwarenessContext(HANDLE c)
+{
+    if (c > -1 || c < -5) FAIL(ERROR_INVALID_PARAMETER, 0);
+    LOCK;
+    int set = process_awareness != -1;
+    if (!set) process_awareness = c;
+    UNLOCK;
+    if (set) FAIL(ERROR_ACCESS_DENIED, 0);   /* it can be set once */
+    return 1;
+}
+
+API HANDLE GetThreadDpiAwarenessContext(void) { return process_awareness; }
+
+API HANDLE GetWindowDpiAwarenessContext(HWND h)
+{
+    LOCK;
+    Win *w = find(h);
+    int k = kind(h);
+    UNLOCK;
+    return !k ? 0 : w && !w->own ? -4 : process_awareness;
+}
 
 API int GetAwarenessFromDpiAwarenessContext(HANDLE c)
 {
@@ -1298,7 +1380,7 @@ API HANDLE OpenProcess(uint32_t access, BOOL inherit, uint32_t pid)
 
 API BOOL CloseHandle(HANDLE h)
 {
-    LOCK; Obj *o = obj(h, O_PROCESS); if (o) free_obj(o); UNLOCK;
+    LOCK; Obj *o = obj(h, O_PROCESS); if (!o) o = obj(h, O_SNAPSHOT); if (o) free_obj(o); UNLOCK;
     if (!o) FAIL(ERROR_INVALID_HANDLE, 0);
     return 1;
 }
@@ -1359,7 +1441,75 @@ API int32_t NtQueryInformationProcess(HANDLE h, int cls, void *info, uint32_t le
     return 0;
 }
 
+/* TH32CS_SNAPPROCESS: the processes in /proc, as PROCESSENTRY32W records (568 bytes on 64-bit). */
+#define PE_SIZE 568
+API HANDLE CreateToolhelp32Snapshot(uint32_t flags, uint32_t pid)
+{
+    (void)pid;
+    if (!(flags & 2)) FAIL(ERROR_INVALID_PARAMETER, (HANDLE)-1);
+    FILE *f;
+    char path[64], buf[1024];
+    uint8_t *recs = NULL;
+    int n = 0;
+    DIR *d = opendir("/proc");
+    struct dirent *de;
+    while (d && (de = readdir(d))) {
+        uint32_t p = (uint32_t)strtoul(de->d_name, NULL, 10);
+        if (!p) continue;
+        snprintf(path, sizeof path, "/proc/%u/stat", p);
+        if (!(f = fopen(path, "r"))) continue;
+        size_t len = fread(buf, 1, sizeof buf - 1, f);
+        fclose(f);
+        buf[len] = 0;
+        /* pid (comm) state ppid ... num_threads is field 20 */
+        char *open = strchr(buf, '('), *close = strrchr(buf, ')');
+        if (!open || !close) continue;
+        *close = 0;
+        unsigned ppid = 0;
+        long threads = 1;
+        sscanf(close + 2, "%*c %u %*d %*d %*d %*d %*u %*u %*u %*u %*u %*u %*u %*d %*d %*d %*d %ld", &ppid, &threads);
+        recs = realloc(recs, (size_t)(n + 1) * PE_SIZE);
+        uint8_t *r = recs + (size_t)n++ * PE_SIZE;
+        memset(r, 0, PE_SIZE);
+        uint32_t v = PE_SIZE, t = (uint32_t)threads;
+        memcpy(r, &v, 4); memcpy(r + 8, &p, 4); memcpy(r + 28, &t, 4); memcpy(r + 32, &ppid, 4);
+        copy_text(open + 1, (WCHAR *)(r + 44), 260);
+    }
+    if (d) closedir(d);
+    LOCK;
+    HANDLE h = new_obj(O_SNAPSHOT);
+    Obj *o = obj(h, O_SNAPSHOT);
+    o->procs = recs; o->nprocs = n;
+    UNLOCK;
+    return h;
+}
+
+static BOOL process_entry(HANDLE h, void *entry, int first)
+{
+    uint32_t size = entry ? *(uint32_t *)entry : 0;
+    if (size < PE_SIZE) FAIL(24, 0);   /* ERROR_BAD_LENGTH */
+    LOCK;
+    Obj *o = obj(h, O_SNAPSHOT);
+    int i = o ? (first ? 0 : o->next) : -1;
+    if (o && i < o->nprocs) { memcpy(entry, o->procs + (size_t)i * PE_SIZE, PE_SIZE); o->next = i + 1; }
+    UNLOCK;
+    if (!o) FAIL(ERROR_INVALID_HANDLE, 0);
+    if (i >= o->nprocs) FAIL(18, 0);   /* ERROR_NO_MORE_FILES */
+    return 1;
+}
+
+API BOOL Process32FirstW(HANDLE h, void *entry) { return process_entry(h, entry, 1); }
+API BOOL Process32NextW(HANDLE h, void *entry) { return process_entry(h, entry, 0); }
+
 /* ---------------- shell32 ---------------- */
+
+/* There is no shell here with known folders to hand out items from. */
+API int32_t SHCreateItemInKnownFolder(const void *folder, uint32_t flags, const WCHAR *item, const void *iid, void **out)
+{
+    (void)folder; (void)flags; (void)item; (void)iid;
+    if (out) *out = NULL;
+    return (int32_t)0x80070002;   /* HRESULT_FROM_WIN32(ERROR_FILE_NOT_FOUND) */
+}
 
 /* Nothing here keeps a shell cache to drop. */
 API void SHChangeNotify(int event, uint32_t flags, LONG_PTR a, LONG_PTR b) { (void)event; (void)flags; (void)a; (void)b; }
