@@ -464,15 +464,19 @@ namespace Windows.Media.Control
             {
                 s.Pos = TimeSpan.FromMilliseconds(Math.Round(s.LivePos(now).TotalMilliseconds)); s.At = now;
                 var t = s.Queue[0];
-                sb.AppendLine(string.Join(" | ", (s == cur ? "*" : "") + s.SourceAppUserModelId,
+                sb.AppendLine(Line((s == cur ? "*" : "") + s.SourceAppUserModelId,
                     s.Status.ToString().ToLowerInvariant(), Text(s.Pos), Text(t.Duration), t.Title, t.Artist, t.Album, t.Art));
                 foreach (var q in s.Queue.Skip(1))
-                    sb.AppendLine("+ " + string.Join(" | ", Text(q.Duration), q.Title, q.Artist, q.Album, q.Art));
+                    sb.AppendLine("+ " + Line(Text(q.Duration), q.Title, q.Artist, q.Album, q.Art));
             }
             File.WriteAllText(_path, sb.ToString());
             var info = new FileInfo(_path);
             _stamp = info.LastWriteTimeUtc; _length = info.Length;
         }
+
+        /// The fields joined, without the empty ones at the end.
+        private static string Line(params string[] fields)
+            => string.Join(" | ", fields.Take(fields.Length - fields.Reverse().TakeWhile(f => f.Length == 0).Count()));
 
         private static string[] Fields(string line, int n)
         {
