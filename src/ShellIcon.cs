@@ -10,8 +10,8 @@ internal static class ShellIcon
     private static readonly Guid FOLDERID_AppsFolder = new("1E87508D-89C2-42F0-8A7E-645A0F50CA58");
     private const int SIIGBF_ICONONLY = 0x4;
 
-    [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
-    private static extern void SHCreateItemInKnownFolder(ref Guid folderId, uint flags, string item,
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern int SHCreateItemInKnownFolder(ref Guid folderId, uint flags, string item,
         ref Guid riid, out IShellItemImageFactory factory);
 
     [DllImport("gdi32.dll")]
@@ -49,7 +49,7 @@ internal static class ShellIcon
     {
         var folder = FOLDERID_AppsFolder;
         var iid = typeof(IShellItemImageFactory).GUID;
-        SHCreateItemInKnownFolder(ref folder, 0, aumid, ref iid, out var factory);
+        if (SHCreateItemInKnownFolder(ref folder, 0, aumid, ref iid, out var factory) != 0 || factory is null) return null;
         if (factory.GetImage(new SIZE { cx = size, cy = size }, SIIGBF_ICONONLY, out var hbm) != 0 || hbm == IntPtr.Zero)
             return null;
         try
