@@ -116,8 +116,10 @@ static class Native
         public nint dwExtraInfo;
     }
 
-    public delegate bool EnumWindowsProc(nint hWnd, nint lParam);
-    public delegate void WinEventProc(nint hWinEventHook, uint eventType, nint hwnd, int idObject, int idChild, uint dwEventThread, uint dwmsEventTime);
+    // Callback parameters are IntPtr rather than nint so the handles keep IntPtr's members (ToInt64)
+    // where nint is not unified with IntPtr (.NET Framework).
+    public delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+    public delegate void WinEventProc(IntPtr hWinEventHook, uint eventType, IntPtr hwnd, int idObject, int idChild, uint dwEventThread, uint dwmsEventTime);
 
     // ------------- constants -------------
 
