@@ -109,7 +109,7 @@ internal sealed partial class BentoForm : Form
             var opt = BrowserExtensions.OptionsUrl(bundled);
             if (opt != null)
                 rows.Add(MenuRow.Item("uBlock Origin Lite settings…",
-                    () => OpenExtensionPage(opt), "Filtering mode, filter lists, per-site off (opens in a web tab)", plus: true, enabled: false));
+                    () => OpenExtensionPage(opt), "Filtering mode, filter lists, per-site off (opens in a web tab)", plus: true));
         }
         // This loops over a copy of the list. The Remove and On/Off chips change the settings
         // later, and each chip's closure keeps its own ext.
@@ -128,7 +128,7 @@ internal sealed partial class BentoForm : Form
         // The dialog is deferred until the menu has closed, so the folder picker does not open
         // underneath or inside the menu.
         rows.Add(MenuRow.Item("Add unpacked extension folder…", () => BeginInvoke(new Action(AddExtensionFolder)),
-            "A folder with a manifest.json (Manifest V3)", plus: true, enabled: false));
+            "A folder with a manifest.json (Manifest V3)", plus: true));
         rows.Add(MenuRow.Label("Extensions run in every web box. No toolbar buttons or popups: use their settings pages. Chrome Web Store installs aren't supported: unzip the extension and add its folder.", false));
     }
 

@@ -12,17 +12,19 @@ sealed class Chip
     public string? Glyph;
     public string? Tip;
     public bool Bold;
+    public bool Rose;
 
     /// <summary>
     /// Swatch, Glyph, Tip and Bold stay at their defaults unless they are set after construction.
     /// </summary>
-    public Chip(string text, Action click, bool keepOpen = false, bool enabled = true, bool selected = false)
+    public Chip(string text, Action click, bool keepOpen = false, bool enabled = true, bool on = false, bool rose = false)
     {
         Text = text;
         Click = click;
         KeepOpen = keepOpen;
         Enabled = enabled;
-        Selected = selected;
+        Selected = on;
+        Rose = rose;
     }
 }
 
@@ -103,8 +105,8 @@ sealed class MenuRow
     /// <summary>An accordion header with the count of rows it holds.</summary>
     public static MenuRow GroupRow(string key, string text, int count) => new() { Kind = RowKind.Group, Key = key, Text = text, Count = count };
     public static MenuRow Section(string key, string title) => new() { Kind = RowKind.Section, Key = key, Text = title };
-    public static MenuRow Item(string text, Action? click, string? sub = null, bool enabled = true, bool keepOpen = false, bool bold = false) =>
-        new() { Kind = RowKind.Item, Text = text, Click = click, Sub = sub, Enabled = enabled, KeepOpen = keepOpen, Bold = bold };
+    public static MenuRow Item(string text, Action? click, string? sub = null, bool enabled = true, bool keepOpen = false, bool bold = false, bool plus = false) =>
+        new() { Kind = RowKind.Item, Text = text, Click = click, Sub = sub, Enabled = enabled, KeepOpen = keepOpen, Bold = bold, Icon = plus ? "plus" : null };
     /// <summary>A toggle row that keeps the menu open.</summary>
     public static MenuRow Toggle(string text, bool on, Action? click, string? sub = null, bool enabled = true) =>
         new() { Kind = RowKind.Toggle, Text = text, On = on, Click = click, Sub = sub, Enabled = enabled, KeepOpen = true };
