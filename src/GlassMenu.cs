@@ -346,8 +346,7 @@ internal sealed class GlassMenu : Form
             default: // Item, Toggle
             {
                 int tl = TextLeft(inner, row), trt = TextRight(inner, row);
-                if (row.Icon == "plus") Plus(g, text, new Rectangle(inner.X, r.Y + (r.Height - S(16)) / 2, S(16), S(16)));
-                else if (row.Icon != null) Badge(g, p, row.Icon, new Rectangle(inner.X, r.Y + (r.Height - S(18)) / 2, S(18), S(18)));
+                if (row.Icon != null) Badge(g, p, row.Icon, new Rectangle(inner.X, r.Y + (r.Height - S(18)) / 2, S(18), S(18)));
                 int kw = 0;
                 if (row.Keycap != null)
                 {
