@@ -144,7 +144,7 @@ internal sealed partial class BentoForm : Form
                 // The frame is colourized only on the first handle creation.
                 if (framed) return;
                 framed = true;
-                IconColor.ColorizeFrame(f.Handle, p.Outline);
+                BentoBox.IconColor.ColorizeFrame(f.Handle, p.Outline);
             };
             // Center over this workstation, clamped to the working area.
             var wa = Screen.FromControl(this).WorkingArea;
