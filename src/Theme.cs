@@ -29,6 +29,8 @@ internal sealed class SurfacePalette
     public Color FrameBase;
 
     public Color Highlight(int a) => Color.FromArgb(Math.Clamp(a, 0, 255), HighlightRgb);
+    /// <summary>The surface's top fill made opaque: the frame colour where a solid line is drawn.</summary>
+    public Color FrameBase => Color.FromArgb(255, FillTop);
 }
 
 /// <summary>
@@ -84,6 +86,10 @@ internal sealed class ThemePalette
     public readonly int MenuGrainMax;
     /// <summary>Outline for dialogs: the border's accent on a coloured tint, null (system frame) on a near-gray one.</summary>
     public readonly Color? Outline;
+
+    /// <summary>A dark outline for bright frames, which would otherwise fade into a light desktop; null on dark frames.</summary>
+    public Color? Outline => BrightFrame ? Color.FromArgb(255, FrameInkRgb) : null;
+    public Color TextA(int a) => Color.FromArgb(Math.Clamp(a, 0, 255), MenuText);
 
     public bool BlurWanted => Border.BlurPx96 > 0 || Slots.BlurPx96 > 0;
 
