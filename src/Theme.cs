@@ -25,8 +25,6 @@ internal sealed class SurfacePalette
     public Color HighlightRgb;
     public int GrainMax;
     public int BlurPx96;
-    /// <summary>The surface's opaque colour, without the backdrop: for strokes on opaque windows.</summary>
-    public Color FrameBase;
 
     public Color Highlight(int a) => Color.FromArgb(Math.Clamp(a, 0, 255), HighlightRgb);
     /// <summary>The surface's top fill made opaque: the frame colour where a solid line is drawn.</summary>
@@ -84,8 +82,6 @@ internal sealed class ThemePalette
     public readonly bool MenuLight;
     public readonly int MenuSheenA;
     public readonly int MenuGrainMax;
-    /// <summary>Outline for dialogs: the border's accent on a coloured tint, null (system frame) on a near-gray one.</summary>
-    public readonly Color? Outline;
 
     /// <summary>A dark outline for bright frames, which would otherwise fade into a light desktop; null on dark frames.</summary>
     public Color? Outline => BrightFrame ? Color.FromArgb(255, FrameInkRgb) : null;
@@ -166,7 +162,6 @@ internal sealed class ThemePalette
         MenuBevelLight = MenuLight ? Color.FromArgb(Curve(g, 80, 160, 240), 255, 255, 255) : Slots.Highlight(Curve(g, 20, 58, 160));
         MenuBevelDark = MenuLight ? Color.FromArgb(56, 18, 22, 29) : Color.FromArgb(89, 0, 0, 0);
         MenuGrainMax = Slots.GrainMax;
-        Outline = Sat(Border.Base) >= 0.15f ? FrameAccent : null;
         TooltipBg = MenuLight ? Color.FromArgb(240, lightCard) : Color.FromArgb(230, Mix(Color.FromArgb(28, 28, 32), lightCard, .6f));
     }
 
@@ -187,7 +182,6 @@ internal sealed class ThemePalette
         // The opacity curve makes low opacities count less. For example, O=0.5 gives u≈0.33.
         var u = (float)Math.Pow(s.O, 1.6);
         var floorFill = Mix(deep, cc, u);
-        s.FrameBase = floorFill;
         var headroom = (0.08f + 0.06f * s.G) * (1 - 0.5f * u);     // opaque color panel: small lift
         var under = Mix(floorFill, Color.White, headroom);
         s.FillTop = Color.FromArgb((int)Math.Round(s.O * 255), under);
@@ -229,8 +223,6 @@ internal sealed class ThemePalette
     /// Frame ink is always fainter than asked: 75% on a bright frame, 62% on a dark one.
     /// </summary>
     public Color FrameInk(int a) => Color.FromArgb(Math.Clamp((int)(a * (BrightFrame ? 0.75 : 0.62)), 0, 255), FrameInkRgb);
-    /// <summary>Text on the boxes: near-black on light boxes, near-white on dark ones.</summary>
-    public Color TextA(int a) => Color.FromArgb(Math.Clamp(a, 0, 255), Lum(Slots.Base) > 0.5 ? Color.FromArgb(14, 17, 22) : Color.FromArgb(245, 247, 250));
     public Color AccentA(int a) => Color.FromArgb(Math.Clamp(a, 0, 255), Accent);
     /// <summary>Ink on accent fills: white on dark accents, dark ink on light accents.</summary>
     public Color OnAccent => Lum(Accent) > 0.62 ? Color.FromArgb(240, 22, 24, 28) : Color.White;
