@@ -1,9 +1,9 @@
 namespace BentoBox;
 
-// The state of BentoForm's menus, tooltips, media strip and snip-swap keyboard hook.
+// The state of BentoForm's menus, media strip and snip-swap keyboard hook.
 internal sealed partial class BentoForm
 {
-    // ---- menus and tooltips ----
+    // ---- menus ----
     /// <summary>The glass menu this window has open, if any (OpenGlassMenu keeps only one).</summary>
     private GlassMenu? _menu;
     /// <summary>When the last menu closed, so the click that dismissed it doesn't reopen it.</summary>
@@ -14,10 +14,6 @@ internal sealed partial class BentoForm
     private int _titleMenuScroll;
     /// <summary>The integration whose detail card is open in the title menu.</summary>
     private string? _intOpen;
-    private readonly ToolTip _tip = new();
-    private readonly ToolTip _alertTip = new();
-    /// <summary>The box and tab the hover tooltip belongs to; -1 when none.</summary>
-    private int _tipSlot = -1, _tipTab = -1;
 
     // ---- media strip ----
     /// <summary>The note glyph's hit part, beyond the strip's own parts (MediaHitPart).</summary>
