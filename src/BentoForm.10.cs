@@ -311,8 +311,8 @@ sealed partial class BentoForm : Form
         {
             var s = ActiveSurface;
             rows.Add(MenuRow.ChipRow("", new[] {
-                new Chip("Border", () => _themeSlots = false, selected: !_themeSlots),
-                new Chip("Boxes", () => _themeSlots = true, selected: _themeSlots),
+                new Chip("Border", () => _themeSlots = false, on: !_themeSlots),
+                new Chip("Boxes", () => _themeSlots = true, on: _themeSlots),
                 new Chip("Reset", ResetDefaults) }));
             // The current value is uppercased and compared exactly with each swatch hex.
             string curHex = s.ColorHex.ToUpperInvariant();
@@ -322,11 +322,11 @@ sealed partial class BentoForm : Form
             {
                 ThemePalette.TryParseHex(hex, out var c);
                 string h = hex;
-                chips.Add(new Chip(name, () => SetTint(h), selected: curHex == hex) { Swatch = c });
+                chips.Add(new Chip(name, () => SetTint(h), on: curHex == hex) { Swatch = c });
             }
             ThemePalette.TryParseHex(curHex, out var custom);
             // The Custom chip shows a swatch only when the tint matches no preset.
-            chips.Add(new Chip("Custom…", PickCustomTint, false, selected: !onPreset) { Swatch = onPreset ? (Color?)null : custom });
+            chips.Add(new Chip("Custom…", PickCustomTint, false, on: !onPreset) { Swatch = onPreset ? (Color?)null : custom });
             rows.Add(MenuRow.ChipRow("Tint", chips));
             rows.Add(ThemeSlider("opacity", "Opacity", x => x.Opacity, (x, v) => x.Opacity = v));
             rows.Add(ThemeSlider("gloss", "Gloss", x => x.Gloss, (x, v) => x.Gloss = v));

@@ -536,7 +536,7 @@ internal sealed partial class BentoForm : Form
 
         // The smart-off path is tried first only when the box has room. If it returns null, a
         // normal web tab is created instead.
-        if (SmartOff(url) && !_slots[slot].Tabs.Full && SmartBrowser().Kind != SmartLoading.Browser.None)
+        if (SmartOff(url) && !_slots[slot].Tabs.Full && SmartBrowser().B != SmartLoading.Browser.None)
         {
             var smartTab = OpenSmartOffTab(slot, url, at, activate);
             if (smartTab != null)
@@ -720,7 +720,7 @@ internal sealed partial class BentoForm : Form
                     }
 
                     var tab = CreateWebSlot(slot, url, quiet: true);
-                    tab?.Focus();
+                    if (tab != null) FocusBox(slot);
                 });
             });
     }

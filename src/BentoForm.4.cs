@@ -634,7 +634,7 @@ namespace BentoBox
             return rows;
 
             // The chip is shown selected when its mode is the current one.
-            Chip LockChip(string text, SizeLockMode m) => new Chip(text, () => SetBoxLock(s, m), selected: m == mode);
+            Chip LockChip(string text, SizeLockMode m) => new Chip(text, () => SetBoxLock(s, m), on: m == mode);
         }
 
         /// <summary>

@@ -43,7 +43,6 @@ internal sealed partial class BentoForm
     private CornerHit? _hoverCorner;
     private SplitNode? _hoverSplit;
     private bool _suppressClickUp;
-    private string? _fitName;
 
     // ---- drags ----
     private CornerDrag? _cornerDrag;
@@ -58,7 +57,6 @@ internal sealed partial class BentoForm
     private Rectangle _altStartBounds;
     private Point _altStartCursor;
     private DragPreviewWindow? _dragPreview;
-    private uint _dragAffinity, _cornerAffinity;
 
     // ---- other windows being dragged over the boxes ----
     private nint _dragHwnd;
@@ -79,7 +77,6 @@ internal sealed partial class BentoForm
     private readonly List<nint> _hooks = new();
     private readonly Dictionary<uint, nint> _pidHooks = new();
     private Native.WinEventProc _winEventProc = null!;
-    private readonly Dictionary<nint, Rectangle> _fitCache = new();
 
     // ---- tooltips and fonts ----
     private readonly ToolTip _tip = new() { UseAnimation = false, UseFading = false };
@@ -106,7 +103,6 @@ internal sealed partial class BentoForm
         }
         catch (Exception ex) { Log.Error(ex); }
         _smallFont = new Font("Segoe UI", Sc(12), FontStyle.Regular, GraphicsUnit.Pixel);
-        _titleFont = MakeTitleFont();
         MinimumSize = BentoFile.MinWindowAt(DeviceDpi);
         // The saved place when it still lies on a screen, otherwise the default size centred on
         // the primary screen.
@@ -130,8 +126,8 @@ internal sealed partial class BentoForm
         _verifyTimer.Tick += (_, _) => VerifyTick();
         _watchTimer.Tick += (_, _) => { if (!IsDisposed && !_closing) WatchTick(); };
 
+        HandleCreated += (_, _) => OnHandleReady();
         LoadLayout();
-        NoteThemeApplied();
         AttachMedia();
         InstallSnipHook();
         Trail.Add($"workstation {_ws.OrderIndex} \"{_ws.Name}\" opened at {R(Bounds)}");
@@ -142,9 +138,8 @@ internal sealed partial class BentoForm
 
     // ------------------------------------------------------------------ window setup
 
-    protected override void OnHandleCreated(EventArgs e)
+    private void OnHandleReady()
     {
-        base.OnHandleCreated(e);
         // Moves and resizes of other windows (drag-to-dock), foreground changes and restores of
         // docked windows come in as out-of-context win events.
         _winEventProc = OnWinEvent;
@@ -159,7 +154,6 @@ internal sealed partial class BentoForm
             if (h != IntPtr.Zero) _hooks.Add(h);
         }
         SyncPidHooks();
-        ApplyTheme();
         DoLayout();
         _watchTimer.Start();
     }

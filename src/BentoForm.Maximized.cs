@@ -122,7 +122,7 @@ partial class BentoForm
     {
         // When it will not come back rolled, a stale RolledUp flag is cleared so it is not saved
         // again.
-        if (!RollUpRules.OnLaunch(_ws.Maximized, _ws.RolledUp, _settings.RollUp).Rolled) { if (_ws.RolledUp) _ws.RolledUp = false; return; }
+        if (!RollUpRules.OnLaunch(_ws.Maximized, _ws.RolledUp, _settings.RollUp).RolledUp) { if (_ws.RolledUp) _ws.RolledUp = false; return; }
         // Deferred until the current message has been handled. RollUpNow acts only on a maximised
         // window, hence maximising first.
         BeginInvoke(new Action(() =>
