@@ -43,7 +43,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
         _tray = new TrayIcon(this);
         // A second launch hands its request over here and exits.
         try { _ipc = new IpcWindow(req => HandleLaunch(req, null)); }
-        catch (Exception ex) { Log.Error(ex); }
+        catch (Exception ex) { Trail.Add("ipc: no hand-over window: " + ex.Message); }
         ExplorerRegistry.Ensure(_settings.ExplorerNewEntry);
         Trail.Add($"start: {Forms.Count} BentoBox(es), launch {launch.Kind}");
         HandleLaunch(launch, saved);
@@ -96,7 +96,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
     private static void Place(WorkstationState ws, BentoForm? near)
     {
         var screen = near is { IsDisposed: false } ? Screen.FromControl(near) : Screen.FromPoint(Cursor.Position);
-        var r = BentoFile.NewWindowBounds(screen.WorkingArea, near is { IsDisposed: false } ? near.DeviceDpi : 96);
+        var r = BentoFile.NewWindowBounds(screen.WorkingArea, near is { IsDisposed: false, IsHandleCreated: true } ? (int)Native.GetDpiForWindow(near.Handle) : 96);
         (ws.X, ws.Y, ws.Width, ws.Height) = (r.X, r.Y, r.Width, r.Height);
     }
 
@@ -484,8 +484,9 @@ internal sealed class GlobalHotkeys : NativeWindow, IDisposable
     public GlobalHotkeys(Action<string> pressed)
     {
         _pressed = pressed;
+        // Without the window nothing registers, and every combo reads as failed.
         try { CreateHandle(new CreateParams { Caption = "BentoBox.Hotkeys", Parent = new IntPtr(-3) }); }
-        catch (Exception ex) { Log.Error(ex); }
+        catch (Exception ex) { Trail.Add("hotkeys: no message window: " + ex.Message); }
     }
 
     public bool Failed(string id) => _failed.Contains(id);
