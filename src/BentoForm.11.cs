@@ -121,7 +121,7 @@ internal sealed partial class BentoForm : Form
             var chips = new List<Chip> { new(ext.Enabled ? "On" : "Off", () => { ext.Enabled = !ext.Enabled; ExtensionsChanged(); }, true, true, ext.Enabled) };
             var opt = BrowserExtensions.OptionsUrl(ext.Path);
             if (opt != null) chips.Add(new Chip("Options", () => OpenExtensionPage(opt)));
-            chips.Add(new Chip("Remove", () => { _settings.Extensions.Remove(ext); ExtensionsChanged(); }, rose: true));
+            chips.Add(new Chip("Remove", () => { _settings.Extensions.Remove(ext); ExtensionsChanged(); }));
             rows.Add(MenuRow.ChipRow(Short(name, 26), chips));
             rows.Add(MenuRow.Caption(Short(BrowserExtensions.StatusOf(ext.Path) + " · " + ext.Path, 60)));
         }

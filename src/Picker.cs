@@ -16,13 +16,13 @@ sealed class Chip
     /// <summary>
     /// Swatch, Glyph, Tip and Bold stay at their defaults unless they are set after construction.
     /// </summary>
-    public Chip(string text, Action click, bool keepOpen = false, bool enabled = true, bool selected = false)
+    public Chip(string text, Action click, bool keepOpen = false, bool enabled = true, bool on = false)
     {
         Text = text;
         Click = click;
         KeepOpen = keepOpen;
         Enabled = enabled;
-        Selected = selected;
+        Selected = on;
     }
 }
 
