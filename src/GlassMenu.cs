@@ -76,7 +76,7 @@ internal sealed class GlassMenu : Form
         public bool PreFilterMessage(ref Message m)
         {
             // WM_LBUTTONDOWN, WM_RBUTTONDOWN, WM_MBUTTONDOWN, WM_NCLBUTTONDOWN, WM_NCRBUTTONDOWN
-            if (m.Msg is 0x201 or 0x204 or 0x207 or 0xA1 or 0xA4 && m.HWnd != menu.Handle && !menu.IsDisposed)
+            if (m.Msg is 0x201 or 0x204 or 0x207 or 0xA1 or 0xA4 && m.HWnd != menu.Handle && !menu.IsDisposed && !menu._done)
                 menu.Close();
             return false;
         }
@@ -623,11 +623,20 @@ internal sealed class GlassMenu : Form
         if (keep && !IsDisposed && Visible) Rebuild(true);
     }
 
+    /// <summary>Set once closing starts, so losing activation on the way out doesn't close twice.</summary>
+    private bool _done;
+
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        base.OnFormClosing(e);
+        _done = !e.Cancel;
+    }
+
     protected override void OnDeactivate(EventArgs e)
     {
         base.OnDeactivate(e);
         // A click anywhere else closes the menu.
-        if (!IsDisposed) Close();
+        if (!IsDisposed && !_done) Close();
     }
 
     protected override void Dispose(bool disposing)
