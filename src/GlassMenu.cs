@@ -407,9 +407,11 @@ internal sealed class GlassMenu : Form
             var c = h.Chip!;
             bool hot = c.Enabled && ReferenceEquals(_hot?.Chip, c);
             using var path = Round(h.R, h.R.Height / 2);
-            var ink = !c.Enabled ? p.MenuDim : c.Selected ? p.OnAccent : p.MenuText;
+            var ink = !c.Enabled ? p.MenuDim : c.Selected ? p.OnAccent : c.Rose ? Rose : p.MenuText;
             using (var fill = new SolidBrush(c.Selected ? p.Accent : p.MenuHover(hot ? (_press != null ? 64 : 48) : 22)))
                 g.FillPath(fill, path);
+            if (c.Rose && !c.Selected)
+                using (var pen = new Pen(Rose)) g.DrawPath(pen, path);
             if (c.Glyph == "plus") { Plus(g, ink, new Rectangle(h.R.X + (h.R.Width - S(14)) / 2, h.R.Y + (h.R.Height - S(14)) / 2, S(14), S(14))); continue; }
             var tr = h.R;
             if (c.Swatch is { } sw)

@@ -12,17 +12,19 @@ sealed class Chip
     public string? Glyph;
     public string? Tip;
     public bool Bold;
+    public bool Rose;
 
     /// <summary>
     /// Swatch, Glyph, Tip and Bold stay at their defaults unless they are set after construction.
     /// </summary>
-    public Chip(string text, Action click, bool keepOpen = false, bool enabled = true, bool selected = false)
+    public Chip(string text, Action click, bool keepOpen = false, bool enabled = true, bool on = false, bool rose = false)
     {
         Text = text;
         Click = click;
         KeepOpen = keepOpen;
         Enabled = enabled;
-        Selected = selected;
+        Selected = on;
+        Rose = rose;
     }
 }
 
