@@ -169,6 +169,10 @@ internal sealed partial class BentoForm
 
     // ------------------------------------------------------------------ scale and metrics
 
+    /// <summary>The window's DPI as the system reports it for the window (96 before the window
+    /// exists). Declared here because the WinForms of some runtimes have no Control.DeviceDpi.</summary>
+    public new int DeviceDpi => IsHandleCreated ? (int)Native.GetDpiForWindow(Handle) : 96;
+
     /// <summary>A 96-dpi length at this window's DPI, in whole pixels.</summary>
     private int Sc(double v) => (int)Math.Round(v * DeviceDpi / 96.0);
 
