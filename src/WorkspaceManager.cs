@@ -193,12 +193,8 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
         _resetting = true;
         try
         {
-            foreach (var f in Forms.ToList())
-            {
-                try { if (!f.IsDisposed) f.UndockAll(true); }
-                catch (Exception ex) { Log.Error(ex); }
-                f.Close();
-            }
+            // Each BentoBox gives its apps back and closes its pages as it closes.
+            foreach (var f in Forms.ToList()) f.Close();
         }
         finally { _resetting = false; }
         // The forms were handed this same instance; it takes the fresh values, and the save puts
