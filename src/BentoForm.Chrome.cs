@@ -424,7 +424,7 @@ internal sealed partial class BentoForm
         // The FontFamily constructor throws for a face that is not installed, so the loop moves on
         // to the next name.
         foreach (var facename in new[] { "Segoe UI Black", "Arial Black" })
-            try { using var family = new FontFamily(facename); return new Font(family, px, FontStyle.Regular, GraphicsUnit.Pixel); }
+            try { var family = new FontFamily(facename); return new Font(family, px, FontStyle.Regular, GraphicsUnit.Pixel); } // the font goes on using its family
             catch { }
 
         return new Font(FontFamily.GenericSansSerif, px, FontStyle.Bold, GraphicsUnit.Pixel);

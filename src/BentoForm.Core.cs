@@ -103,6 +103,7 @@ internal sealed partial class BentoForm
         }
         catch (Exception ex) { Log.Error(ex); }
         _smallFont = new Font("Segoe UI", Sc(12), FontStyle.Regular, GraphicsUnit.Pixel);
+        _titleFont = MakeTitleFont();
         MinimumSize = BentoFile.MinWindowAt(DeviceDpi);
         // The saved place when it still lies on a screen, otherwise the default size centred on
         // the primary screen.
@@ -155,6 +156,8 @@ internal sealed partial class BentoForm
         }
         SyncPidHooks();
         DoLayout();
+        NoteThemeApplied();
+        ApplyTheme();
         _watchTimer.Start();
     }
 
