@@ -101,10 +101,11 @@ public class CoreRulesTests : IDisposable
         Assert.Equal(300, rects[a.BoxId].Width);
         Assert.Equal(new Rectangle(306, 0, 700, 500), rects[b.BoxId]);
 
-        // A drag to the far edge is held by the other box's minimum.
+        // A drag to the far edge stops at the largest ratio; on a narrow window, at the other box's minimum.
         var split = tree.Splits().Single();
         split.Ratio = LayoutTree.RatioAt(split, 1000, 6);
-        Assert.Equal(900, tree.ComputeRects(new Rectangle(0, 0, 1006, 500), 6, Min)[a.BoxId].Width);
+        Assert.Equal(850, tree.ComputeRects(new Rectangle(0, 0, 1006, 500), 6, Min)[a.BoxId].Width);
+        Assert.Equal(200, tree.ComputeRects(new Rectangle(0, 0, 306, 500), 6, Min)[a.BoxId].Width);
 
         // A width lock on b holds its width while the window grows.
         LayoutTree.SetSizeLock(leafB, SizeLockMode.Horizontal, new Size(250, 500));
@@ -177,7 +178,7 @@ public class CoreRulesTests : IDisposable
         var id = Guid.NewGuid().ToString("N");
         var linked = BentoFile.Parse(BentoFile.Serialize(id, "Desk"));
         Assert.Equal(BentoFile.Kind.Linked, linked.Kind);
-        Assert.Equal(BentoFile.Kind.Empty, BentoFile.Parse("  "));
+        Assert.Equal(BentoFile.Kind.Empty, BentoFile.Parse("  ").Kind);
         Assert.Equal(BentoFile.Kind.Unrecognized, BentoFile.Parse("""{"bentobox":"1","id":"x"}""").Kind);
 
         var other = Guid.NewGuid().ToString("N");
