@@ -3,7 +3,6 @@ using BentoBox;
 namespace BentoBox.Tests;
 
 /// <summary>Settings files, the box tree, hotkeys and .bento launch rules: the rules the jobs rest on.</summary>
-[Collection("settings file")]
 public class CoreRulesTests : IDisposable
 {
     readonly string _dir = Path.Combine(Path.GetTempPath(), "bentobox-tests-" + Guid.NewGuid().ToString("N"));
