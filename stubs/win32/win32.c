@@ -32,6 +32,7 @@
 #define _GNU_SOURCE
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
+#include <X11/Xatom.h>
 #include <X11/keysym.h>
 #include <dirent.h>
 #include <dlfcn.h>
@@ -157,11 +158,87 @@ static int on_x_error(Display *d, XErrorEvent *e)
     return 0;
 }
 
+/* The height of the taskbar strip at the bottom of the screen, outside the work area. */
+#define TASKBAR 40
+
+/* Windows maximizes and minimizes a window itself; under X that is a window manager's work. With
+ * none running, this thread answers the requests Mono sends to the root window for the program's own
+ * top-level windows (_NET_WM_STATE maximized, WM_CHANGE_STATE iconic): maximized fills the work
+ * area and restore puts the window back; iconic unmaps it; and the _NET_WM_STATE property,
+ * which Mono reads back as the form's WindowState, says which. */
+static void wm_state(Display *d, Window w, Atom st, Atom drop1, Atom drop2, Atom add1, Atom add2)
+{
+    Atom type, keep[32]; int fmt, n = 0; unsigned long cnt = 0, left; unsigned char *data = NULL;
+    if (XGetWindowProperty(d, w, st, 0, 32, False, XA_ATOM, &type, &fmt, &cnt, &left, &data) == Success && data) {
+        for (unsigned long i = 0; i < cnt && n < 30; i++) {
+            Atom a = ((Atom *)data)[i];
+            if (a != drop1 && a != drop2 && a != add1 && a != add2) keep[n++] = a;
+        }
+        XFree(data);
+    }
+    if (add1) keep[n++] = add1;
+    if (add2) keep[n++] = add2;
+    XChangeProperty(d, w, st, XA_ATOM, 32, PropModeReplace, (unsigned char *)keep, n);
+}
+
+static void *wm_loop(void *arg)
+{
+    (void)arg;
+    Display *d = XOpenDisplay(NULL);
+    if (!d) return NULL;
+    Window root = DefaultRootWindow(d);
+    Atom st = XInternAtom(d, "_NET_WM_STATE", False), mh = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_HORZ", False),
+         mv = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_VERT", False), hid = XInternAtom(d, "_NET_WM_STATE_HIDDEN", False),
+         chg = XInternAtom(d, "WM_CHANGE_STATE", False);
+    struct { Window w; int x, y; unsigned cw, ch, on; } saved[64];
+    int nsaved = 0;
+    XSelectInput(d, root, SubstructureNotifyMask);
+    int s = DefaultScreen(d);
+    unsigned sw = DisplayWidth(d, s), sh = DisplayHeight(d, s) - TASKBAR;
+    long area[4] = { 0, 0, sw, sh };    /* the work area, as Mono's Screen.WorkingArea reads it */
+    XChangeProperty(d, root, XInternAtom(d, "_NET_WORKAREA", False), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)area, 4);
+    XFlush(d);
+    for (;;) {
+        XEvent e;
+        XNextEvent(d, &e);
+        if (e.type == MapNotify) { wm_state(d, e.xmap.window, st, hid, 0, 0, 0); XFlush(d); continue; }
+        if (e.type != ClientMessage) continue;
+        Window w = e.xclient.window;
+        long *l = e.xclient.data.l;
+        if (e.xclient.message_type == chg && l[0] == 3) {          /* IconicState */
+            wm_state(d, w, st, hid, 0, hid, 0);
+            XUnmapWindow(d, w);
+        } else if (e.xclient.message_type == st && ((Atom)l[1] == mh || (Atom)l[1] == mv)) {
+            int i = 0;
+            while (i < nsaved && saved[i].w != w) i++;
+            if (i == nsaved) { if (nsaved == 64) continue; saved[nsaved].w = w; saved[nsaved++].on = 0; }
+            int want = l[0] == 2 ? !saved[i].on : l[0] == 1;
+            Window r; int x0, y0; unsigned cw, ch, bw, dep;
+            if (want == (int)saved[i].on || !XGetGeometry(d, w, &r, &x0, &y0, &cw, &ch, &bw, &dep)) continue;
+            saved[i].on = want;
+            if (want) {
+                saved[i].x = x0; saved[i].y = y0; saved[i].cw = cw; saved[i].ch = ch;
+                wm_state(d, w, st, mh, mv, mh, mv);
+                XMoveResizeWindow(d, w, 0, 0, sw, sh);
+            } else {
+                wm_state(d, w, st, mh, mv, 0, 0);
+                /* put back only what is still the maximized size: a window moved since keeps its place */
+                if (x0 == 0 && y0 == 0 && cw == sw && ch == sh)
+                    XMoveResizeWindow(d, w, saved[i].x, saved[i].y, saved[i].cw, saved[i].ch);
+            }
+        }
+        XFlush(d);
+    }
+    return NULL;
+}
+
 static Display *x(void)
 {
     if (!dpy && !x_failed) {
         dpy = XOpenDisplay(NULL);
         if (!dpy) x_failed = 1;
+        pthread_t t;
+        if (dpy && pthread_create(&t, NULL, wm_loop, NULL) == 0) pthread_detach(t);
     }
     return dpy;
 }
@@ -580,6 +657,28 @@ API BOOL SetWindowPos(HWND h, HWND after, int x0, int y0, int cx, int cy, uint32
         }
         if (!(flags & SWP_NOACTIVATE)) foreground = h;
         write_table();
+    } else if (k && (~flags & (SWP_NOMOVE | SWP_NOSIZE)) && x()) {
+        /* the program's own window: its top-level X window (the frame around the client window
+         * that is the form's handle) is moved and sized so the client gets the rect asked for */
+        RECT c, t;
+        Window top = (Window)h, root, parent, *kids;
+        unsigned n;
+        x_begin();
+        while (XQueryTree(dpy, top, &root, &parent, &kids, &n)) {
+            if (kids) XFree(kids);
+            if (parent == root || !parent) break;
+            top = parent;
+        }
+        x_end();
+        if (x_window(h, &c, NULL) && x_window((HWND)top, &t, NULL)) {
+            int x1 = flags & SWP_NOMOVE ? t.left : x0 - (c.left - t.left);
+            int y1 = flags & SWP_NOMOVE ? t.top : y0 - (c.top - t.top);
+            int w1 = flags & SWP_NOSIZE ? t.right - t.left : cx + (t.right - t.left) - (c.right - c.left);
+            int h1 = flags & SWP_NOSIZE ? t.bottom - t.top : cy + (t.bottom - t.top) - (c.bottom - c.top);
+            x_begin();
+            XMoveResizeWindow(dpy, top, x1, y1, w1 > 0 ? w1 : 1, h1 > 0 ? h1 : 1);
+            x_end();
+        }
     }
     UNLOCK;
     if (!k) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
@@ -1276,7 +1375,8 @@ API BOOL GetMonitorInfoW(HMONITOR m, MONITORINFOEXW *mi)
     RECT s;
     LOCK; int ok = m == THE_MONITOR && screen_rect(&s); UNLOCK;
     if (!ok || !mi || (mi->cbSize != 40 && mi->cbSize != (int)sizeof(MONITORINFOEXW))) return 0;
-    mi->rcMonitor = mi->rcWork = s;   /* no taskbar: the work area is the whole screen */
+    mi->rcMonitor = mi->rcWork = s;
+    mi->rcWork.bottom -= TASKBAR;     /* the work area ends above the taskbar */
     mi->dwFlags = 1;                  /* MONITORINFOF_PRIMARY */
     if (mi->cbSize == (int)sizeof(MONITORINFOEXW)) copy_text("\\\\.\\DISPLAY1", mi->szDevice, 32);
     return 1;
