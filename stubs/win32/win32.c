@@ -163,22 +163,47 @@ static int on_x_error(Display *d, XErrorEvent *e)
 
 /* Windows maximizes and minimizes a window itself; under X that is a window manager's work. With
  * none running, this thread answers the requests Mono sends to the root window for the program's own
- * top-level windows (_NET_WM_STATE maximized, WM_CHANGE_STATE iconic): maximized fills the work
- * area and restore puts the window back; iconic unmaps it; and the _NET_WM_STATE property,
- * which Mono reads back as the form's WindowState, says which. */
+ * top-level windows (_NET_WM_STATE maximized, WM_CHANGE_STATE iconic, _NET_ACTIVE_WINDOW): maximized
+ * fills the work area and restore puts the window back; iconic puts it away (off-screen at Windows'
+ * minimized size, unmapped) and activating brings it back; and the _NET_WM_STATE property, which
+ * Mono reads back as the form's WindowState, says which. */
 static void wm_state(Display *d, Window w, Atom st, Atom drop1, Atom drop2, Atom add1, Atom add2)
 {
-    Atom type, keep[32]; int fmt, n = 0; unsigned long cnt = 0, left; unsigned char *data = NULL;
+    Atom type, keep[64]; int fmt, n = 0; unsigned long cnt = 0, left; unsigned char *data = NULL;
     if (XGetWindowProperty(d, w, st, 0, 32, False, XA_ATOM, &type, &fmt, &cnt, &left, &data) == Success && data) {
         for (unsigned long i = 0; i < cnt && n < 30; i++) {
             Atom a = ((Atom *)data)[i];
-            if (a != drop1 && a != drop2 && a != add1 && a != add2) keep[n++] = a;
+            int seen = a == drop1 || a == drop2 || a == add1 || a == add2;
+            for (int k = 0; k < n && !seen; k++) seen = keep[k] == a;
+            if (!seen) keep[n++] = a;
         }
         XFree(data);
     }
     if (add1) keep[n++] = add1;
     if (add2) keep[n++] = add2;
-    XChangeProperty(d, w, st, XA_ATOM, 32, PropModeReplace, (unsigned char *)keep, n);
+    /* Mono reads this property as 32-bit items, while 64-bit Xlib hands out longs: every atom in
+     * the first half is read (with a zero after it), so the list is written twice */
+    memcpy(keep + n, keep, n * sizeof(Atom));
+    XChangeProperty(d, w, st, XA_ATOM, 32, PropModeReplace, (unsigned char *)keep, 2 * n);
+}
+
+typedef struct { Window w; int on, iconic; XRectangle normal, before_min; } WmWin;
+
+static WmWin *wm_win(WmWin *t, int *n, Window w)
+{
+    for (int i = 0; i < *n; i++) if (t[i].w == w) return &t[i];
+    if (*n == 64) return NULL;
+    memset(&t[*n], 0, sizeof t[0]);
+    t[*n].w = w;
+    return &t[(*n)++];
+}
+
+static int wm_geo(Display *d, Window w, XRectangle *g)
+{
+    Window r; int x0, y0; unsigned cw, ch, bw, dep;
+    if (!XGetGeometry(d, w, &r, &x0, &y0, &cw, &ch, &bw, &dep)) return 0;
+    g->x = x0; g->y = y0; g->width = cw; g->height = ch;
+    return 1;
 }
 
 static void *wm_loop(void *arg)
@@ -189,9 +214,9 @@ static void *wm_loop(void *arg)
     Window root = DefaultRootWindow(d);
     Atom st = XInternAtom(d, "_NET_WM_STATE", False), mh = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_HORZ", False),
          mv = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_VERT", False), hid = XInternAtom(d, "_NET_WM_STATE_HIDDEN", False),
-         chg = XInternAtom(d, "WM_CHANGE_STATE", False);
-    struct { Window w; int x, y; unsigned cw, ch, on; } saved[64];
-    int nsaved = 0;
+         chg = XInternAtom(d, "WM_CHANGE_STATE", False), act = XInternAtom(d, "_NET_ACTIVE_WINDOW", False);
+    WmWin t[64];
+    int n = 0;
     XSelectInput(d, root, SubstructureNotifyMask);
     int s = DefaultScreen(d);
     unsigned sw = DisplayWidth(d, s), sh = DisplayHeight(d, s) - TASKBAR;
@@ -201,30 +226,42 @@ static void *wm_loop(void *arg)
     for (;;) {
         XEvent e;
         XNextEvent(d, &e);
-        if (e.type == MapNotify) { wm_state(d, e.xmap.window, st, hid, 0, 0, 0); XFlush(d); continue; }
-        if (e.type != ClientMessage) continue;
-        Window w = e.xclient.window;
+        WmWin *m;
+        XRectangle g;
+        if (e.type == MapNotify) {
+            /* mapped again after being minimized: back to the size and place it had */
+            if ((m = wm_win(t, &n, e.xmap.window)) && m->iconic) {
+                m->iconic = 0;
+                wm_state(d, m->w, st, hid, 0, 0, 0);
+                g = m->before_min;
+                XMoveResizeWindow(d, m->w, g.x, g.y, g.width, g.height);
+                XFlush(d);
+            }
+            continue;
+        }
+        if (e.type != ClientMessage || !(m = wm_win(t, &n, e.xclient.window))) continue;
         long *l = e.xclient.data.l;
-        if (e.xclient.message_type == chg && l[0] == 3) {          /* IconicState */
-            wm_state(d, w, st, hid, 0, hid, 0);
-            XUnmapWindow(d, w);
+        if (e.xclient.message_type == act) {                        /* activating a minimized window restores it */
+            if (m->iconic) XMapWindow(d, m->w);
+        } else if (e.xclient.message_type == chg && l[0] == 3) {   /* IconicState: put away as Windows does */
+            if (m->iconic || !wm_geo(d, m->w, &m->before_min)) continue;
+            m->iconic = 1;
+            wm_state(d, m->w, st, hid, 0, hid, 0);
+            XMoveResizeWindow(d, m->w, -32000, -32000, 160, 28);
+            XUnmapWindow(d, m->w);
         } else if (e.xclient.message_type == st && ((Atom)l[1] == mh || (Atom)l[1] == mv)) {
-            int i = 0;
-            while (i < nsaved && saved[i].w != w) i++;
-            if (i == nsaved) { if (nsaved == 64) continue; saved[nsaved].w = w; saved[nsaved++].on = 0; }
-            int want = l[0] == 2 ? !saved[i].on : l[0] == 1;
-            Window r; int x0, y0; unsigned cw, ch, bw, dep;
-            if (want == (int)saved[i].on || !XGetGeometry(d, w, &r, &x0, &y0, &cw, &ch, &bw, &dep)) continue;
-            saved[i].on = want;
+            int want = l[0] == 2 ? !m->on : l[0] == 1;
+            if (want == m->on || !wm_geo(d, m->w, &g)) continue;
+            m->on = want;
             if (want) {
-                saved[i].x = x0; saved[i].y = y0; saved[i].cw = cw; saved[i].ch = ch;
-                wm_state(d, w, st, mh, mv, mh, mv);
-                XMoveResizeWindow(d, w, 0, 0, sw, sh);
+                m->normal = g;
+                wm_state(d, m->w, st, mh, mv, mh, mv);
+                XMoveResizeWindow(d, m->w, 0, 0, sw, sh);
             } else {
-                wm_state(d, w, st, mh, mv, 0, 0);
+                wm_state(d, m->w, st, mh, mv, 0, 0);
                 /* put back only what is still the maximized size: a window moved since keeps its place */
-                if (x0 == 0 && y0 == 0 && cw == sw && ch == sh)
-                    XMoveResizeWindow(d, w, saved[i].x, saved[i].y, saved[i].cw, saved[i].ch);
+                if (g.x == 0 && g.y == 0 && g.width == sw && g.height == sh)
+                    XMoveResizeWindow(d, m->w, m->normal.x, m->normal.y, m->normal.width, m->normal.height);
             }
         }
         XFlush(d);
