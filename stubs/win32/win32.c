@@ -206,6 +206,34 @@ static int wm_geo(Display *d, Window w, XRectangle *g)
     return 1;
 }
 
+/* Mono writes _NET_WM_STATE itself on a window it creates maximized (or on top, or off the
+ * taskbar), but as 32-bit items that 64-bit Xlib sends as one atom and some garbage: the states
+ * it can have meant are kept, written again the way Mono reads them, and a maximized window fills
+ * the work area. */
+static void wm_adopt(Display *d, WmWin *m, Atom st, Atom mh, Atom mv, unsigned sw, unsigned sh)
+{
+    Atom type, known[4] = { XInternAtom(d, "_NET_WM_STATE_HIDDEN", False), XInternAtom(d, "_NET_WM_STATE_ABOVE", False),
+                            XInternAtom(d, "_NET_WM_STATE_SKIP_TASKBAR", False), XInternAtom(d, "_NET_WM_STATE_MODAL", False) };
+    Atom keep[16];
+    int fmt, max = 0, n = 0; unsigned long cnt = 0, left; unsigned char *data = NULL;
+    if (XGetWindowProperty(d, m->w, st, 0, 64, False, XA_ATOM, &type, &fmt, &cnt, &left, &data) != Success || !data) return;
+    Atom *a = (Atom *)data;
+    int doubled = cnt % 2 == 0 && !memcmp(a, a + cnt / 2, cnt / 2 * sizeof(Atom));
+    for (unsigned long i = 0; i < cnt && !doubled; i++) {
+        max |= a[i] == mh || a[i] == mv;
+        for (int k = 0; k < 4; k++) if (a[i] == known[k] && n < 6) keep[n++] = a[i];
+    }
+    XFree(data);
+    if (doubled) return;
+    if (max) { keep[n++] = mh; keep[n++] = mv; }
+    memcpy(keep + n, keep, n * sizeof(Atom));
+    XChangeProperty(d, m->w, st, XA_ATOM, 32, PropModeReplace, (unsigned char *)keep, 2 * n);
+    if (max && !m->on && wm_geo(d, m->w, &m->normal)) {
+        m->on = 1;
+        XMoveResizeWindow(d, m->w, 0, 0, sw, sh);
+    }
+}
+
 static void *wm_loop(void *arg)
 {
     (void)arg;
@@ -222,12 +250,24 @@ static void *wm_loop(void *arg)
     unsigned sw = DisplayWidth(d, s), sh = DisplayHeight(d, s) - TASKBAR;
     long area[4] = { 0, 0, sw, sh };    /* the work area, as Mono's Screen.WorkingArea reads it */
     XChangeProperty(d, root, XInternAtom(d, "_NET_WORKAREA", False), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)area, 4);
+    Window r0, p0, *kids = NULL;
+    unsigned nk = 0;
+    if (XQueryTree(d, root, &r0, &p0, &kids, &nk))
+        for (unsigned i = 0; i < nk; i++) XSelectInput(d, kids[i], PropertyChangeMask);
+    if (kids) XFree(kids);
     XFlush(d);
     for (;;) {
         XEvent e;
         XNextEvent(d, &e);
         WmWin *m;
         XRectangle g;
+        if (e.type == CreateNotify) { XSelectInput(d, e.xcreatewindow.window, PropertyChangeMask); XFlush(d); continue; }
+        if (e.type == PropertyNotify) {
+            if (e.xproperty.atom == st && e.xproperty.state == PropertyNewValue && (m = wm_win(t, &n, e.xproperty.window)))
+                wm_adopt(d, m, st, mh, mv, sw, sh);
+            XFlush(d);
+            continue;
+        }
         if (e.type == MapNotify) {
             /* mapped again after being minimized: back to the size and place it had */
             if ((m = wm_win(t, &n, e.xmap.window)) && m->iconic) {
@@ -695,8 +735,8 @@ API BOOL SetWindowPos(HWND h, HWND after, int x0, int y0, int cx, int cy, uint32
         if (!(flags & SWP_NOACTIVATE)) foreground = h;
         write_table();
     } else if (k && (~flags & (SWP_NOMOVE | SWP_NOSIZE)) && x()) {
-        /* the program's own window: its top-level X window (the frame around the client window
-         * that is the form's handle) is moved and sized so the client gets the rect asked for */
+        /* the program's own window: its top-level X window (around the client window that is the
+         * form's handle, the same size once settled) is moved so the client lands where asked */
         RECT c, t;
         Window top = (Window)h, root, parent, *kids;
         unsigned n;
@@ -710,8 +750,8 @@ API BOOL SetWindowPos(HWND h, HWND after, int x0, int y0, int cx, int cy, uint32
         if (x_window(h, &c, NULL) && x_window((HWND)top, &t, NULL)) {
             int x1 = flags & SWP_NOMOVE ? t.left : x0 - (c.left - t.left);
             int y1 = flags & SWP_NOMOVE ? t.top : y0 - (c.top - t.top);
-            int w1 = flags & SWP_NOSIZE ? t.right - t.left : cx + (t.right - t.left) - (c.right - c.left);
-            int h1 = flags & SWP_NOSIZE ? t.bottom - t.top : cy + (t.bottom - t.top) - (c.bottom - c.top);
+            int w1 = flags & SWP_NOSIZE ? t.right - t.left : cx;
+            int h1 = flags & SWP_NOSIZE ? t.bottom - t.top : cy;
             x_begin();
             XMoveResizeWindow(dpy, top, x1, y1, w1 > 0 ? w1 : 1, h1 > 0 ? h1 : 1);
             x_end();
