@@ -22,15 +22,15 @@ namespace BentoBox {
 		/// The data a low-level keyboard hook receives for each key event.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential)] private struct KBDLLHOOKSTRUCT { public uint vkCode, scanCode, flags, time; public nint dwExtraInfo; }
-		private delegate nint LowLevelKeyboardProc(int nCode, nint wParam, nint lParam);
+		internal delegate nint LowLevelKeyboardProc(int nCode, nint wParam, nint lParam);
 
-		private const int WH_KEYBOARD_LL = 13, WM_KEYDOWN_LL = 0x0100, WM_SYSKEYDOWN_LL = 0x0104;
+		internal const int WH_KEYBOARD_LL = 13, WM_KEYDOWN_LL = 0x0100, WM_SYSKEYDOWN_LL = 0x0104;
 		private const int VK_ESCAPE = 0x1B, VK_SNAPSHOT = 0x2C, VK_S = 0x53, VK_LWIN = 0x5B, VK_RWIN = 0x5C;
-		[DllImport("user32.dll", EntryPoint = "SetWindowsHookExW", SetLastError = true)] private static extern nint SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, nint hMod, uint dwThreadId);
-		[DllImport("user32.dll", SetLastError = true)] private static extern bool UnhookWindowsHookEx(nint hhk);
-		[DllImport("user32.dll")] private static extern nint CallNextHookEx(nint hhk, int nCode, nint wParam, nint lParam);
-		[DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandle(string? lpModuleName);
-		[DllImport("user32.dll")] private static extern short GetAsyncKeyState(int vKey);
+		[DllImport("user32.dll", EntryPoint = "SetWindowsHookExW", SetLastError = true)] internal static extern nint SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, nint hMod, uint dwThreadId);
+		[DllImport("user32.dll", SetLastError = true)] internal static extern bool UnhookWindowsHookEx(nint hhk);
+		[DllImport("user32.dll")] internal static extern nint CallNextHookEx(nint hhk, int nCode, nint wParam, nint lParam);
+		[DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)] internal static extern nint GetModuleHandle(string? lpModuleName);
+		[DllImport("user32.dll")] internal static extern short GetAsyncKeyState(int vKey);
 	}
 
 	/// <summary>

@@ -359,7 +359,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
 
     private DateTime _chordUntil;            // MinValue while not armed
     private IntPtr _kbHook;
-    private LowLevelKeyboardProc? _kbProc;   // kept so the collector leaves it while Windows holds it
+    private BentoForm.LowLevelKeyboardProc? _kbProc;   // kept so the collector leaves it while Windows holds it
     private System.Windows.Forms.Timer? _chordTimer;
 
     /// <summary>After the Leader the next key, from any app, is the chord's: a low-level keyboard
@@ -370,7 +370,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
         if (_kbHook == IntPtr.Zero)
         {
             _kbProc = ChordHook;
-            try { _kbHook = SetWindowsHookEx(WH_KEYBOARD_LL, _kbProc, GetModuleHandle(null), 0); }
+            try { _kbHook = BentoForm.SetWindowsHookEx(BentoForm.WH_KEYBOARD_LL, _kbProc, BentoForm.GetModuleHandle(null), 0); }
             catch (Exception ex) { Log.Error(ex); }
         }
         if (_chordTimer == null)
@@ -388,7 +388,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
         _chordTimer?.Stop();
         if (_kbHook != IntPtr.Zero)
         {
-            try { UnhookWindowsHookEx(_kbHook); } catch (Exception ex) { Log.Error(ex); }
+            try { BentoForm.UnhookWindowsHookEx(_kbHook); } catch (Exception ex) { Log.Error(ex); }
             _kbHook = IntPtr.Zero;
         }
     }
@@ -412,7 +412,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
         if (nCode >= 0 && ((int)wParam == WM_KEYDOWN || (int)wParam == WM_SYSKEYDOWN)
             && ChordKey(Marshal.ReadInt32(lParam)))
             return new IntPtr(1);
-        return CallNextHookEx(_kbHook, nCode, wParam, lParam);
+        return BentoForm.CallNextHookEx(_kbHook, nCode, wParam, lParam);
     }
 
     /// <summary>Keys typed into BentoBox's own windows. A combo that was registered never arrives
@@ -446,23 +446,11 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
 
     private static bool Down(int vk)
     {
-        try { return (GetAsyncKeyState(vk) & 0x8000) != 0; }
+        try { return (BentoForm.GetAsyncKeyState(vk) & 0x8000) != 0; }
         catch { return false; }
     }
 
-    private const int WH_KEYBOARD_LL = 13;
     private const int WM_KEYDOWN = 0x0100, WM_SYSKEYDOWN = 0x0104;
-    private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern IntPtr SetWindowsHookEx(int idHook, LowLevelKeyboardProc fn, IntPtr hMod, uint threadId);
-    [DllImport("user32.dll")]
-    private static extern bool UnhookWindowsHookEx(IntPtr hook);
-    [DllImport("user32.dll")]
-    private static extern IntPtr CallNextHookEx(IntPtr hook, int nCode, IntPtr wParam, IntPtr lParam);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr GetModuleHandle(string? name);
-    [DllImport("user32.dll")]
-    private static extern short GetAsyncKeyState(int vk);
 }
 
 /// <summary>

@@ -435,6 +435,22 @@ API HWND GetForegroundWindow(void)
     return h;
 }
 
+/* The program's own window comes to the front: its top-level X ancestor is raised. */
+static void x_raise(HWND h)
+{
+    if (!x_window(h, NULL, NULL)) return;
+    Window w = (Window)h, root, parent, *kids;
+    unsigned int n;
+    x_begin();
+    while (XQueryTree(dpy, w, &root, &parent, &kids, &n)) {
+        if (kids) XFree(kids);
+        if (parent == root) break;
+        w = parent;
+    }
+    XRaiseWindow(dpy, w);
+    x_end();
+}
+
 API BOOL SetForegroundWindow(HWND h)
 {
     LOCK;
@@ -443,6 +459,7 @@ API BOOL SetForegroundWindow(HWND h)
         foreground = h;
         Win *w = find(h);
         if (w && !w->own) { raise_win(w); write_table(); }
+        else x_raise(h);
     }
     UNLOCK;
     return ok;
