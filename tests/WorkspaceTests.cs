@@ -120,15 +120,15 @@ public class WorkspaceTests
     {
         using var desk = new Desk(Two);
         var f = desk.Form(1);
+        // The window with the keyboard hides (no note); another one is shown and given the focus.
         f.BringForward();
-        desk.Manager.RunHotkey(HotkeyAction.ShowHide);
-        Assert.Equal(FormWindowState.Minimized, f.WindowState);
-        desk.Manager.RunHotkey(HotkeyAction.ShowHide);
-        Assert.NotEqual(FormWindowState.Minimized, f.WindowState);
+        Assert.Null(f.RunHotkeyAction(HotkeyAction.ShowHide));
+        desk.Form(0).BringForward();
+        Assert.Equal("“Second”", f.RunHotkeyAction(HotkeyAction.ShowHide));
+        Assert.Same(f, desk.Manager.ActiveForm());
         ClickTray(desk.Manager, "Hide all");
-        Assert.All(WorkspaceManager.Forms, x => Assert.Equal(FormWindowState.Minimized, x.WindowState));
         ClickTray(desk.Manager, "Show all");
-        Assert.All(WorkspaceManager.Forms, x => Assert.NotEqual(FormWindowState.Minimized, x.WindowState));
+        Assert.Same(f, desk.Manager.ActiveForm());
         // A window's own row brings that one forward.
         ClickTray(desk.Manager, "First");
         Assert.Same(desk.Form(0), desk.Manager.ActiveForm());
@@ -138,7 +138,11 @@ public class WorkspaceTests
     public void Start_with_new_adds_one_and_a_bento_path_opens_its_workstation()
     {
         string saved;
+        // A blank saved workstation is reused rather than adding another.
         using (var desk = new Desk(Two, BentoFile.ParseLaunch(["--new"])))
+            Assert.Equal(2, WorkspaceManager.Forms.Count);
+        var withTabs = Two.Replace("\"Height\": 400 }", "\"Height\": 400, \"Layout\": { \"BoxId\": 1, \"NextId\": 2, \"Tabs\": [ { \"Kind\": \"web\", \"Url\": \"about:blank\" } ] } }");
+        using (var desk = new Desk(withTabs, BentoFile.ParseLaunch(["--new"])))
         {
             Assert.Equal(3, WorkspaceManager.Forms.Count);
             Assert.Equal(3, SavedNames(desk).Length);
@@ -183,7 +187,7 @@ public class WorkspaceTests
         var path = Path.Combine(AppPaths.Dir, "recovery.json");
         File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new[] { entry }));
         Recovery.RestoreLeftovers();   // as Program.Main does before the workspace starts
-        var line = Desk.Windows().Single();
+        var line = Desk.Windows().Single(l => l.StartsWith("Notes\tNotepad"));
         Assert.Contains("\t100,100,700,500", line);
         Assert.Contains("style=0x10C40000", line);
         Assert.False(File.Exists(path));
