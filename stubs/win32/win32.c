@@ -33,6 +33,7 @@
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
+#include <X11/extensions/shape.h>
 #include <dirent.h>
 #include <dlfcn.h>
 #include <errno.h>
@@ -1032,6 +1033,28 @@ API BOOL UpdateLayeredWindow(HWND h, HDC dst, POINT *ptDst, SIZE *size, HDC src,
             GC gc = XCreateGC(dpy, (Window)h, 0, NULL);
             XPutImage(dpy, (Window)h, gc, img, sx, sy, 0, 0, cw, ch);
             XFreeGC(dpy, gc);
+            /* X without a compositor has no per-pixel alpha: as on Windows, fully transparent
+               pixels neither show nor take the mouse, so they are cut out of the window's shape. */
+            int stride = (cw + 7) / 8;
+            char *bits = calloc((size_t)stride * ch, 1);
+            for (int y = 0; y < ch; y++)
+                for (int x = 0; x < cw; x++)
+                    if (data[((size_t)(sy + y) * b->w + sx + x) * 4 + 3]) bits[(size_t)y * stride + x / 8] |= (char)(1 << (x % 8));
+            Pixmap mask = XCreateBitmapFromData(dpy, (Window)h, bits, (unsigned)cw, (unsigned)ch);
+            /* Mono's Handle is the client window; its top-level frame window is shaped too. */
+            Window win = (Window)h, root, parent, *kids; unsigned nk; int ox = 0, oy = 0;
+            for (;;) {
+                XShapeCombineMask(dpy, win, ShapeBounding, ox, oy, mask, ShapeSet);
+                XShapeCombineMask(dpy, win, ShapeInput, ox, oy, mask, ShapeSet);
+                if (!XQueryTree(dpy, win, &root, &parent, &kids, &nk)) break;
+                if (kids) XFree(kids);
+                if (parent == root || !parent) break;
+                Window child;
+                XTranslateCoordinates(dpy, (Window)h, parent, 0, 0, &ox, &oy, &child);
+                win = parent;
+            }
+            XFreePixmap(dpy, mask);
+            free(bits);
             ok = x_end();
             img->data = NULL;
             XDestroyImage(img);
