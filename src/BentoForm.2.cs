@@ -269,7 +269,7 @@ internal sealed partial class BentoForm : Form
         v = v.Trim();
         if (v.Contains(' '))
             return null; // search terms, not an address
-        if (Uri.TryCreate(v, UriKind.Absolute, out var u) && (u.Scheme is "http" or "https"))
+        if (Uri.TryCreate(v, UriKind.Absolute, out var u) && (u.Scheme is "http" or "https" or "file"))
             return u.ToString();
         if (v.Contains('.') && Uri.TryCreate($"https://{v}", UriKind.Absolute, out u))
             return u.ToString();

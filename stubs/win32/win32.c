@@ -581,6 +581,23 @@ API BOOL SetWindowPos(HWND h, HWND after, int x0, int y0, int cx, int cy, uint32
         }
         if (!(flags & SWP_NOACTIVATE)) foreground = h;
         write_table();
+    } else if (k && !listed(h) && (flags & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE) && x()) {
+        /* The program's own window: under Mono a Form's handle is its client window, so the
+           top-level X window holding it is moved and sized (there is no frame, no window manager). */
+        Window top = (Window)h, root, parent, *kids;
+        unsigned n;
+        x_begin();
+        while (XQueryTree(dpy, top, &root, &parent, &kids, &n)) {
+            if (kids) XFree(kids);
+            if (parent == root || !parent) break;
+            top = parent;
+        }
+        XWindowAttributes a;
+        if (XGetWindowAttributes(dpy, top, &a))
+            XMoveResizeWindow(dpy, top, flags & SWP_NOMOVE ? a.x : x0, flags & SWP_NOMOVE ? a.y : y0,
+                              flags & SWP_NOSIZE || cx <= 0 ? (unsigned)a.width : (unsigned)cx,
+                              flags & SWP_NOSIZE || cy <= 0 ? (unsigned)a.height : (unsigned)cy);
+        x_end();
     }
     UNLOCK;
     if (!k) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
