@@ -15,7 +15,7 @@ static class QuickSearchModel
         var t = text.Trim();
         // Any inner space makes the text a search, even "example.com foo".
         if (t.Contains(' ')) return null;
-        if (Uri.TryCreate(t, UriKind.Absolute, out var u) && (u.Scheme == "http" || u.Scheme == "https")) return u.ToString();
+        if (Uri.TryCreate(t, UriKind.Absolute, out var u) && (u.Scheme == "http" || u.Scheme == "https" || u.Scheme == "file")) return u.ToString();
         if (t.StartsWith("localhost", StringComparison.OrdinalIgnoreCase)
             && Uri.TryCreate("http://" + t, UriKind.Absolute, out u)) return u.ToString();
         int dot = t.IndexOf('.');
