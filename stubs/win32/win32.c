@@ -24,7 +24,8 @@
  * Listed windows get handles 0x20000000 + 16*n, above any X resource id (29 bits), so they never
  * clash with the program's own windows: under Mono a Form's Handle is its X11 client window.
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
- * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window.
+ * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window; SetWindowPos moves
+ * and sizes their top-level X window and SetForegroundWindow raises it (there is no window manager).
  * Monitors: one, the whole X screen, at 96 dpi. Hooks, hotkeys and cross-process messages
  * return a handle or nothing and never call back. GetAsyncKeyState and GetCursorPos read the X
  * server; processes (OpenProcess, toolhelp snapshots, image path, command line) are read from /proc.
@@ -193,6 +194,20 @@ static int x_window(HWND h, RECT *r, int *viewable)
     if (r) { r->left = rx; r->top = ry; r->right = rx + a.width; r->bottom = ry + a.height; }
     if (viewable) *viewable = a.map_state == IsViewable;
     return 1;
+}
+
+/* Under Mono a Form's handle is its client window; this is the top-level X window holding it
+   (call between x_begin and x_end). */
+static Window x_top(HWND h)
+{
+    Window top = (Window)h, root, parent, *kids;
+    unsigned n;
+    while (XQueryTree(dpy, top, &root, &parent, &kids, &n)) {
+        if (kids) XFree(kids);
+        if (parent == root || !parent) break;
+        top = parent;
+    }
+    return top;
 }
 
 /* ---------------- the window table ---------------- */
@@ -436,19 +451,12 @@ API HWND GetForegroundWindow(void)
     return h;
 }
 
-/* The program's own window comes to the front: its top-level X ancestor is raised. */
+/* The program's own window comes to the front: its top-level X window is raised. */
 static void x_raise(HWND h)
 {
     if (!x_window(h, NULL, NULL)) return;
-    Window w = (Window)h, root, parent, *kids;
-    unsigned int n;
     x_begin();
-    while (XQueryTree(dpy, w, &root, &parent, &kids, &n)) {
-        if (kids) XFree(kids);
-        if (parent == root) break;
-        w = parent;
-    }
-    XRaiseWindow(dpy, w);
+    XRaiseWindow(dpy, x_top(h));
     x_end();
 }
 
@@ -601,14 +609,8 @@ API BOOL SetWindowPos(HWND h, HWND after, int x0, int y0, int cx, int cy, uint32
     } else if (k && !listed(h) && (flags & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE) && x()) {
         /* The program's own window: under Mono a Form's handle is its client window, so the
            top-level X window holding it is moved and sized (there is no frame, no window manager). */
-        Window top = (Window)h, root, parent, *kids;
-        unsigned n;
         x_begin();
-        while (XQueryTree(dpy, top, &root, &parent, &kids, &n)) {
-            if (kids) XFree(kids);
-            if (parent == root || !parent) break;
-            top = parent;
-        }
+        Window top = x_top(h);
         XWindowAttributes a;
         if (XGetWindowAttributes(dpy, top, &a))
             XMoveResizeWindow(dpy, top, flags & SWP_NOMOVE ? a.x : x0, flags & SWP_NOMOVE ? a.y : y0,
