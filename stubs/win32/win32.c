@@ -24,7 +24,8 @@
  * Listed windows get handles 0x20000000 + 16*n, above any X resource id (29 bits), so they never
  * clash with the program's own windows: under Mono a Form's Handle is its X11 client window.
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
- * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window.
+ * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window; SetWindowPos moves
+ * and sizes their top-level X window and SetForegroundWindow raises it (there is no window manager).
  * Monitors: one, the whole X screen, at 96 dpi. Hooks, hotkeys and cross-process messages
  * return a handle or nothing and never call back. GetAsyncKeyState and GetCursorPos read the X
  * server; processes (OpenProcess, toolhelp snapshots, image path, command line) are read from /proc.
@@ -34,6 +35,7 @@
 #include <X11/Xutil.h>
 #include <X11/Xatom.h>
 #include <X11/keysym.h>
+#include <X11/extensions/shape.h>
 #include <dirent.h>
 #include <dlfcn.h>
 #include <errno.h>
@@ -348,6 +350,20 @@ static int x_window(HWND h, RECT *r, int *viewable)
     return 1;
 }
 
+/* Under Mono a Form's handle is its client window; this is the top-level X window holding it
+   (call between x_begin and x_end). */
+static Window x_top(HWND h)
+{
+    Window top = (Window)h, root, parent, *kids;
+    unsigned n;
+    while (XQueryTree(dpy, top, &root, &parent, &kids, &n)) {
+        if (kids) XFree(kids);
+        if (parent == root || !parent) break;
+        top = parent;
+    }
+    return top;
+}
+
 /* ---------------- the window table ---------------- */
 
 typedef struct {
@@ -589,6 +605,15 @@ API HWND GetForegroundWindow(void)
     return h;
 }
 
+/* The program's own window comes to the front: its top-level X window is raised. */
+static void x_raise(HWND h)
+{
+    if (!x_window(h, NULL, NULL)) return;
+    x_begin();
+    XRaiseWindow(dpy, x_top(h));
+    x_end();
+}
+
 API BOOL SetForegroundWindow(HWND h)
 {
     LOCK;
@@ -597,6 +622,7 @@ API BOOL SetForegroundWindow(HWND h)
         foreground = h;
         Win *w = find(h);
         if (w && !w->own) { raise_win(w); write_table(); }
+        else x_raise(h);
     }
     UNLOCK;
     return ok;
@@ -734,28 +760,17 @@ API BOOL SetWindowPos(HWND h, HWND after, int x0, int y0, int cx, int cy, uint32
         }
         if (!(flags & SWP_NOACTIVATE)) foreground = h;
         write_table();
-    } else if (k && (~flags & (SWP_NOMOVE | SWP_NOSIZE)) && x()) {
-        /* the program's own window: its top-level X window (around the client window that is the
-         * form's handle, the same size once settled) is moved so the client lands where asked */
-        RECT c, t;
-        Window top = (Window)h, root, parent, *kids;
-        unsigned n;
+    } else if (k && !listed(h) && (flags & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE) && x()) {
+        /* The program's own window: under Mono a Form's handle is its client window, so the
+           top-level X window holding it is moved and sized (there is no frame, no window manager). */
         x_begin();
-        while (XQueryTree(dpy, top, &root, &parent, &kids, &n)) {
-            if (kids) XFree(kids);
-            if (parent == root || !parent) break;
-            top = parent;
-        }
+        Window top = x_top(h);
+        XWindowAttributes a;
+        if (XGetWindowAttributes(dpy, top, &a))
+            XMoveResizeWindow(dpy, top, flags & SWP_NOMOVE ? a.x : x0, flags & SWP_NOMOVE ? a.y : y0,
+                              flags & SWP_NOSIZE || cx <= 0 ? (unsigned)a.width : (unsigned)cx,
+                              flags & SWP_NOSIZE || cy <= 0 ? (unsigned)a.height : (unsigned)cy);
         x_end();
-        if (x_window(h, &c, NULL) && x_window((HWND)top, &t, NULL)) {
-            int x1 = flags & SWP_NOMOVE ? t.left : x0 - (c.left - t.left);
-            int y1 = flags & SWP_NOMOVE ? t.top : y0 - (c.top - t.top);
-            int w1 = flags & SWP_NOSIZE ? t.right - t.left : cx;
-            int h1 = flags & SWP_NOSIZE ? t.bottom - t.top : cy;
-            x_begin();
-            XMoveResizeWindow(dpy, top, x1, y1, w1 > 0 ? w1 : 1, h1 > 0 ? h1 : 1);
-            x_end();
-        }
     }
     UNLOCK;
     if (!k) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
@@ -1208,6 +1223,28 @@ API BOOL UpdateLayeredWindow(HWND h, HDC dst, POINT *ptDst, SIZE *size, HDC src,
             GC gc = XCreateGC(dpy, (Window)h, 0, NULL);
             XPutImage(dpy, (Window)h, gc, img, sx, sy, 0, 0, cw, ch);
             XFreeGC(dpy, gc);
+            /* X without a compositor has no per-pixel alpha: as on Windows, fully transparent
+               pixels neither show nor take the mouse, so they are cut out of the window's shape. */
+            int stride = (cw + 7) / 8;
+            char *bits = calloc((size_t)stride * ch, 1);
+            for (int y = 0; y < ch; y++)
+                for (int x = 0; x < cw; x++)
+                    if (data[((size_t)(sy + y) * b->w + sx + x) * 4 + 3]) bits[(size_t)y * stride + x / 8] |= (char)(1 << (x % 8));
+            Pixmap mask = XCreateBitmapFromData(dpy, (Window)h, bits, (unsigned)cw, (unsigned)ch);
+            /* Mono's Handle is the client window; its top-level frame window is shaped too. */
+            Window win = (Window)h, root, parent, *kids; unsigned nk; int ox = 0, oy = 0;
+            for (;;) {
+                XShapeCombineMask(dpy, win, ShapeBounding, ox, oy, mask, ShapeSet);
+                XShapeCombineMask(dpy, win, ShapeInput, ox, oy, mask, ShapeSet);
+                if (!XQueryTree(dpy, win, &root, &parent, &kids, &nk)) break;
+                if (kids) XFree(kids);
+                if (parent == root || !parent) break;
+                Window child;
+                XTranslateCoordinates(dpy, (Window)h, parent, 0, 0, &ox, &oy, &child);
+                win = parent;
+            }
+            XFreePixmap(dpy, mask);
+            free(bits);
             ok = x_end();
             img->data = NULL;
             XDestroyImage(img);
