@@ -250,8 +250,6 @@ static void *wm_loop(void *arg)
     XSelectInput(d, root, SubstructureNotifyMask);
     int s = DefaultScreen(d);
     unsigned sw = DisplayWidth(d, s), sh = DisplayHeight(d, s) - TASKBAR;
-    long area[4] = { 0, 0, sw, sh };    /* the work area, as Mono's Screen.WorkingArea reads it */
-    XChangeProperty(d, root, XInternAtom(d, "_NET_WORKAREA", False), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)area, 4);
     Window r0, p0, *kids = NULL;
     unsigned nk = 0;
     if (XQueryTree(d, root, &r0, &p0, &kids, &nk))
@@ -271,8 +269,10 @@ static void *wm_loop(void *arg)
             continue;
         }
         if (e.type == MapNotify) {
+            if (!(m = wm_win(t, &n, e.xmap.window))) continue;
+            wm_adopt(d, m, st, mh, mv, sw, sh);
             /* mapped again after being minimized: back to the size and place it had */
-            if ((m = wm_win(t, &n, e.xmap.window)) && m->iconic) {
+            if (m->iconic) {
                 m->iconic = 0;
                 wm_state(d, m->w, st, hid, 0, 0, 0);
                 g = m->before_min;
@@ -318,9 +318,21 @@ static Display *x(void)
         if (!dpy) x_failed = 1;
         pthread_t t;
         if (dpy && pthread_create(&t, NULL, wm_loop, NULL) == 0) pthread_detach(t);
+        if (dpy) {
+            /* the work area on desktop 0, as Mono's Screen.WorkingArea reads it */
+            Window root = DefaultRootWindow(dpy);
+            long area[4] = { 0, 0, DisplayWidth(dpy, DefaultScreen(dpy)), DisplayHeight(dpy, DefaultScreen(dpy)) - TASKBAR }, desk = 0;
+            XChangeProperty(dpy, root, XInternAtom(dpy, "_NET_WORKAREA", False), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)area, 4);
+            XChangeProperty(dpy, root, XInternAtom(dpy, "_NET_CURRENT_DESKTOP", False), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&desk, 1);
+            XFlush(dpy);
+        }
     }
     return dpy;
 }
+
+/* Loaded with the first call into it, early in the program: the desktop is set up before Mono
+ * first asks about the screen. */
+__attribute__((constructor)) static void at_load(void) { LOCK; x(); UNLOCK; }
 
 /* Brackets Xlib calls that may fail on a bad window id, so an error is noted, not fatal. */
 static void x_begin(void) { x_error = 0; prev_handler = XSetErrorHandler(on_x_error); }
