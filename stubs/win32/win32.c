@@ -26,7 +26,9 @@
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
  * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window; SetWindowPos moves
  * and sizes their top-level X window and SetForegroundWindow raises it (there is no window manager).
- * Monitors: one, the whole X screen, at 96 dpi. Hooks, hotkeys and cross-process messages
+ * A small thread does the window manager's part of maximizing and minimizing them (see wm_loop).
+ * Monitors: one, the whole X screen, at 96 dpi; its work area leaves a 40-px taskbar strip at the
+ * bottom. Hooks, hotkeys and cross-process messages
  * return a handle or nothing and never call back. GetAsyncKeyState and GetCursorPos read the X
  * server; processes (OpenProcess, toolhelp snapshots, image path, command line) are read from /proc.
  */
