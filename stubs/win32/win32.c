@@ -1047,9 +1047,6 @@ API BOOL UpdateLayeredWindow(HWND h, HDC dst, POINT *ptDst, SIZE *size, HDC src,
         if (img) {
             img->byte_order = LSBFirst;   /* BGRA in memory */
             x_begin();
-            GC gc = XCreateGC(dpy, (Window)h, 0, NULL);
-            XPutImage(dpy, (Window)h, gc, img, sx, sy, 0, 0, cw, ch);
-            XFreeGC(dpy, gc);
             /* X without a compositor has no per-pixel alpha: as on Windows, fully transparent
                pixels neither show nor take the mouse, so they are cut out of the window's shape. */
             int stride = (cw + 7) / 8;
@@ -1072,6 +1069,10 @@ API BOOL UpdateLayeredWindow(HWND h, HDC dst, POINT *ptDst, SIZE *size, HDC src,
             }
             XFreePixmap(dpy, mask);
             free(bits);
+            /* Drawn after the shape is set: X keeps no pixels drawn outside the shape it had. */
+            GC gc = XCreateGC(dpy, (Window)h, 0, NULL);
+            XPutImage(dpy, (Window)h, gc, img, sx, sy, 0, 0, cw, ch);
+            XFreeGC(dpy, gc);
             ok = x_end();
             img->data = NULL;
             XDestroyImage(img);
