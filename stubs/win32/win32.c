@@ -263,6 +263,10 @@ static void *wm_loop(void *arg)
         XNextEvent(d, &e);
         WmWin *m;
         XRectangle g;
+        if (e.type == DestroyNotify) {                              /* its entry is free again */
+            for (int i = 0; i < n; i++) if (t[i].w == e.xdestroywindow.window) { t[i] = t[--n]; break; }
+            continue;
+        }
         if (e.type == CreateNotify) { XSelectInput(d, e.xcreatewindow.window, PropertyChangeMask); XFlush(d); continue; }
         if (e.type == PropertyNotify) {
             if (e.xproperty.atom == st && e.xproperty.state == PropertyNewValue && (m = wm_win(t, &n, e.xproperty.window)))
