@@ -59,14 +59,14 @@ public class WindowStateTests
         using var desk = new Desk(Json());
         var f = desk.Form(0);
         ClickRow(f, "Maximize");
-        WaitFor(() => f.Bounds == Work(f));
+        WaitFor(() => f.Bounds == Work(f) && f.WindowState == FormWindowState.Maximized);
         Assert.Equal(FormWindowState.Maximized, f.WindowState);
         Assert.Equal(Work(f), f.Bounds);
         Assert.NotEqual(Screen.PrimaryScreen.Bounds, f.Bounds);   // the taskbar stays free
         Assert.Contains(TitleMenu(f), r => r.Text == "Restore size");
 
         DoubleClickTopBar(f);
-        WaitFor(() => f.Bounds == Start);
+        WaitFor(() => f.Bounds == Start && f.WindowState == FormWindowState.Normal);
         Assert.Equal(FormWindowState.Normal, f.WindowState);
         Assert.Equal(Start, f.Bounds);
     }
@@ -102,12 +102,12 @@ public class WindowStateTests
         var f = desk.Form(0);
         Dock(f);
         ClickRow(f, "Minimize");
-        WaitFor(() => Notes.Contains("state=minimized"));
+        WaitFor(() => Notes.Contains("state=minimized") && f.WindowState == FormWindowState.Minimized);
         Assert.Equal(FormWindowState.Minimized, f.WindowState);
         Assert.Contains("state=minimized", Notes);
 
         desk.Manager.ShowActiveFromTray();               // tray icon left-click
-        WaitFor(() => Notes.Contains("state=normal"));
+        WaitFor(() => Notes.Contains("state=normal") && f.WindowState == FormWindowState.Normal);
         Assert.Equal(FormWindowState.Normal, f.WindowState);
         Assert.True(Notes.Contains("state=normal"), Notes);
     }
