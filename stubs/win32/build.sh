@@ -3,4 +3,4 @@
 # and with a folder argument also installs it for the BentoBox.exe there (see install.sh).
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o "$here/libbentowin32.so" "$here/win32.c" -lX11 -ldl -lpthread
+gcc -shared -fPIC -O2 -Wall -fvisibility=hidden -o "$here/libbentowin32.so" "$here/win32.c" -lX11 -lXext -ldl -lpthread

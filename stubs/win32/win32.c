@@ -13,7 +13,8 @@
  * writes them all back): hwnd=0x20000010 (the handle, kept across rewrites),
  * state=normal|minimized|maximized with ",hidden" when not visible, style=0x.. and
  * exstyle=0x.. (GWL_STYLE/GWL_EXSTYLE), normal=l,t,r,b (the restore rect), region=l,t,r,b
- * (the bounds of a window region set with SetWindowRgn), affinity=N.
+ * (the bounds of a window region set with SetWindowRgn), affinity=N, child=CLASS:l,t,r,b (one
+ * visible child window of that class, its edges that far inside the window's, handle hwnd+1).
  * Lines are in Z-order, topmost first.
  *
  * Every change (SetWindowPos, ShowWindow, SetWindowLong, SetWindowPlacement, SetWindowRgn,
@@ -24,7 +25,8 @@
  * Listed windows get handles 0x20000000 + 16*n, above any X resource id (29 bits), so they never
  * clash with the program's own windows: under Mono a Form's Handle is its X11 client window.
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
- * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window.
+ * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window and, as no
+ * compositor blends them here, shapes the window to its pixels that are not fully transparent.
  * Monitors: one, the whole X screen, at 96 dpi. Hooks, hotkeys and cross-process messages
  * return a handle or nothing and never call back. GetAsyncKeyState and GetCursorPos read the X
  * server; processes (OpenProcess, toolhelp snapshots, image path, command line) are read from /proc.
@@ -33,6 +35,7 @@
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
+#include <X11/extensions/shape.h>
 #include <dirent.h>
 #include <dlfcn.h>
 #include <errno.h>
@@ -205,6 +208,8 @@ typedef struct {
     long style, exstyle;
     int has_rgn, rgn_complex, restore_max;
     uint32_t affinity;
+    char child[257];         /* class of the one child window, "" for none */
+    RECT child_in;           /* its edges' distances inside the window rect */
 } Win;
 
 static Win *wins;
@@ -255,6 +260,7 @@ static void write_table(void)
                 w->exstyle & 0xFFFFFFFFL, w->normal.left, w->normal.top, w->normal.right, w->normal.bottom);
         if (w->has_rgn) fprintf(f, "\tregion=%d,%d,%d,%d", w->rgn.left, w->rgn.top, w->rgn.right, w->rgn.bottom);
         if (w->affinity) fprintf(f, "\taffinity=%u", w->affinity);
+        if (w->child[0]) fprintf(f, "\tchild=%s:%d,%d,%d,%d", w->child, w->child_in.left, w->child_in.top, w->child_in.right, w->child_in.bottom);
         fputc('\n', f);
     }
     fclose(f);
@@ -308,6 +314,8 @@ static void load_table(void)
             else if (!strcmp(field[i], "region")) w->has_rgn = parse_rect(v, &w->rgn);
             else if (!strcmp(field[i], "affinity")) w->affinity = (uint32_t)strtoul(v, NULL, 0);
             else if (!strcmp(field[i], "state")) state = v;
+            else if (!strcmp(field[i], "child") && strchr(v, ':') && parse_rect(strchr(v, ':') + 1, &w->child_in))
+                snprintf(w->child, sizeof w->child, "%.*s", (int)(strchr(v, ':') - v), v);
         }
         if (state) {
             w->style &= ~(WS_MINIMIZE | WS_MAXIMIZE | WS_VISIBLE);
@@ -401,10 +409,24 @@ API BOOL EnumWindows(WNDENUMPROC fn, LONG_PTR lp)
     return 1;
 }
 
+/* The listed window whose child window is h (handle hwnd+1), with the child's rect. */
+static Win *child_of(HWND h, RECT *r)
+{
+    Win *w = listed(h) ? find(h - 1) : NULL;
+    if (!w || w->own || !w->child[0]) return NULL;
+    if (r) *r = (RECT){ w->rect.left + w->child_in.left, w->rect.top + w->child_in.top,
+                        w->rect.right - w->child_in.right, w->rect.bottom - w->child_in.bottom };
+    return w;
+}
+
 API BOOL EnumChildWindows(HWND parent, WNDENUMPROC fn, LONG_PTR lp)
 {
-    (void)parent; (void)fn; (void)lp;   /* listed windows have no child windows */
-    return 0;
+    LOCK;
+    Win *w = find(parent);
+    int has = w && !w->own && w->child[0];
+    UNLOCK;
+    if (has) fn(parent + 1, lp);
+    return has;
 }
 
 API BOOL IsWindow(HWND h) { LOCK; int k = kind(h); UNLOCK; return k != 0; }
@@ -415,6 +437,7 @@ API BOOL IsWindowVisible(HWND h)
     Win *w = find(h);
     int v = 0;
     if (w && !w->own) v = (w->style & WS_VISIBLE) != 0;
+    else if ((w = child_of(h, NULL))) v = (w->style & WS_VISIBLE) != 0;
     else if (!listed(h) && h) { if (!x() || !x_window(h, NULL, &v)) v = !x(); }
     UNLOCK;
     return v;
@@ -496,6 +519,7 @@ API BOOL GetWindowRect(HWND h, RECT *r)
     Win *w = find(h);
     int ok = 1;
     if (w && !w->own) *r = w->rect;
+    else if (child_of(h, r)) ;
     else if (!x_window(h, r, NULL)) ok = 0;
     UNLOCK;
     if (!ok) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
@@ -664,9 +688,10 @@ API int GetClassNameW(HWND h, WCHAR *buf, int max)
     LOCK;
     Win *w = find(h);
     int k = kind(h);
-    int n = w && !w->own ? copy_text(w->cls, buf, max) : copy_text("", buf, max);
+    Win *p = child_of(h, NULL);
+    int n = w && !w->own ? copy_text(w->cls, buf, max) : copy_text(p ? p->child : "", buf, max);
     UNLOCK;
-    if (!k) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
+    if (!k && !p) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
     return n;
 }
 
@@ -1032,6 +1057,31 @@ API BOOL UpdateLayeredWindow(HWND h, HDC dst, POINT *ptDst, SIZE *size, HDC src,
             GC gc = XCreateGC(dpy, (Window)h, 0, NULL);
             XPutImage(dpy, (Window)h, gc, img, sx, sy, 0, 0, cw, ch);
             XFreeGC(dpy, gc);
+            /* the window's shape: each row's runs of pixels with alpha above 0 */
+            XRectangle *runs = malloc(sizeof(XRectangle) * (size_t)(cw / 2 + 1) * ch);
+            int nr = 0;
+            for (int y = 0; y < ch; y++)
+                for (int x0 = 0; x0 < cw; ) {
+                    const uint8_t *row = data + ((size_t)(sy + y) * b->w + sx) * 4;
+                    while (x0 < cw && !row[x0 * 4 + 3]) x0++;
+                    int x1 = x0;
+                    while (x1 < cw && row[x1 * 4 + 3]) x1++;
+                    if (x1 > x0) runs[nr++] = (XRectangle){ (short)x0, (short)y, (unsigned short)(x1 - x0), 1 };
+                    x0 = x1;
+                }
+            /* on the top-level X window that holds h (Mono puts a form's client window in a frame) */
+            Window top = (Window)h, root, parent, *kids = NULL;
+            unsigned nk;
+            while (XQueryTree(dpy, top, &root, &parent, &kids, &nk)) {
+                if (kids) XFree(kids);
+                if (parent == root) break;
+                top = parent;
+            }
+            int ox = 0, oy = 0;
+            Window c;
+            XTranslateCoordinates(dpy, (Window)h, top, 0, 0, &ox, &oy, &c);
+            XShapeCombineRectangles(dpy, top, ShapeBounding, ox, oy, runs, nr, ShapeSet, YXBanded);
+            free(runs);
             ok = x_end();
             img->data = NULL;
             XDestroyImage(img);
