@@ -25,8 +25,8 @@
  * Listed windows get handles 0x20000000 + 16*n, above any X resource id (29 bits), so they never
  * clash with the program's own windows: under Mono a Form's Handle is its X11 client window.
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
- * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window and, as no
- * compositor blends them here, shapes the window to its pixels that are not fully transparent.
+ * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window; SetWindowPos moves
+ * and sizes their top-level X window and SetForegroundWindow raises it (there is no window manager).
  * Monitors: one, the whole X screen, at 96 dpi. Hooks, hotkeys and cross-process messages
  * return a handle or nothing and never call back. GetAsyncKeyState and GetCursorPos read the X
  * server; processes (OpenProcess, toolhelp snapshots, image path, command line) are read from /proc.
@@ -195,6 +195,20 @@ static int x_window(HWND h, RECT *r, int *viewable)
     if (r) { r->left = rx; r->top = ry; r->right = rx + a.width; r->bottom = ry + a.height; }
     if (viewable) *viewable = a.map_state == IsViewable;
     return 1;
+}
+
+/* Under Mono a Form's handle is its client window; this is the top-level X window holding it
+   (call between x_begin and x_end). */
+static Window x_top(HWND h)
+{
+    Window top = (Window)h, root, parent, *kids;
+    unsigned n;
+    while (XQueryTree(dpy, top, &root, &parent, &kids, &n)) {
+        if (kids) XFree(kids);
+        if (parent == root || !parent) break;
+        top = parent;
+    }
+    return top;
 }
 
 /* ---------------- the window table ---------------- */
@@ -458,6 +472,15 @@ API HWND GetForegroundWindow(void)
     return h;
 }
 
+/* The program's own window comes to the front: its top-level X window is raised. */
+static void x_raise(HWND h)
+{
+    if (!x_window(h, NULL, NULL)) return;
+    x_begin();
+    XRaiseWindow(dpy, x_top(h));
+    x_end();
+}
+
 API BOOL SetForegroundWindow(HWND h)
 {
     LOCK;
@@ -466,6 +489,7 @@ API BOOL SetForegroundWindow(HWND h)
         foreground = h;
         Win *w = find(h);
         if (w && !w->own) { raise_win(w); write_table(); }
+        else x_raise(h);
     }
     UNLOCK;
     return ok;
@@ -604,6 +628,17 @@ API BOOL SetWindowPos(HWND h, HWND after, int x0, int y0, int cx, int cy, uint32
         }
         if (!(flags & SWP_NOACTIVATE)) foreground = h;
         write_table();
+    } else if (k && !listed(h) && (flags & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE) && x()) {
+        /* The program's own window: under Mono a Form's handle is its client window, so the
+           top-level X window holding it is moved and sized (there is no frame, no window manager). */
+        x_begin();
+        Window top = x_top(h);
+        XWindowAttributes a;
+        if (XGetWindowAttributes(dpy, top, &a))
+            XMoveResizeWindow(dpy, top, flags & SWP_NOMOVE ? a.x : x0, flags & SWP_NOMOVE ? a.y : y0,
+                              flags & SWP_NOSIZE || cx <= 0 ? (unsigned)a.width : (unsigned)cx,
+                              flags & SWP_NOSIZE || cy <= 0 ? (unsigned)a.height : (unsigned)cy);
+        x_end();
     }
     UNLOCK;
     if (!k) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
@@ -1054,34 +1089,32 @@ API BOOL UpdateLayeredWindow(HWND h, HDC dst, POINT *ptDst, SIZE *size, HDC src,
         if (img) {
             img->byte_order = LSBFirst;   /* BGRA in memory */
             x_begin();
+            /* X without a compositor has no per-pixel alpha: as on Windows, fully transparent
+               pixels neither show nor take the mouse, so they are cut out of the window's shape. */
+            int stride = (cw + 7) / 8;
+            char *bits = calloc((size_t)stride * ch, 1);
+            for (int y = 0; y < ch; y++)
+                for (int x = 0; x < cw; x++)
+                    if (data[((size_t)(sy + y) * b->w + sx + x) * 4 + 3]) bits[(size_t)y * stride + x / 8] |= (char)(1 << (x % 8));
+            Pixmap mask = XCreateBitmapFromData(dpy, (Window)h, bits, (unsigned)cw, (unsigned)ch);
+            /* Mono's Handle is the client window; its top-level frame window is shaped too. */
+            Window win = (Window)h, root, parent, *kids; unsigned nk; int ox = 0, oy = 0;
+            for (;;) {
+                XShapeCombineMask(dpy, win, ShapeBounding, ox, oy, mask, ShapeSet);
+                XShapeCombineMask(dpy, win, ShapeInput, ox, oy, mask, ShapeSet);
+                if (!XQueryTree(dpy, win, &root, &parent, &kids, &nk)) break;
+                if (kids) XFree(kids);
+                if (parent == root || !parent) break;
+                Window child;
+                XTranslateCoordinates(dpy, (Window)h, parent, 0, 0, &ox, &oy, &child);
+                win = parent;
+            }
+            XFreePixmap(dpy, mask);
+            free(bits);
+            /* Drawn after the shape is set: X keeps no pixels drawn outside the shape it had. */
             GC gc = XCreateGC(dpy, (Window)h, 0, NULL);
             XPutImage(dpy, (Window)h, gc, img, sx, sy, 0, 0, cw, ch);
             XFreeGC(dpy, gc);
-            /* the window's shape: each row's runs of pixels with alpha above 0 */
-            XRectangle *runs = malloc(sizeof(XRectangle) * (size_t)(cw / 2 + 1) * ch);
-            int nr = 0;
-            for (int y = 0; y < ch; y++)
-                for (int x0 = 0; x0 < cw; ) {
-                    const uint8_t *row = data + ((size_t)(sy + y) * b->w + sx) * 4;
-                    while (x0 < cw && !row[x0 * 4 + 3]) x0++;
-                    int x1 = x0;
-                    while (x1 < cw && row[x1 * 4 + 3]) x1++;
-                    if (x1 > x0) runs[nr++] = (XRectangle){ (short)x0, (short)y, (unsigned short)(x1 - x0), 1 };
-                    x0 = x1;
-                }
-            /* on the top-level X window that holds h (Mono puts a form's client window in a frame) */
-            Window top = (Window)h, root, parent, *kids = NULL;
-            unsigned nk;
-            while (XQueryTree(dpy, top, &root, &parent, &kids, &nk)) {
-                if (kids) XFree(kids);
-                if (parent == root) break;
-                top = parent;
-            }
-            int ox = 0, oy = 0;
-            Window c;
-            XTranslateCoordinates(dpy, (Window)h, top, 0, 0, &ox, &oy, &c);
-            XShapeCombineRectangles(dpy, top, ShapeBounding, ox, oy, runs, nr, ShapeSet, YXBanded);
-            free(runs);
             ok = x_end();
             img->data = NULL;
             XDestroyImage(img);
