@@ -27,13 +27,16 @@
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
  * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window; SetWindowPos moves
  * and sizes their top-level X window and SetForegroundWindow raises it (there is no window manager).
- * Monitors: one, the whole X screen, at 96 dpi. Hooks, hotkeys and cross-process messages
+ * A small thread does the window manager's part of maximizing and minimizing them (see wm_loop).
+ * Monitors: one, the whole X screen, at 96 dpi; its work area leaves a 40-px taskbar strip at the
+ * bottom. Hooks, hotkeys and cross-process messages
  * return a handle or nothing and never call back. GetAsyncKeyState and GetCursorPos read the X
  * server; processes (OpenProcess, toolhelp snapshots, image path, command line) are read from /proc.
  */
 #define _GNU_SOURCE
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
+#include <X11/Xatom.h>
 #include <X11/keysym.h>
 #include <X11/extensions/shape.h>
 #include <dirent.h>
@@ -160,14 +163,183 @@ static int on_x_error(Display *d, XErrorEvent *e)
     return 0;
 }
 
+/* The height of the taskbar strip at the bottom of the screen, outside the work area. */
+#define TASKBAR 40
+
+/* Windows maximizes and minimizes a window itself; under X that is a window manager's work. With
+ * none running, this thread answers the requests Mono sends to the root window for the program's own
+ * top-level windows (_NET_WM_STATE maximized, WM_CHANGE_STATE iconic, _NET_ACTIVE_WINDOW): maximized
+ * fills the work area and restore puts the window back; iconic puts it away (off-screen at Windows'
+ * minimized size, unmapped) and activating brings it back; and the _NET_WM_STATE property, which
+ * Mono reads back as the form's WindowState, says which. */
+static void wm_state(Display *d, Window w, Atom st, Atom drop1, Atom drop2, Atom add1, Atom add2)
+{
+    Atom type, keep[64]; int fmt, n = 0; unsigned long cnt = 0, left; unsigned char *data = NULL;
+    if (XGetWindowProperty(d, w, st, 0, 32, False, XA_ATOM, &type, &fmt, &cnt, &left, &data) == Success && data) {
+        for (unsigned long i = 0; i < cnt && n < 30; i++) {
+            Atom a = ((Atom *)data)[i];
+            int seen = a == drop1 || a == drop2 || a == add1 || a == add2;
+            for (int k = 0; k < n && !seen; k++) seen = keep[k] == a;
+            if (!seen) keep[n++] = a;
+        }
+        XFree(data);
+    }
+    if (add1) keep[n++] = add1;
+    if (add2) keep[n++] = add2;
+    /* Mono reads this property as 32-bit items, while 64-bit Xlib hands out longs: every atom in
+     * the first half is read (with a zero after it), so the list is written twice */
+    memcpy(keep + n, keep, n * sizeof(Atom));
+    XChangeProperty(d, w, st, XA_ATOM, 32, PropModeReplace, (unsigned char *)keep, 2 * n);
+}
+
+typedef struct { Window w; int on, iconic; XRectangle normal, before_min; } WmWin;
+
+static WmWin *wm_win(WmWin *t, int *n, Window w)
+{
+    for (int i = 0; i < *n; i++) if (t[i].w == w) return &t[i];
+    if (*n == 64) return NULL;
+    memset(&t[*n], 0, sizeof t[0]);
+    t[*n].w = w;
+    return &t[(*n)++];
+}
+
+static int wm_geo(Display *d, Window w, XRectangle *g)
+{
+    Window r; int x0, y0; unsigned cw, ch, bw, dep;
+    if (!XGetGeometry(d, w, &r, &x0, &y0, &cw, &ch, &bw, &dep)) return 0;
+    g->x = x0; g->y = y0; g->width = cw; g->height = ch;
+    return 1;
+}
+
+/* Mono writes _NET_WM_STATE itself on a window it creates maximized (or on top, or off the
+ * taskbar), but as 32-bit items that 64-bit Xlib sends as one atom and some garbage: the states
+ * it can have meant are kept, written again the way Mono reads them, and a maximized window fills
+ * the work area. */
+static void wm_adopt(Display *d, WmWin *m, Atom st, Atom mh, Atom mv, unsigned sw, unsigned sh)
+{
+    Atom type, known[4] = { XInternAtom(d, "_NET_WM_STATE_HIDDEN", False), XInternAtom(d, "_NET_WM_STATE_ABOVE", False),
+                            XInternAtom(d, "_NET_WM_STATE_SKIP_TASKBAR", False), XInternAtom(d, "_NET_WM_STATE_MODAL", False) };
+    Atom keep[16];
+    int fmt, max = 0, n = 0; unsigned long cnt = 0, left; unsigned char *data = NULL;
+    if (XGetWindowProperty(d, m->w, st, 0, 64, False, XA_ATOM, &type, &fmt, &cnt, &left, &data) != Success || !data) return;
+    Atom *a = (Atom *)data;
+    int doubled = cnt % 2 == 0 && !memcmp(a, a + cnt / 2, cnt / 2 * sizeof(Atom));
+    for (unsigned long i = 0; i < cnt && !doubled; i++) {
+        max |= a[i] == mh || a[i] == mv;
+        for (int k = 0; k < 4; k++) if (a[i] == known[k] && n < 6) keep[n++] = a[i];
+    }
+    XFree(data);
+    if (doubled) return;
+    if (max) { keep[n++] = mh; keep[n++] = mv; }
+    memcpy(keep + n, keep, n * sizeof(Atom));
+    XChangeProperty(d, m->w, st, XA_ATOM, 32, PropModeReplace, (unsigned char *)keep, 2 * n);
+    if (max && !m->on && wm_geo(d, m->w, &m->normal)) {
+        m->on = 1;
+        XMoveResizeWindow(d, m->w, 0, 0, sw, sh);
+    }
+}
+
+static void *wm_loop(void *arg)
+{
+    (void)arg;
+    Display *d = XOpenDisplay(NULL);
+    if (!d) return NULL;
+    Window root = DefaultRootWindow(d);
+    Atom st = XInternAtom(d, "_NET_WM_STATE", False), mh = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_HORZ", False),
+         mv = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_VERT", False), hid = XInternAtom(d, "_NET_WM_STATE_HIDDEN", False),
+         chg = XInternAtom(d, "WM_CHANGE_STATE", False), act = XInternAtom(d, "_NET_ACTIVE_WINDOW", False);
+    WmWin t[64];
+    int n = 0;
+    XSelectInput(d, root, SubstructureNotifyMask);
+    int s = DefaultScreen(d);
+    unsigned sw = DisplayWidth(d, s), sh = DisplayHeight(d, s) - TASKBAR;
+    Window r0, p0, *kids = NULL;
+    unsigned nk = 0;
+    if (XQueryTree(d, root, &r0, &p0, &kids, &nk))
+        for (unsigned i = 0; i < nk; i++) XSelectInput(d, kids[i], PropertyChangeMask);
+    if (kids) XFree(kids);
+    XFlush(d);
+    for (;;) {
+        XEvent e;
+        XNextEvent(d, &e);
+        WmWin *m;
+        XRectangle g;
+        if (e.type == DestroyNotify) {                              /* its entry is free again */
+            for (int i = 0; i < n; i++) if (t[i].w == e.xdestroywindow.window) { t[i] = t[--n]; break; }
+            continue;
+        }
+        if (e.type == CreateNotify) { XSelectInput(d, e.xcreatewindow.window, PropertyChangeMask); XFlush(d); continue; }
+        if (e.type == PropertyNotify) {
+            if (e.xproperty.atom == st && e.xproperty.state == PropertyNewValue && (m = wm_win(t, &n, e.xproperty.window)))
+                wm_adopt(d, m, st, mh, mv, sw, sh);
+            XFlush(d);
+            continue;
+        }
+        if (e.type == MapNotify) {
+            if (!(m = wm_win(t, &n, e.xmap.window))) continue;
+            wm_adopt(d, m, st, mh, mv, sw, sh);
+            /* mapped again after being minimized: back to the size and place it had */
+            if (m->iconic) {
+                m->iconic = 0;
+                wm_state(d, m->w, st, hid, 0, 0, 0);
+                g = m->before_min;
+                XMoveResizeWindow(d, m->w, g.x, g.y, g.width, g.height);
+                XFlush(d);
+            }
+            continue;
+        }
+        if (e.type != ClientMessage || !(m = wm_win(t, &n, e.xclient.window))) continue;
+        long *l = e.xclient.data.l;
+        if (e.xclient.message_type == act) {                        /* activating a minimized window restores it */
+            if (m->iconic) XMapWindow(d, m->w);
+        } else if (e.xclient.message_type == chg && l[0] == 3) {   /* IconicState: put away as Windows does */
+            if (m->iconic || !wm_geo(d, m->w, &m->before_min)) continue;
+            m->iconic = 1;
+            wm_state(d, m->w, st, hid, 0, hid, 0);
+            XMoveResizeWindow(d, m->w, -32000, -32000, 160, 28);
+            XUnmapWindow(d, m->w);
+        } else if (e.xclient.message_type == st && ((Atom)l[1] == mh || (Atom)l[1] == mv)) {
+            int want = l[0] == 2 ? !m->on : l[0] == 1;
+            if (want == m->on || !wm_geo(d, m->w, &g)) continue;
+            m->on = want;
+            if (want) {
+                m->normal = g;
+                wm_state(d, m->w, st, mh, mv, mh, mv);
+                XMoveResizeWindow(d, m->w, 0, 0, sw, sh);
+            } else {
+                wm_state(d, m->w, st, mh, mv, 0, 0);
+                /* put back only what is still the maximized size: a window moved since keeps its place */
+                if (g.x == 0 && g.y == 0 && g.width == sw && g.height == sh)
+                    XMoveResizeWindow(d, m->w, m->normal.x, m->normal.y, m->normal.width, m->normal.height);
+            }
+        }
+        XFlush(d);
+    }
+    return NULL;
+}
+
 static Display *x(void)
 {
     if (!dpy && !x_failed) {
         dpy = XOpenDisplay(NULL);
         if (!dpy) x_failed = 1;
+        pthread_t t;
+        if (dpy && pthread_create(&t, NULL, wm_loop, NULL) == 0) pthread_detach(t);
+        if (dpy) {
+            /* the work area on desktop 0, as Mono's Screen.WorkingArea reads it */
+            Window root = DefaultRootWindow(dpy);
+            long area[4] = { 0, 0, DisplayWidth(dpy, DefaultScreen(dpy)), DisplayHeight(dpy, DefaultScreen(dpy)) - TASKBAR }, desk = 0;
+            XChangeProperty(dpy, root, XInternAtom(dpy, "_NET_WORKAREA", False), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)area, 4);
+            XChangeProperty(dpy, root, XInternAtom(dpy, "_NET_CURRENT_DESKTOP", False), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&desk, 1);
+            XFlush(dpy);
+        }
     }
     return dpy;
 }
+
+/* Loaded with the first call into it, early in the program: the desktop is set up before Mono
+ * first asks about the screen. */
+__attribute__((constructor)) static void at_load(void) { LOCK; x(); UNLOCK; }
 
 /* Brackets Xlib calls that may fail on a bad window id, so an error is noted, not fatal. */
 static void x_begin(void) { x_error = 0; prev_handler = XSetErrorHandler(on_x_error); }
@@ -1359,7 +1531,8 @@ API BOOL GetMonitorInfoW(HMONITOR m, MONITORINFOEXW *mi)
     RECT s;
     LOCK; int ok = m == THE_MONITOR && screen_rect(&s); UNLOCK;
     if (!ok || !mi || (mi->cbSize != 40 && mi->cbSize != (int)sizeof(MONITORINFOEXW))) return 0;
-    mi->rcMonitor = mi->rcWork = s;   /* no taskbar: the work area is the whole screen */
+    mi->rcMonitor = mi->rcWork = s;
+    mi->rcWork.bottom -= TASKBAR;     /* the work area ends above the taskbar */
     mi->dwFlags = 1;                  /* MONITORINFOF_PRIMARY */
     if (mi->cbSize == (int)sizeof(MONITORINFOEXW)) copy_text("\\\\.\\DISPLAY1", mi->szDevice, 32);
     return 1;
