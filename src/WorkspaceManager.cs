@@ -470,13 +470,7 @@ internal sealed class GlobalHotkeys : NativeWindow, IDisposable
         _pressed = pressed;
         // Without the window nothing registers, and every combo reads as failed.
         try { CreateHandle(new CreateParams { Caption = "BentoBox.Hotkeys", Parent = new IntPtr(-3) }); }
-        catch (Exception ex)
-        {
-            // Where a message-only window can't be made, a hidden top-level one takes the hotkeys.
-            Trail.Add("hotkeys: no message window: " + ex.Message);
-            try { CreateHandle(new CreateParams { Caption = "BentoBox.Hotkeys" }); }
-            catch (Exception ex2) { Trail.Add("hotkeys: no window: " + ex2.Message); }
-        }
+        catch (Exception ex) { Trail.Add("hotkeys: no message window: " + ex.Message); }
     }
 
     public bool Failed(string id) => _failed.Contains(id);

@@ -5,8 +5,15 @@ namespace BentoBox.Tests;
 
 /// <summary>The title menu's jobs (layout, appearance, hotkeys, advanced), quick search and the
 /// docked-browser policy, through the rows BuildTitleMenu makes and the keys the program reads.</summary>
-public class MenuJobsTests
+public class MenuJobsTests : IDisposable
 {
+    /// <summary>Menus and popups a test left open go, so they don't hold the next test's input.</summary>
+    public void Dispose()
+    {
+        foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f is not BentoForm).ToList()) f.Dispose();
+        Desk.Pump();
+    }
+
     static List<MenuRow> Menu(BentoForm f) => (List<MenuRow>)Desk.Call(f, "BuildTitleMenu")!;
     static MenuRow Row(BentoForm f, string text) => Menu(f).First(r => r.Text == text);
     static MenuRow HotkeyRow(BentoForm f, string id) => Menu(f).First(r => r.Keycap != null && r.Text == HotkeyAction.NameOf(id));
@@ -39,14 +46,11 @@ public class MenuJobsTests
     static void Key(object target, Keys keys) =>
         Desk.Call(target, "ProcessCmdKey", Message.Create(IntPtr.Zero, 0x100, (IntPtr)(int)(keys & Keys.KeyCode), IntPtr.Zero), keys);
 
-    /// <summary>The Leader as Windows delivers a registered hotkey, then a key typed into BentoBox.</summary>
+    /// <summary>The Leader as its registered hotkey reports it, then a key typed into BentoBox.</summary>
     static void LeaderThen(Desk desk, int vk)
     {
-        var hotkeys = desk.Manager.Hotkeys;
-        int n = Desk.Get<Dictionary<int, string>>(hotkeys, "_ids").First(p => p.Value == HotkeySettings.LeaderId).Key;
-        var m = Message.Create(IntPtr.Zero, 0x312, (IntPtr)n, IntPtr.Zero);
-        Desk.Call(hotkeys, "WndProc", m);
-        m = Message.Create(IntPtr.Zero, 0x100, (IntPtr)vk, IntPtr.Zero);
+        Desk.Get<Action<string>>(desk.Manager.Hotkeys, "_pressed")(HotkeySettings.LeaderId);
+        var m = Message.Create(IntPtr.Zero, 0x100, (IntPtr)vk, IntPtr.Zero);
         Assert.True(desk.Manager.PreFilterMessage(ref m));
         Desk.Pump(300);
     }
