@@ -13,7 +13,8 @@
  * writes them all back): hwnd=0x20000010 (the handle, kept across rewrites),
  * state=normal|minimized|maximized with ",hidden" when not visible, style=0x.. and
  * exstyle=0x.. (GWL_STYLE/GWL_EXSTYLE), normal=l,t,r,b (the restore rect), region=l,t,r,b
- * (the bounds of a window region set with SetWindowRgn), affinity=N.
+ * (the bounds of a window region set with SetWindowRgn), affinity=N, child=CLASS:l,t,r,b (one
+ * visible child window of that class, its edges that far inside the window's, handle hwnd+1).
  * Lines are in Z-order, topmost first.
  *
  * Every change (SetWindowPos, ShowWindow, SetWindowLong, SetWindowPlacement, SetWindowRgn,
@@ -393,6 +394,8 @@ typedef struct {
     long style, exstyle;
     int has_rgn, rgn_complex, restore_max;
     uint32_t affinity;
+    char child[257];         /* class of the one child window, "" for none */
+    RECT child_in;           /* its edges' distances inside the window rect */
 } Win;
 
 static Win *wins;
@@ -443,6 +446,7 @@ static void write_table(void)
                 w->exstyle & 0xFFFFFFFFL, w->normal.left, w->normal.top, w->normal.right, w->normal.bottom);
         if (w->has_rgn) fprintf(f, "\tregion=%d,%d,%d,%d", w->rgn.left, w->rgn.top, w->rgn.right, w->rgn.bottom);
         if (w->affinity) fprintf(f, "\taffinity=%u", w->affinity);
+        if (w->child[0]) fprintf(f, "\tchild=%s:%d,%d,%d,%d", w->child, w->child_in.left, w->child_in.top, w->child_in.right, w->child_in.bottom);
         fputc('\n', f);
     }
     fclose(f);
@@ -496,6 +500,8 @@ static void load_table(void)
             else if (!strcmp(field[i], "region")) w->has_rgn = parse_rect(v, &w->rgn);
             else if (!strcmp(field[i], "affinity")) w->affinity = (uint32_t)strtoul(v, NULL, 0);
             else if (!strcmp(field[i], "state")) state = v;
+            else if (!strcmp(field[i], "child") && strchr(v, ':') && parse_rect(strchr(v, ':') + 1, &w->child_in))
+                snprintf(w->child, sizeof w->child, "%.*s", (int)(strchr(v, ':') - v), v);
         }
         if (state) {
             w->style &= ~(WS_MINIMIZE | WS_MAXIMIZE | WS_VISIBLE);
@@ -589,10 +595,24 @@ API BOOL EnumWindows(WNDENUMPROC fn, LONG_PTR lp)
     return 1;
 }
 
+/* The listed window whose child window is h (handle hwnd+1), with the child's rect. */
+static Win *child_of(HWND h, RECT *r)
+{
+    Win *w = listed(h) ? find(h - 1) : NULL;
+    if (!w || w->own || !w->child[0]) return NULL;
+    if (r) *r = (RECT){ w->rect.left + w->child_in.left, w->rect.top + w->child_in.top,
+                        w->rect.right - w->child_in.right, w->rect.bottom - w->child_in.bottom };
+    return w;
+}
+
 API BOOL EnumChildWindows(HWND parent, WNDENUMPROC fn, LONG_PTR lp)
 {
-    (void)parent; (void)fn; (void)lp;   /* listed windows have no child windows */
-    return 0;
+    LOCK;
+    Win *w = find(parent);
+    int has = w && !w->own && w->child[0];
+    UNLOCK;
+    if (has) fn(parent + 1, lp);
+    return has;
 }
 
 API BOOL IsWindow(HWND h) { LOCK; int k = kind(h); UNLOCK; return k != 0; }
@@ -603,6 +623,7 @@ API BOOL IsWindowVisible(HWND h)
     Win *w = find(h);
     int v = 0;
     if (w && !w->own) v = (w->style & WS_VISIBLE) != 0;
+    else if ((w = child_of(h, NULL))) v = (w->style & WS_VISIBLE) != 0;
     else if (!listed(h) && h) { if (!x() || !x_window(h, NULL, &v)) v = !x(); }
     UNLOCK;
     return v;
@@ -694,6 +715,7 @@ API BOOL GetWindowRect(HWND h, RECT *r)
     Win *w = find(h);
     int ok = 1;
     if (w && !w->own) *r = w->rect;
+    else if (child_of(h, r)) ;
     else if (!x_window(h, r, NULL)) ok = 0;
     UNLOCK;
     if (!ok) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
@@ -873,9 +895,10 @@ API int GetClassNameW(HWND h, WCHAR *buf, int max)
     LOCK;
     Win *w = find(h);
     int k = kind(h);
-    int n = w && !w->own ? copy_text(w->cls, buf, max) : copy_text("", buf, max);
+    Win *p = child_of(h, NULL);
+    int n = w && !w->own ? copy_text(w->cls, buf, max) : copy_text(p ? p->child : "", buf, max);
     UNLOCK;
-    if (!k) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
+    if (!k && !p) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
     return n;
 }
 
