@@ -420,6 +420,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
     /// registration did not take effect.</summary>
     public bool PreFilterMessage(ref Message m)
     {
+        if (Hotkeys.Pressed(ref m)) return true;
         if (m.Msg != WM_KEYDOWN && m.Msg != WM_SYSKEYDOWN) return false;
         var hk = _settings.Hotkeys;
         if (!hk.Enabled) return false;
@@ -457,7 +458,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
 /// The Leader and every Direct binding, registered system-wide on a message-only window. Remembers
 /// which ids could not be registered (another program holds the combo), for the "In use" keycap.
 /// </summary>
-internal sealed class GlobalHotkeys : NativeWindow, IDisposable
+internal sealed class GlobalHotkeys : IDisposable
 {
     private const int WM_HOTKEY = 0x0312;
     private const uint MOD_NOREPEAT = 0x4000;
@@ -465,13 +466,9 @@ internal sealed class GlobalHotkeys : NativeWindow, IDisposable
     private readonly Dictionary<int, string> _ids = new();
     private readonly HashSet<string> _failed = new();
 
-    public GlobalHotkeys(Action<string> pressed)
-    {
-        _pressed = pressed;
-        // Without the window nothing registers, and every combo reads as failed.
-        try { CreateHandle(new CreateParams { Caption = "BentoBox.Hotkeys", Parent = new IntPtr(-3) }); }
-        catch (Exception ex) { Trail.Add("hotkeys: no message window: " + ex.Message); }
-    }
+    /// <summary>The combos are registered to the UI thread itself (no window), so each press
+    /// arrives as a thread message that <see cref="Pressed"/> is handed by the message filter.</summary>
+    public GlobalHotkeys(Action<string> pressed) => _pressed = pressed;
 
     public bool Failed(string id) => _failed.Contains(id);
 
@@ -492,33 +489,30 @@ internal sealed class GlobalHotkeys : NativeWindow, IDisposable
         {
             int n = next++;
             bool ok = false;
-            try { ok = Handle != IntPtr.Zero && RegisterHotKey(Handle, n, (uint)mods | MOD_NOREPEAT, (uint)vk); }
+            try { ok = RegisterHotKey(IntPtr.Zero, n, (uint)mods | MOD_NOREPEAT, (uint)vk); }
             catch (Exception ex) { Log.Error(ex); }
             if (ok) _ids[n] = id;
             else if (_failed.Add(id)) Trail.Add($"hotkeys: {HotkeyAction.NameOf(id)} ({hk.Format(id)}) could not be registered");
         }
     }
 
-    private void Unregister(int n)
+    private static void Unregister(int n)
     {
-        try { UnregisterHotKey(Handle, n); } catch (Exception ex) { Log.Error(ex); }
+        try { UnregisterHotKey(IntPtr.Zero, n); } catch (Exception ex) { Log.Error(ex); }
     }
 
-    protected override void WndProc(ref Message m)
+    /// <summary>Runs the action of a WM_HOTKEY thread message; false for any other message.</summary>
+    public bool Pressed(ref Message m)
     {
-        if (m.Msg == WM_HOTKEY && _ids.TryGetValue((int)m.WParam, out var id))
-        {
-            try { _pressed(id); } catch (Exception ex) { Log.Error(ex); }
-            return;
-        }
-        base.WndProc(ref m);
+        if (m.Msg != WM_HOTKEY || m.HWnd != IntPtr.Zero || !_ids.TryGetValue((int)m.WParam, out var id)) return false;
+        try { _pressed(id); } catch (Exception ex) { Log.Error(ex); }
+        return true;
     }
 
     public void Dispose()
     {
         foreach (int n in _ids.Keys) Unregister(n);
         _ids.Clear();
-        if (Handle != IntPtr.Zero) DestroyHandle();
     }
 
     [DllImport("user32.dll", SetLastError = true)]
