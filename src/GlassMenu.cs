@@ -249,7 +249,7 @@ internal sealed class GlassMenu : Form
             int th = Math.Max(S(24), track * ClientSize.Height / _contentH);
             int ty = S(4) + (track - th) * _scrollY / Math.Max(1, _contentH - ClientSize.Height);
             using var thumb = new SolidBrush(p.MenuDim);
-            using var tp = Round(new Rectangle(ClientSize.Width - S(6), ty, S(3), th), S(2));
+            using var tp = BentoForm.RoundedRect(new Rectangle(ClientSize.Width - S(6), ty, S(3), th), S(2));
             g.FillPath(thumb, tp);
         }
         using var edge = new Pen(p.MenuBevelDark);
@@ -264,7 +264,7 @@ internal sealed class GlassMenu : Form
         var inner = new Rectangle(r.X + pad, r.Y, r.Width - 2 * pad, r.Height);
         bool hot = _hot is { Chip: null, Tile: null } h && ReferenceEquals(h.Row, row) && row.Enabled;
         if (hot && row.Kind != RowKind.Slider)
-            using (var hp = Round(r, S(6)))
+            using (var hp = BentoForm.RoundedRect(r, S(6)))
             using (var hb = new SolidBrush(p.MenuHover(_press != null ? 56 : 36)))
                 g.FillPath(hb, hp);
         var text = row.Enabled ? p.MenuText : p.MenuDim;
@@ -311,7 +311,7 @@ internal sealed class GlassMenu : Form
             case RowKind.Card:
             {
                 var card = new Rectangle(inner.X, r.Y + S(6), inner.Width, r.Height - S(12));
-                using (var cp = Round(card, S(8)))
+                using (var cp = BentoForm.RoundedRect(card, S(8)))
                 using (var cb = new SolidBrush(p.MenuHover(24)))
                     g.FillPath(cb, cp);
                 Badge(g, p, row.Icon ?? row.Text, new Rectangle(card.X + S(10), card.Y + S(10), S(28), S(28)));
@@ -330,12 +330,12 @@ internal sealed class GlassMenu : Form
                 Str(g, row.ValueText?.Invoke(row.Value) ?? row.Value.ToString(), _small, p.MenuSub,
                     new Rectangle(inner.X, r.Y + S(2), inner.Width, S(22)), false, StringAlignment.Far);
                 var tr = Track(r);
-                using (var tp = Round(tr, tr.Height / 2))
+                using (var tp = BentoForm.RoundedRect(tr, tr.Height / 2))
                 using (var tb = new SolidBrush(p.MenuHover(60)))
                     g.FillPath(tb, tp);
                 int kx = tr.X + tr.Width * row.Value / 100;
                 if (kx > tr.X)
-                    using (var fp = Round(new Rectangle(tr.X, tr.Y, kx - tr.X, tr.Height), tr.Height / 2))
+                    using (var fp = BentoForm.RoundedRect(new Rectangle(tr.X, tr.Y, kx - tr.X, tr.Height), tr.Height / 2))
                     using (var fb = new SolidBrush(p.Accent))
                         g.FillPath(fb, fp);
                 int kd = S(hot || _slide == row ? 14 : 12);
@@ -358,7 +358,7 @@ internal sealed class GlassMenu : Form
                         KeycapStyle.Unbound => p.MenuDim,
                         _ => p.MenuText,
                     };
-                    using (var kp = Round(kr, S(5)))
+                    using (var kp = BentoForm.RoundedRect(kr, S(5)))
                     using (var kb = new SolidBrush(p.MenuHover(row.KeyStyle == KeycapStyle.Bound ? 40 : 16)))
                     using (var kpen = new Pen(kc))
                     {
@@ -390,7 +390,7 @@ internal sealed class GlassMenu : Form
 
     private void DrawSwitch(Graphics g, ThemePalette p, MenuRow row, Rectangle sw)
     {
-        using var path = Round(sw, sw.Height / 2);
+        using var path = BentoForm.RoundedRect(sw, sw.Height / 2);
         if (row.On)
             using (var b = new SolidBrush(row.Enabled ? p.Accent : p.MenuDim)) g.FillPath(b, path);
         else
@@ -406,7 +406,7 @@ internal sealed class GlassMenu : Form
         {
             var c = h.Chip!;
             bool hot = c.Enabled && ReferenceEquals(_hot?.Chip, c);
-            using var path = Round(h.R, h.R.Height / 2);
+            using var path = BentoForm.RoundedRect(h.R, h.R.Height / 2);
             var ink = !c.Enabled ? p.MenuDim : c.Selected ? p.OnAccent : p.MenuText;
             using (var fill = new SolidBrush(c.Selected ? p.Accent : p.MenuHover(hot ? (_press != null ? 64 : 48) : 22)))
                 g.FillPath(fill, path);
@@ -426,7 +426,7 @@ internal sealed class GlassMenu : Form
     {
         var t = h.Tile!;
         bool hot = ReferenceEquals(_hot?.Tile, t);
-        using (var path = Round(h.R, S(8)))
+        using (var path = BentoForm.RoundedRect(h.R, S(8)))
         {
             using (var fill = new SolidBrush(p.MenuHover(t.Selected ? 56 : hot ? 40 : 16))) g.FillPath(fill, path);
             if (t.Selected) using (var pen = new Pen(p.Accent, Math.Max(1, S(1.5f)))) g.DrawPath(pen, path);
@@ -463,18 +463,6 @@ internal sealed class GlassMenu : Form
         { Alignment = h, LineAlignment = v, Trimming = StringTrimming.EllipsisCharacter, HotkeyPrefix = System.Drawing.Text.HotkeyPrefix.None };
         using var b = new SolidBrush(c);
         g.DrawString(s, f, b, r, sf);
-    }
-
-    private static GraphicsPath Round(Rectangle r, int radius)
-    {
-        var gp = new GraphicsPath();
-        int d = Math.Max(1, Math.Min(radius * 2, Math.Min(r.Width, r.Height)));
-        gp.AddArc(r.X, r.Y, d, d, 180, 90);
-        gp.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-        gp.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        gp.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-        gp.CloseFigure();
-        return gp;
     }
 
     // ---- input -----------------------------------------------------------------
