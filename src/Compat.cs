@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace BentoBox;
 
 /// <summary>The DPI modes of newer WinForms, for <see cref="Compat"/>'s Application.SetHighDpiMode.</summary>
-internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+internal enum HighDpiMode { PerMonitorV2 }
 
 /// <summary>
 /// Newer .NET members the sources call that .NET Framework 4.8 lacks and Polyfill doesn't supply.
@@ -26,15 +26,9 @@ internal static class Compat
 
     extension(Application)
     {
-        /// <summary>Sets the process's DPI awareness (DPI_AWARENESS_CONTEXT -1 to -5) before any window exists.</summary>
-        public static bool SetHighDpiMode(HighDpiMode mode) => SetProcessDpiAwarenessContext(mode switch
-        {
-            HighDpiMode.SystemAware => -2,
-            HighDpiMode.PerMonitor => -3,
-            HighDpiMode.PerMonitorV2 => -4,
-            HighDpiMode.DpiUnawareGdiScaled => -5,
-            _ => -1,
-        });
+        /// <summary>Sets the process's DPI awareness before any window exists: PerMonitorV2 is
+        /// DPI_AWARENESS_CONTEXT -4.</summary>
+        public static bool SetHighDpiMode(HighDpiMode mode) => SetProcessDpiAwarenessContext(-4);
     }
 
     extension(FolderBrowserDialog dialog)
