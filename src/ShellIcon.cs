@@ -17,17 +17,11 @@ internal static class ShellIcon
     [DllImport("gdi32.dll")]
     private static extern int GetObject(IntPtr h, int size, out DIBSECTION ds);
 
-    [DllImport("gdi32.dll")]
-    private static extern bool DeleteObject(IntPtr h);
-
     [ComImport, Guid("BCC18B79-BA16-442F-80C4-8A59C30C463B"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IShellItemImageFactory
     {
-        [PreserveSig] int GetImage(SIZE size, int flags, out IntPtr hbitmap);
+        [PreserveSig] int GetImage(Native.SIZE size, int flags, out IntPtr hbitmap);
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct SIZE { public int cx, cy; }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct DIBSECTION
@@ -50,7 +44,7 @@ internal static class ShellIcon
         var folder = FOLDERID_AppsFolder;
         var iid = typeof(IShellItemImageFactory).GUID;
         if (SHCreateItemInKnownFolder(ref folder, 0, aumid, ref iid, out var factory) != 0 || factory is null) return null;
-        if (factory.GetImage(new SIZE { cx = size, cy = size }, SIIGBF_ICONONLY, out var hbm) != 0 || hbm == IntPtr.Zero)
+        if (factory.GetImage(new Native.SIZE { cx = size, cy = size }, SIIGBF_ICONONLY, out var hbm) != 0 || hbm == IntPtr.Zero)
             return null;
         try
         {
@@ -75,6 +69,6 @@ internal static class ShellIcon
             finally { bmp.UnlockBits(data); }
             return bmp;
         }
-        finally { DeleteObject(hbm); }
+        finally { Native.DeleteObject(hbm); }
     }
 }
