@@ -241,7 +241,7 @@ internal sealed class GlassMenu : Form
         g.TranslateTransform(0, -_scrollY);
         foreach (var l in _laid)
             if (l.R.Bottom >= _scrollY && l.R.Top <= _scrollY + ClientSize.Height)
-                DrawRow(g, p, bg, l.Row, l.R);
+                DrawRow(g, p, l.Row, l.R);
         g.Restore(state);
         if (_contentH > ClientSize.Height)
         {
@@ -258,7 +258,7 @@ internal sealed class GlassMenu : Form
         g.DrawLine(light, 1, 1, ClientSize.Width - 2, 1);
     }
 
-    private void DrawRow(Graphics g, ThemePalette p, Color bg, MenuRow row, Rectangle r)
+    private void DrawRow(Graphics g, ThemePalette p, MenuRow row, Rectangle r)
     {
         int pad = S(10);
         var inner = new Rectangle(r.X + pad, r.Y, r.Width - 2 * pad, r.Height);
@@ -558,37 +558,8 @@ internal sealed class GlassMenu : Form
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        switch (keyData)
-        {
-            case Keys.Escape:
-                Close();
-                return true;
-            case Keys.Up:
-            case Keys.Down:
-                MoveHot(keyData == Keys.Down ? 1 : -1);
-                return true;
-            case Keys.Enter:
-            case Keys.Space:
-                if (_hot is { } h && h.Row.Kind != RowKind.Slider) Press(h);
-                return true;
-            case Keys.PageUp:
-            case Keys.PageDown:
-                ScrollY += (keyData == Keys.PageDown ? 1 : -1) * (ClientSize.Height - S(40));
-                return true;
-        }
+        if (keyData == Keys.Escape) { Close(); return true; }
         return base.ProcessCmdKey(ref msg, keyData);
-    }
-
-    /// <summary>The keyboard moves the highlight through the pressable parts and keeps it in view.</summary>
-    private void MoveHot(int step)
-    {
-        var live = _hits.Where(Live).ToList();
-        if (live.Count == 0) return;
-        int i = _hot == null ? (step > 0 ? 0 : live.Count - 1) : (live.IndexOf(_hot) + step + live.Count) % live.Count;
-        _hot = live[i];
-        if (_hot.R.Top < _scrollY) ScrollY = _hot.R.Top - S(6);
-        else if (_hot.R.Bottom > _scrollY + ClientSize.Height) ScrollY = _hot.R.Bottom - ClientSize.Height + S(6);
-        Invalidate();
     }
 
     /// <summary>Runs what was clicked. A section or group folds; a tile or a row that keeps the
