@@ -438,10 +438,10 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
     {
         var m = HotkeyMods.None;
         var k = Control.ModifierKeys;
-        if ((k & Keys.Control) != 0 || Down(0x11)) m |= HotkeyMods.Ctrl;
-        if ((k & Keys.Alt) != 0 || Down(0x12)) m |= HotkeyMods.Alt;
-        if ((k & Keys.Shift) != 0 || Down(0x10)) m |= HotkeyMods.Shift;
-        if (Down(0x5B) || Down(0x5C)) m |= HotkeyMods.Win;
+        if ((k & Keys.Control) != 0 || Down(Vk.Control)) m |= HotkeyMods.Ctrl;
+        if ((k & Keys.Alt) != 0 || Down(Vk.Menu)) m |= HotkeyMods.Alt;
+        if ((k & Keys.Shift) != 0 || Down(Vk.Shift)) m |= HotkeyMods.Shift;
+        if (Down(Vk.LWin) || Down(Vk.RWin)) m |= HotkeyMods.Win;
         return m;
     }
 
@@ -455,7 +455,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
 }
 
 /// <summary>
-/// The Leader and every Direct binding, registered system-wide on a message-only window. Remembers
+/// The Leader and every Direct binding, registered system-wide to the UI thread. Remembers
 /// which ids could not be registered (another program holds the combo), for the "In use" keycap.
 /// </summary>
 internal sealed class GlobalHotkeys : IDisposable
