@@ -5,8 +5,8 @@ using System.Text;
 namespace BentoBox;
 
 /// <summary>
-/// The Win32 calls, structures and constants the project uses (user32, gdi32, dwmapi, shcore,
-/// kernel32), plus a few small helpers that wrap the awkward ones (placements, monitor info, DPI,
+/// The Win32 calls, structures and constants the project uses (user32, gdi32, dwmapi, shcore),
+/// plus a few small helpers that wrap the awkward ones (placements, monitor info, DPI,
 /// DWM frame bounds, window text).
 /// </summary>
 static class Native
