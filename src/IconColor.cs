@@ -12,10 +12,8 @@ internal static class IconColor
     /// Windows before 11 ignore the attribute.</summary>
     public static void ColorizeFrame(nint hwnd, Color? color)
     {
-        if (hwnd == 0) return;
         // COLORREF is 0x00BBGGRR.
         int v = color is { } c ? c.R | (c.G << 8) | (c.B << 16) : DWMWA_COLOR_DEFAULT;
-        try { Native.DwmSetWindowAttributeInt(hwnd, DWMWA_BORDER_COLOR, ref v, sizeof(int)); }
-        catch (Exception ex) { Log.Error(ex); }
+        Native.DwmSetWindowAttributeInt(hwnd, DWMWA_BORDER_COLOR, ref v, sizeof(int));
     }
 }
