@@ -370,8 +370,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
         if (_kbHook == IntPtr.Zero)
         {
             _kbProc = ChordHook;
-            try { _kbHook = BentoForm.SetWindowsHookEx(BentoForm.WH_KEYBOARD_LL, _kbProc, BentoForm.GetModuleHandle(null), 0); }
-            catch (Exception ex) { Log.Error(ex); }
+            _kbHook = BentoForm.SetWindowsHookEx(BentoForm.WH_KEYBOARD_LL, _kbProc, BentoForm.GetModuleHandle(null), 0);
         }
         if (_chordTimer == null)
         {
@@ -388,7 +387,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
         _chordTimer?.Stop();
         if (_kbHook != IntPtr.Zero)
         {
-            try { BentoForm.UnhookWindowsHookEx(_kbHook); } catch (Exception ex) { Log.Error(ex); }
+            BentoForm.UnhookWindowsHookEx(_kbHook);
             _kbHook = IntPtr.Zero;
         }
     }
@@ -445,11 +444,7 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
         return m;
     }
 
-    private static bool Down(int vk)
-    {
-        try { return (BentoForm.GetAsyncKeyState(vk) & 0x8000) != 0; }
-        catch { return false; }
-    }
+    private static bool Down(int vk) => (BentoForm.GetAsyncKeyState(vk) & 0x8000) != 0;
 
     private const int WM_KEYDOWN = 0x0100, WM_SYSKEYDOWN = 0x0104;
 }
@@ -488,18 +483,12 @@ internal sealed class GlobalHotkeys : IDisposable
         foreach (var (id, vk, mods) in all)
         {
             int n = next++;
-            bool ok = false;
-            try { ok = RegisterHotKey(IntPtr.Zero, n, (uint)mods | MOD_NOREPEAT, (uint)vk); }
-            catch (Exception ex) { Log.Error(ex); }
-            if (ok) _ids[n] = id;
+            if (RegisterHotKey(IntPtr.Zero, n, (uint)mods | MOD_NOREPEAT, (uint)vk)) _ids[n] = id;
             else if (_failed.Add(id)) Trail.Add($"hotkeys: {HotkeyAction.NameOf(id)} ({hk.Format(id)}) could not be registered");
         }
     }
 
-    private static void Unregister(int n)
-    {
-        try { UnregisterHotKey(IntPtr.Zero, n); } catch (Exception ex) { Log.Error(ex); }
-    }
+    private static void Unregister(int n) => UnregisterHotKey(IntPtr.Zero, n);
 
     /// <summary>Runs the action of a WM_HOTKEY thread message; false for any other message.</summary>
     public bool Pressed(ref Message m)
