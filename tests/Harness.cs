@@ -57,6 +57,8 @@ sealed class Desk : IDisposable
         try { Manager.QuitAll(); Pump(); } catch { }
         foreach (var f in WorkspaceManager.Forms.ToList()) f.Dispose();
         WorkspaceManager.Forms.Clear();
+        // Menus and popups a test left open don't carry over into the next one.
+        foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
         Settings.PathOverride = null;
         try { Directory.Delete(Dir, true); } catch { }
     }
