@@ -25,7 +25,8 @@
  * clash with the program's own windows: under Mono a Form's Handle is its X11 client window.
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
  * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window; SetWindowPos moves
- * and sizes their top-level X window and SetForegroundWindow raises it (there is no window manager).
+ * and sizes their top-level X window, SetForegroundWindow raises it (there is no window manager) and
+ * ShowWindow(SW_SHOWNORMAL or SW_RESTORE) maps it, which brings a minimized one back.
  * A small thread does the window manager's part of maximizing and minimizing them (see wm_loop).
  * Monitors: one, the whole X screen, at 96 dpi; its work area leaves a 40-px taskbar strip at the
  * bottom. Hooks, hotkeys and cross-process messages
@@ -167,39 +168,33 @@ static int on_x_error(Display *d, XErrorEvent *e)
 
 /* Windows maximizes and minimizes a window itself; under X that is a window manager's work. With
  * none running, this thread answers the requests Mono sends to the root window for the program's own
- * top-level windows (_NET_WM_STATE maximized, WM_CHANGE_STATE iconic, _NET_ACTIVE_WINDOW): maximized
- * fills the work area and restore puts the window back; iconic puts it away (off-screen at Windows'
- * minimized size, unmapped) and activating brings it back; and the _NET_WM_STATE property, which
- * Mono reads back as the form's WindowState, says which. */
-static void wm_state(Display *d, Window w, Atom st, Atom drop1, Atom drop2, Atom add1, Atom add2)
+ * top-level windows (_NET_WM_STATE maximized, WM_CHANGE_STATE iconic): maximized fills the work
+ * area and restore puts the window back; iconic puts it away (off-screen at Windows' minimized size,
+ * unmapped) and mapping it again brings it back; and the _NET_WM_STATE property, which
+ * Mono reads back as the form's WindowState, says which. Each request changes the state at once, so
+ * the outcome follows the order of the requests, not how fast the X server answers this thread. */
+typedef struct { Window w; int on, iconic, managed; XRectangle normal, before_min; } WmWin;
+
+/* the wm thread's atoms: the state property, the states it keeps itself, and those only the program sets */
+static Atom wm_st, wm_mh, wm_mv, wm_hid, wm_other[3];
+
+/* The windows it has seen, each until it is destroyed: as many as the program has, however many
+ * that is (a full table would leave a window's requests unanswered). */
+static WmWin *wm_t;
+static int wm_n, wm_cap;
+
+static WmWin *wm_win(Window w)
 {
-    Atom type, keep[64]; int fmt, n = 0; unsigned long cnt = 0, left; unsigned char *data = NULL;
-    if (XGetWindowProperty(d, w, st, 0, 32, False, XA_ATOM, &type, &fmt, &cnt, &left, &data) == Success && data) {
-        for (unsigned long i = 0; i < cnt && n < 30; i++) {
-            Atom a = ((Atom *)data)[i];
-            int seen = a == drop1 || a == drop2 || a == add1 || a == add2;
-            for (int k = 0; k < n && !seen; k++) seen = keep[k] == a;
-            if (!seen) keep[n++] = a;
-        }
-        XFree(data);
+    for (int i = 0; i < wm_n; i++) if (wm_t[i].w == w) return &wm_t[i];
+    if (wm_n == wm_cap) {
+        WmWin *more = realloc(wm_t, (wm_cap ? 2 * wm_cap : 64) * sizeof *more);
+        if (!more) return NULL;
+        wm_t = more;
+        wm_cap = wm_cap ? 2 * wm_cap : 64;
     }
-    if (add1) keep[n++] = add1;
-    if (add2) keep[n++] = add2;
-    /* Mono reads this property as 32-bit items, while 64-bit Xlib hands out longs: every atom in
-     * the first half is read (with a zero after it), so the list is written twice */
-    memcpy(keep + n, keep, n * sizeof(Atom));
-    XChangeProperty(d, w, st, XA_ATOM, 32, PropModeReplace, (unsigned char *)keep, 2 * n);
-}
-
-typedef struct { Window w; int on, iconic; XRectangle normal, before_min; } WmWin;
-
-static WmWin *wm_win(WmWin *t, int *n, Window w)
-{
-    for (int i = 0; i < *n; i++) if (t[i].w == w) return &t[i];
-    if (*n == 64) return NULL;
-    memset(&t[*n], 0, sizeof t[0]);
-    t[*n].w = w;
-    return &t[(*n)++];
+    memset(&wm_t[wm_n], 0, sizeof wm_t[0]);
+    wm_t[wm_n].w = w;
+    return &wm_t[wm_n++];
 }
 
 static int wm_geo(Display *d, Window w, XRectangle *g)
@@ -210,32 +205,71 @@ static int wm_geo(Display *d, Window w, XRectangle *g)
     return 1;
 }
 
-/* Mono writes _NET_WM_STATE itself on a window it creates maximized (or on top, or off the
- * taskbar), but as 32-bit items that 64-bit Xlib sends as one atom and some garbage: the states
- * it can have meant are kept, written again the way Mono reads them, and a maximized window fills
- * the work area. */
-static void wm_adopt(Display *d, WmWin *m, Atom st, Atom mh, Atom mv, unsigned sw, unsigned sh)
+static int wm_viewable(Display *d, Window w)
 {
-    Atom type, known[4] = { XInternAtom(d, "_NET_WM_STATE_HIDDEN", False), XInternAtom(d, "_NET_WM_STATE_ABOVE", False),
-                            XInternAtom(d, "_NET_WM_STATE_SKIP_TASKBAR", False), XInternAtom(d, "_NET_WM_STATE_MODAL", False) };
-    Atom keep[16];
-    int fmt, max = 0, n = 0; unsigned long cnt = 0, left; unsigned char *data = NULL;
-    if (XGetWindowProperty(d, m->w, st, 0, 64, False, XA_ATOM, &type, &fmt, &cnt, &left, &data) != Success || !data) return;
+    XWindowAttributes a;
+    return XGetWindowAttributes(d, w, &a) && a.map_state == IsViewable;
+}
+
+/* Reads _NET_WM_STATE; *own tells whether it is this thread's own writing (the list held twice). Free with XFree. */
+static Atom *wm_read(Display *d, Window w, unsigned long *cnt, int *own)
+{
+    Atom type; int fmt; unsigned long left; unsigned char *data = NULL;
+    *cnt = 0;
+    if (XGetWindowProperty(d, w, wm_st, 0, 64, False, XA_ATOM, &type, &fmt, cnt, &left, &data) != Success || !data) { *cnt = 0; return NULL; }
     Atom *a = (Atom *)data;
-    int doubled = cnt % 2 == 0 && !memcmp(a, a + cnt / 2, cnt / 2 * sizeof(Atom));
-    for (unsigned long i = 0; i < cnt && !doubled; i++) {
-        max |= a[i] == mh || a[i] == mv;
-        for (int k = 0; k < 4; k++) if (a[i] == known[k] && n < 6) keep[n++] = a[i];
-    }
-    XFree(data);
-    if (doubled) return;
-    if (max) { keep[n++] = mh; keep[n++] = mv; }
-    memcpy(keep + n, keep, n * sizeof(Atom));
-    XChangeProperty(d, m->w, st, XA_ATOM, 32, PropModeReplace, (unsigned char *)keep, 2 * n);
-    if (max && !m->on && wm_geo(d, m->w, &m->normal)) {
-        m->on = 1;
-        XMoveResizeWindow(d, m->w, 0, 0, sw, sh);
-    }
+    *own = *cnt % 2 == 0 && !memcmp(a, a + *cnt / 2, *cnt / 2 * sizeof(Atom));
+    return a;
+}
+
+/* Writes _NET_WM_STATE as this thread keeps it: the program's own states (on top, off the taskbar,
+ * modal) as the property has them, then hidden and maximized as the thread has them. Mono reads this
+ * property as 32-bit items, while 64-bit Xlib hands out longs: every atom in the first half is read
+ * (with a zero after it), so the list is written twice. Written only when it differs, so the
+ * PropertyNotify of its own writing ends here. */
+static void wm_sync(Display *d, WmWin *m)
+{
+    Atom want[16]; int n = 0, own = 0; unsigned long cnt;
+    Atom *a = wm_read(d, m->w, &cnt, &own);
+    for (unsigned long i = 0; a && i < (own ? cnt / 2 : cnt); i++)
+        for (int k = 0; k < 3; k++) {
+            int seen = 0;
+            for (int j = 0; j < n; j++) seen |= want[j] == a[i];
+            if (a[i] == wm_other[k] && !seen) want[n++] = a[i];
+        }
+    if (m->iconic) want[n++] = wm_hid;
+    if (m->on) { want[n++] = wm_mh; want[n++] = wm_mv; }
+    memcpy(want + n, want, n * sizeof(Atom));
+    int same = a ? cnt == 2u * n && !memcmp(a, want, cnt * sizeof(Atom)) : n == 0;
+    if (a) XFree(a);
+    if (!same) XChangeProperty(d, m->w, wm_st, XA_ATOM, 32, PropModeReplace, (unsigned char *)want, 2 * n);
+}
+
+/* Mono writes _NET_WM_STATE itself, on a window it creates maximized (or on top, or off the taskbar)
+ * and again whenever it sets the window's styles, then from its own last reading of the property,
+ * which can be older than this thread's last change: it takes no part in the window manager's
+ * states, which are written back. Only before the window is first shown (or after it is hidden) does
+ * a maximized state it writes count, as the state the window starts in: it fills the work area.
+ * Its writing is 32-bit items that 64-bit Xlib sends as one atom and some garbage, so each item is
+ * looked at. */
+static void wm_adopt(Display *d, WmWin *m, unsigned sw, unsigned sh)
+{
+    unsigned long cnt; int own = 0, max = 0;
+    Atom *a = wm_read(d, m->w, &cnt, &own);
+    for (unsigned long i = 0; a && !own && i < cnt; i++) max |= a[i] == wm_mh || a[i] == wm_mv;
+    if (a) XFree(a);
+    int fill = !m->managed && max && !m->on && wm_geo(d, m->w, &m->normal);
+    if (fill) m->on = 1;
+    wm_sync(d, m);
+    if (fill) XMoveResizeWindow(d, m->w, 0, 0, sw, sh);
+}
+
+/* Back from minimized: the size and place it had. */
+static void wm_restore(Display *d, WmWin *m)
+{
+    m->iconic = 0;
+    wm_sync(d, m);
+    XMoveResizeWindow(d, m->w, m->before_min.x, m->before_min.y, m->before_min.width, m->before_min.height);
 }
 
 static void *wm_loop(void *arg)
@@ -244,11 +278,14 @@ static void *wm_loop(void *arg)
     Display *d = XOpenDisplay(NULL);
     if (!d) return NULL;
     Window root = DefaultRootWindow(d);
-    Atom st = XInternAtom(d, "_NET_WM_STATE", False), mh = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_HORZ", False),
-         mv = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_VERT", False), hid = XInternAtom(d, "_NET_WM_STATE_HIDDEN", False),
-         chg = XInternAtom(d, "WM_CHANGE_STATE", False), act = XInternAtom(d, "_NET_ACTIVE_WINDOW", False);
-    WmWin t[64];
-    int n = 0;
+    wm_st = XInternAtom(d, "_NET_WM_STATE", False);
+    wm_mh = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_HORZ", False);
+    wm_mv = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_VERT", False);
+    wm_hid = XInternAtom(d, "_NET_WM_STATE_HIDDEN", False);
+    wm_other[0] = XInternAtom(d, "_NET_WM_STATE_ABOVE", False);
+    wm_other[1] = XInternAtom(d, "_NET_WM_STATE_SKIP_TASKBAR", False);
+    wm_other[2] = XInternAtom(d, "_NET_WM_STATE_MODAL", False);
+    Atom chg = XInternAtom(d, "WM_CHANGE_STATE", False);
     XSelectInput(d, root, SubstructureNotifyMask);
     int s = DefaultScreen(d);
     unsigned sw = DisplayWidth(d, s), sh = DisplayHeight(d, s) - TASKBAR;
@@ -264,54 +301,60 @@ static void *wm_loop(void *arg)
         WmWin *m;
         XRectangle g;
         if (e.type == DestroyNotify) {                              /* its entry is free again */
-            for (int i = 0; i < n; i++) if (t[i].w == e.xdestroywindow.window) { t[i] = t[--n]; break; }
+            for (int i = 0; i < wm_n; i++) if (wm_t[i].w == e.xdestroywindow.window) { wm_t[i] = wm_t[--wm_n]; break; }
             continue;
         }
         if (e.type == CreateNotify) { XSelectInput(d, e.xcreatewindow.window, PropertyChangeMask); XFlush(d); continue; }
         if (e.type == PropertyNotify) {
-            if (e.xproperty.atom == st && e.xproperty.state == PropertyNewValue && (m = wm_win(t, &n, e.xproperty.window)))
-                wm_adopt(d, m, st, mh, mv, sw, sh);
+            if (e.xproperty.atom == wm_st && e.xproperty.state == PropertyNewValue && (m = wm_win(e.xproperty.window)))
+                wm_adopt(d, m, sw, sh);
             XFlush(d);
             continue;
         }
-        if (e.type == MapNotify) {
-            if (!(m = wm_win(t, &n, e.xmap.window))) continue;
-            wm_adopt(d, m, st, mh, mv, sw, sh);
-            /* mapped again after being minimized: back to the size and place it had */
-            if (m->iconic) {
-                m->iconic = 0;
-                wm_state(d, m->w, st, hid, 0, 0, 0);
-                g = m->before_min;
-                XMoveResizeWindow(d, m->w, g.x, g.y, g.width, g.height);
-                XFlush(d);
-            }
+        if (e.type == UnmapNotify) {                                /* hidden by the program, not minimized: withdrawn */
+            for (int i = 0; i < wm_n; i++)
+                if (wm_t[i].w == e.xunmap.window && !wm_t[i].iconic && !wm_viewable(d, wm_t[i].w)) wm_t[i].managed = 0;
             continue;
         }
-        if (e.type != ClientMessage || !(m = wm_win(t, &n, e.xclient.window))) continue;
-        long *l = e.xclient.data.l;
-        if (e.xclient.message_type == act) {                        /* activating a minimized window restores it */
-            if (m->iconic) XMapWindow(d, m->w);
-        } else if (e.xclient.message_type == chg && l[0] == 3) {   /* IconicState: put away as Windows does */
-            if (m->iconic || !wm_geo(d, m->w, &m->before_min)) continue;
-            m->iconic = 1;
-            wm_state(d, m->w, st, hid, 0, hid, 0);
-            XMoveResizeWindow(d, m->w, -32000, -32000, 160, 28);
-            XUnmapWindow(d, m->w);
-        } else if (e.xclient.message_type == st && ((Atom)l[1] == mh || (Atom)l[1] == mv)) {
-            int want = l[0] == 2 ? !m->on : l[0] == 1;
-            if (want == m->on || !wm_geo(d, m->w, &g)) continue;
-            m->on = want;
-            if (want) {
-                m->normal = g;
-                wm_state(d, m->w, st, mh, mv, mh, mv);
-                XMoveResizeWindow(d, m->w, 0, 0, sw, sh);
-            } else {
-                wm_state(d, m->w, st, mh, mv, 0, 0);
-                /* put back only what is still the maximized size: a window moved since keeps its place */
-                if (g.x == 0 && g.y == 0 && g.width == sw && g.height == sh)
-                    XMoveResizeWindow(d, m->w, m->normal.x, m->normal.y, m->normal.width, m->normal.height);
-            }
+        if (e.type == MapNotify) {
+            if (!(m = wm_win(e.xmap.window))) continue;
+            if (!m->managed) wm_adopt(d, m, sw, sh);                /* the state it was shown in */
+            m->managed = 1;
+            /* mapped again by the program after being minimized (and still shown, not minimized again since) */
+            if (m->iconic && wm_viewable(d, m->w)) wm_restore(d, m);
+            else wm_sync(d, m);
+            XFlush(d);
+            continue;
         }
+        if (e.type != ClientMessage || !(m = wm_win(e.xclient.window))) continue;
+        long *l = e.xclient.data.l;
+        /* The geometry is read and changed with the server grabbed: a move or size the program asks
+         * for right after its request then comes after this thread's change, as it would on Windows,
+         * never in between. Activating (_NET_ACTIVE_WINDOW) a minimized window leaves it minimized,
+         * as on Windows; it comes back when the program shows it again (ShowWindow(SW_RESTORE), or
+         * Mono's own restore, both map it). */
+        XGrabServer(d);
+        if (e.xclient.message_type == chg && l[0] == 3) {          /* IconicState: put away as Windows does */
+            if (!m->iconic && wm_geo(d, m->w, &m->before_min)) {
+                m->iconic = 1;
+                wm_sync(d, m);
+                XMoveResizeWindow(d, m->w, -32000, -32000, 160, 28);
+                XUnmapWindow(d, m->w);
+            }
+        } else if (e.xclient.message_type == wm_st && ((Atom)l[1] == wm_mh || (Atom)l[1] == wm_mv)) {
+            int want = l[0] == 2 ? !m->on : l[0] == 1;
+            if (want != m->on && wm_geo(d, m->w, &g)) {
+                m->on = want;
+                wm_sync(d, m);
+                if (want) {
+                    m->normal = g;
+                    XMoveResizeWindow(d, m->w, 0, 0, sw, sh);
+                /* put back only what is still the maximized size: a window moved since keeps its place */
+                } else if (g.x == 0 && g.y == 0 && g.width == sw && g.height == sh)
+                    XMoveResizeWindow(d, m->w, m->normal.x, m->normal.y, m->normal.width, m->normal.height);
+            } else wm_sync(d, m);
+        }
+        XUngrabServer(d);
         XFlush(d);
     }
     return NULL;
@@ -738,6 +781,11 @@ API BOOL ShowWindow(HWND h, int cmd)
     } else {
         int v = 1;
         if (!x_window(h, NULL, &v)) v = kind(h) != 0;
+        else if (cmd == 1 || cmd == 9) {           /* SW_SHOWNORMAL, SW_RESTORE: shown, a minimized one restored (see wm_loop) */
+            x_begin();
+            XMapWindow(dpy, x_top(h));
+            x_end();
+        }
         was = v;
     }
     UNLOCK;
