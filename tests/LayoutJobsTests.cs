@@ -238,15 +238,21 @@ public class LayoutJobsTests
         Assert.NotEqual("100,100,700,500", rect);
     }
 
+    /// <summary>Docks the table's Notes window into box 1 through the box picker.</summary>
+    static void DockNotesInFirstBox(BentoForm f)
+    {
+        Desk.Call(f, "ShowPicker", 0, null);
+        Desk.Pump(300);
+        ClickMenu(f, "Notes");
+        Desk.Pump(300);
+    }
+
     [Fact]
     public void Double_clicking_a_header_zooms_the_box_and_the_title_menu_exits_zoom()
     {
         using var desk = new Desk(TwoBoxes(), null, "Notes\tNotepad\t4242\t100,100,700,500");
         var f = desk.Form();
-        Desk.Call(f, "ShowPicker", 0, null);
-        Desk.Pump(300);
-        ClickMenu(f, "Notes");
-        Desk.Pump(300);
+        DockNotesInFirstBox(f);
         var h = Slots(f)[0].Header;
         var free = new Point(h.X + h.Width / 2, h.Y + h.Height / 2);
         Mouse(f, "OnMouseDoubleClick", free.X, free.Y, clicks: 2);
@@ -263,10 +269,7 @@ public class LayoutJobsTests
     {
         using var desk = new Desk(TwoBoxes(), null, "Notes\tNotepad\t4242\t100,100,700,500");
         var f = desk.Form();
-        Desk.Call(f, "ShowPicker", 0, null);
-        Desk.Pump(300);
-        ClickMenu(f, "Notes");
-        Desk.Pump(300);
+        DockNotesInFirstBox(f);
         var h = Slots(f)[0].Header;
         var other = Slots(f)[1].Bounds;
         Drag(f, new Point(h.X + h.Width / 2, h.Y + h.Height / 2), new Point(h.X + h.Width / 2 + 40, h.Y + 40),
