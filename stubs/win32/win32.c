@@ -273,11 +273,30 @@ static void wm_restore(Display *d, WmWin *m)
     XMoveResizeWindow(d, m->w, m->before_min.x, m->before_min.y, m->before_min.width, m->before_min.height);
 }
 
+/* X errors are reported through one handler for the whole process, which Mono sets to its own
+ * managed one. An error on this thread's display (a window destroyed while it is being looked at)
+ * is dropped here: calling into Mono from this thread would make it a managed thread that Mono
+ * waits for at exit, and this thread never ends. Errors on other displays go on to Mono's. */
+static Display *wm_d;
+static XErrorHandler wm_chain;
+static int wm_error(Display *d, XErrorEvent *e)
+{
+    return d == wm_d || !wm_chain ? 0 : wm_chain(d, e);
+}
+
+/* Put wm_error in front of whatever handler was set since (Mono sets its own when it starts). */
+static void wm_errors_here(void)
+{
+    XErrorHandler was = XSetErrorHandler(wm_error);
+    if (was != wm_error) wm_chain = was;
+}
+
 static void *wm_loop(void *arg)
 {
     (void)arg;
-    Display *d = XOpenDisplay(NULL);
+    Display *d = wm_d = XOpenDisplay(NULL);
     if (!d) return NULL;
+    wm_errors_here();
     Window root = DefaultRootWindow(d);
     wm_st = XInternAtom(d, "_NET_WM_STATE", False);
     wm_mh = XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_HORZ", False);
@@ -299,6 +318,7 @@ static void *wm_loop(void *arg)
     for (;;) {
         XEvent e;
         XNextEvent(d, &e);
+        wm_errors_here();
         WmWin *m;
         XRectangle g;
         if (e.type == DestroyNotify) {                              /* its entry is free again */
