@@ -40,6 +40,7 @@ internal static class Integrations
         new IntegrationCategory("File stores", Collab.Sites.Select(Provider? (m) => new Provider(
             m.Id, m.Name, m.Home, m.Login, m.StatusUrls, m.Cookies, m.Confident, m.SignOut, m.Note,
             m.Account)).ToArray()!),
+        new IntegrationCategory("Video sites", MediaSites.All.Select(FromSite).ToArray()),
     };
 
     /// <summary>The registered provider whose <see cref="Provider.Home"/> is on the same site

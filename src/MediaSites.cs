@@ -15,7 +15,7 @@ internal static class MediaSites
     /// their favorites.</summary>
     public static readonly IReadOnlyCollection<string> PickerCategories = new[] { "File stores" };
 
-    private static readonly MediaSite[] All =
+    public static readonly MediaSite[] All =
     {
         new("netflix", "Netflix", "https://www.netflix.com/browse", "https://www.netflix.com/login",
             new[] { "https://www.netflix.com/" }, new[] { "NetflixId" }, false,
