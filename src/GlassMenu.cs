@@ -105,9 +105,7 @@ internal sealed class GlassMenu : Form
     public void Rebuild(bool keepScroll)
     {
         if (IsDisposed) return;
-        List<MenuRow> rows;
-        try { rows = _build(); }
-        catch (Exception ex) { Log.Error(ex); rows = [MenuRow.Label("This menu couldn't be built")]; }
+        List<MenuRow> rows = _build();
         _hot = _press = null;
         _slide = null;
         Arrange(rows);
