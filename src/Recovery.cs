@@ -19,9 +19,6 @@ internal static class Recovery
 
     static string FilePath => Path.Combine(AppPaths.Dir, "recovery.json");
 
-    // The last text written, so an unchanged set is not written again.
-    static string? _last;
-
     public static Entry EntryFor(DockedWindow d, string owner)
     {
         var r = d.OrigPlacement.rcNormalPosition;
@@ -36,20 +33,12 @@ internal static class Recovery
         {
             var list = entries.ToList();
             string text = list.Count == 0 ? "" : JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true });
-            if (text == _last) return;
             string path = FilePath;
             if (list.Count == 0)
             {
                 if (File.Exists(path)) File.Delete(path);
             }
-            else
-            {
-                // Written beside and moved over, so a crash mid-write leaves the previous set.
-                string tmp = path + ".tmp";
-                File.WriteAllText(tmp, text);
-                File.Move(tmp, path, overwrite: true);
-            }
-            _last = text;
+            else File.WriteAllText(path, text);
         }
         catch (Exception ex) { Log.Error(ex); }
     }
@@ -70,7 +59,6 @@ internal static class Recovery
         }
         Trail.Add($"recovery: {restored} of {entries?.Count ?? 0} window(s) left docked by the last run given back");
         try { File.Delete(path); } catch (Exception ex) { Log.Error(ex); }
-        _last = "";
     }
 
     static bool Restore(Entry e)
