@@ -1449,8 +1449,6 @@ API HANDLE SetWindowsHookExW(int id, void *proc, HANDLE mod, uint32_t thread)
     return h;
 }
 
-API HANDLE SetWindowsHookExA(int id, void *proc, HANDLE mod, uint32_t thread) { return SetWindowsHookExW(id, proc, mod, thread); }
-
 API BOOL UnhookWindowsHookEx(HANDLE h)
 {
     LOCK; Obj *o = obj(h, O_HOOK); if (o) free_obj(o); UNLOCK;
