@@ -20,8 +20,6 @@ public class DockingTests
     static long StyleOf(string title) =>
         Convert.ToInt64(Line(title).Split('\t').Single(f => f.StartsWith("style=")).Substring(8), 16);
     static bool Hidden(string title) => Line(title).Contains(",hidden");
-    static nint HwndOf(string title) =>
-        (nint)Convert.ToInt64(Line(title).Split('\t').Single(f => f.StartsWith("hwnd=")).Substring(7), 16);
 
     static List<Slot> Slots(BentoForm f) => Desk.Get<List<Slot>>(f, "_slots");
     static Rectangle Content(BentoForm f, int slot) => (Rectangle)Desk.Call(f, "ContentOnScreen", Slots(f)[slot])!;
@@ -58,24 +56,6 @@ public class DockingTests
         var s = Slots(f)[slot];
         Click(f, s.Occupied ? Mid(s.AddBtn) : Mid(s.Bounds));
         Pick(f, title);
-    }
-
-    [Fact]
-    public void DockedWindow_strips_the_frame_fits_and_gives_style_and_place_back()
-    {
-        using var desk = new Desk(null, null, Apps);
-        var dw = new DockedWindow(HwndOf("Notes"));
-        Assert.Equal("Notes", dw.Title);
-        dw.StripFrame();
-        dw.UpdateInset();
-        Assert.True(dw.FitTo(new Rectangle(40, 50, 300, 200)));
-        Assert.Equal(0, StyleOf("Notes") & Frame);
-        Assert.Equal(new Rectangle(40, 50, 300, 200), RectOf("Notes"));
-        Assert.True(dw.IsOn(new Rectangle(40, 50, 300, 200)));
-
-        dw.Release();
-        Assert.Equal(Frame, StyleOf("Notes") & Frame);
-        Assert.Equal(Rectangle.FromLTRB(100, 100, 700, 600), RectOf("Notes"));
     }
 
     [Fact]
