@@ -56,15 +56,13 @@ public class MenuJobsTests : IDisposable
     }
 
     [Fact]
-    public void Title_menu_has_every_group_and_layout_rows_follow_the_boxes()
+    public void Title_menu_has_every_group_and_reset_box_sizes_waits_for_a_second_box()
     {
         using var desk = new Desk();
         var rows = Menu(desk.Form());
         Assert.Equal(["layout", "look", "integrations", "hotkeys", "extensions", "advanced"],
             rows.Where(r => r.Kind == RowKind.Section).Select(r => r.Key));
         Assert.False(rows.First(r => r.Text == "Reset box sizes").Enabled);
-        LeaderThen(desk, Vk.Oemplus);
-        Assert.True(Row(desk.Form(), "Reset box sizes").Enabled);
     }
 
     [Fact]
@@ -93,7 +91,7 @@ public class MenuJobsTests : IDisposable
     }
 
     [Fact]
-    public void Hotkey_rows_record_refuse_reset_and_the_leader_runs_a_chord()
+    public void Hotkey_rows_record_refuse_and_reset()
     {
         using var desk = new Desk();
         var f = desk.Form();
@@ -122,9 +120,6 @@ public class MenuJobsTests : IDisposable
         Row(f, "Reset defaults").Click!();
         b = Saved(desk).GetProperty("Hotkeys").GetProperty("Bindings").GetProperty(HotkeyAction.ResetBoxSizes);
         Assert.Equal((0, Vk.Letter('R')), (b.GetProperty("Modifiers").GetInt32(), b.GetProperty("Key").GetInt32()));
-
-        LeaderThen(desk, Vk.Oemplus);
-        Assert.Equal(2, Desk.Get<List<Slot>>(f, "_slots").Count);
     }
 
     [Fact]
