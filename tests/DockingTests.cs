@@ -21,41 +21,18 @@ public class DockingTests
         Convert.ToInt64(Line(title).Split('\t').Single(f => f.StartsWith("style=")).Substring(8), 16);
     static bool Hidden(string title) => Line(title).Contains(",hidden");
 
-    static List<Slot> Slots(BentoForm f) => Desk.Get<List<Slot>>(f, "_slots");
     static Rectangle Content(BentoForm f, int slot) => (Rectangle)Desk.Call(f, "ContentOnScreen", Slots(f)[slot])!;
-    static Point Mid(Rectangle r) => new(r.X + r.Width / 2, r.Y + r.Height / 2);
     static string[] Titles(BentoForm f, int slot) => Slots(f)[slot].Tabs.Items.Select(t => t.Title).ToArray();
-
-    static void Mouse(BentoForm f, string what, Point p, MouseButtons b = MouseButtons.Left) =>
-        Desk.Call(f, what, new MouseEventArgs(b, 1, p.X, p.Y, 0));
-    static void Click(BentoForm f, Point p, MouseButtons b = MouseButtons.Left)
-    {
-        Mouse(f, "OnMouseDown", p, b);
-        Mouse(f, "OnMouseUp", p, b);
-        Desk.Pump();
-    }
-    static void Drag(BentoForm f, Point from, Point to)
-    {
-        Mouse(f, "OnMouseDown", from);
-        for (int i = 1; i <= 4; i++) Mouse(f, "OnMouseMove", new Point(from.X + (to.X - from.X) * i / 4, from.Y + (to.Y - from.Y) * i / 4), MouseButtons.None);
-        Mouse(f, "OnMouseUp", to);
-        Desk.Pump();
-    }
 
     /// <summary>The rows of the menu open on the form, as built when it opened.</summary>
     static List<MenuRow> MenuRows(BentoForm f) => Desk.Get<Func<List<MenuRow>>>(Desk.Get<GlassMenu>(f, "_menu"), "_build")();
-    static void Pick(BentoForm f, string row)
-    {
-        MenuRows(f).First(r => r.Text == row && r.Click != null).Click!();
-        Desk.Pump(300);   // the refit 200 ms after docking
-    }
 
     /// <summary>Opens the box's picker as a click does (the empty box, or "+" on its header) and docks a window.</summary>
     static void DockByPicker(BentoForm f, int slot, string title)
     {
         var s = Slots(f)[slot];
         Click(f, s.Occupied ? Mid(s.AddBtn) : Mid(s.Bounds));
-        Pick(f, title);
+        ClickMenu(f, title);
     }
 
     [Fact]
@@ -69,7 +46,7 @@ public class DockingTests
         Assert.Contains("Calc", rows);
         Assert.DoesNotContain("Term", rows);
 
-        Pick(f, "Notes");
+        ClickMenu(f, "Notes");
         Assert.Equal(["Notes"], Titles(f, 0));
         Assert.Equal(0, StyleOf("Notes") & Frame);
         Assert.Equal(Content(f, 0), RectOf("Notes"));
@@ -142,7 +119,7 @@ public class DockingTests
         // Right-click a pill: the tab menu; "Pop out to a new box" runs ExecuteTabCommand.
         Click(f, Mid(Slots(f)[0].TabPills[0]), MouseButtons.Right);
         Assert.Contains("Undock", MenuRows(f).Select(r => r.Text));
-        Pick(f, "Pop out to a new box");
+        ClickMenu(f, "Pop out to a new box");
         Assert.Equal(2, Slots(f).Count);
         Assert.Equal(["Notes"], Titles(f, 0));
         Assert.Equal(["Calc"], Titles(f, 1));
@@ -172,7 +149,7 @@ public class DockingTests
         DockByPicker(f, 0, "Notes");
         DockByPicker(f, 0, "Calc");
         Click(f, Mid(Slots(f)[0].TabPills[1]), MouseButtons.Right);
-        Pick(f, "Pop out to a new box");
+        ClickMenu(f, "Pop out to a new box");
         Desk.Call(f, "ResetLayout");
         Desk.Pump();
         Assert.Single(Slots(f));
@@ -192,12 +169,12 @@ public class DockingTests
         {
             Desk.Call(f, "ShowPicker", 0, null);
             Desk.Pump();
-            Pick(f, "App" + i);
+            ClickMenu(f, "App" + i);
         }
         Assert.Equal(6, Slots(f)[0].Tabs.Count);
         Desk.Call(f, "ShowPicker", 0, null);
         Desk.Pump();
-        Pick(f, "App7");
+        ClickMenu(f, "App7");
         Assert.Equal(6, Slots(f)[0].Tabs.Count);
         Assert.Contains(Trail.Snapshot(), l => l.EndsWith("alert: That box already has 6 tabs. Close one first (× on its tab)."));
         Assert.Equal(Rectangle.FromLTRB(70, 70, 370, 270), RectOf("App7"));

@@ -6,25 +6,17 @@ namespace BentoBox.Tests;
 /// program's fault handler, through the title menu's rows and Program.Main.</summary>
 public class IntegrationsTests
 {
-    static List<MenuRow> Menu(BentoForm f) => (List<MenuRow>)Desk.Call(f, "BuildTitleMenu")!;
-    static MenuRow Card(BentoForm f, string name) => Menu(f).First(r => r.Kind == RowKind.Card && r.Text == name);
-    static void Press(BentoForm f, string card, string chip) => Card(f, card).Chips!.Single(c => c.Text == chip).Click!();
-
-    static void WaitFor(Func<bool> done, int ms = 3000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!done() && DateTime.UtcNow < end) Desk.Pump(20);
-        Assert.True(done(), "timed out");
-    }
+    static MenuRow Card(BentoForm f, string name) => TitleMenu(f).First(r => r.Kind == RowKind.Card && r.Text == name);
+    static void OpenCard(BentoForm f, string id) => TitleMenu(f).SelectMany(r => r.Tiles ?? []).Single(t => t.Id == id).Click();
 
     [Fact]
     public void Sign_in_window_cookie_shows_signed_in_sign_out_deletes_it_and_favorite_is_saved()
     {
         using var desk = new Desk();
         var f = desk.Form(0);
-        Menu(f).Single(r => r.Kind == RowKind.Tiles && r.Tiles!.Any(t => t.Id == "gdrive")).Tiles!.Single(t => t.Id == "gdrive").Click();
+        OpenCard(f, "gdrive");
 
-        Press(f, "Google Drive", "Sign in");
+        ClickChip(f, "Google Drive", "Sign in");
         var win = Application.OpenForms.OfType<SignInWindow>().Single();
         WaitFor(() => win.Core != null);
         Assert.Equal("https://accounts.google.com/ServiceLogin?continue=https://drive.google.com/", win.Core!.Source);
@@ -35,11 +27,11 @@ public class IntegrationsTests
         WaitFor(() => Card(f, "Google Drive").Sub!.StartsWith("Signed in"));
         Assert.DoesNotContain(Card(f, "Google Drive").Chips!, c => c.Text == "Sign in");
 
-        Press(f, "Google Drive", "Sign out");
+        ClickChip(f, "Google Drive", "Sign out");
         WaitFor(() => Card(f, "Google Drive").Sub!.StartsWith("Not signed in"));
         Assert.Empty(cm.GetCookiesAsync("https://drive.google.com/").Result);
 
-        Press(f, "Google Drive", "Favorite");
+        ClickChip(f, "Google Drive", "Favorite");
         Assert.Contains("\"gdrive\"", desk.SettingsText);
         Assert.Contains(Card(f, "Google Drive").Chips!, c => c.Text == "Favorited ★");
     }
@@ -72,7 +64,7 @@ public class IntegrationsTests
         foreach (var _ in new[] { "add", "again" })
         {
             PickFolder(dir);
-            Menu(f).Single(r => r.Text == "Add unpacked extension folder…").Click!();
+            TitleMenu(f).Single(r => r.Text == "Add unpacked extension folder…").Click!();
             Desk.Pump(400);
         }
         var s = Settings.Load();

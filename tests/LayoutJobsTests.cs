@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 
 namespace BentoBox.Tests;
@@ -15,47 +14,8 @@ public class LayoutJobsTests
         "First": { "BoxId": 1, "Tabs": [] }, "Second": { "BoxId": 2, "Tabs": [] {{lockMode}} } } } ] }
     """;
 
-    static List<Slot> Slots(BentoForm f) => Desk.Get<List<Slot>>(f, "_slots");
-
-    static void Mouse(BentoForm f, string what, int x, int y, MouseButtons b = MouseButtons.Left, int clicks = 1)
-    {
-        Desk.Call(f, what, new MouseEventArgs(b, clicks, x, y, 0));
-        Desk.Pump(30);
-    }
-
-    static void Drag(BentoForm f, Point from, params Point[] path)
-    {
-        Mouse(f, "OnMouseDown", from.X, from.Y);
-        foreach (var p in path) Mouse(f, "OnMouseMove", p.X, p.Y);
-        var end = path[^1];
-        Mouse(f, "OnMouseUp", end.X, end.Y);
-        Desk.Pump();
-    }
-
     /// <summary>The saved layout of the first workstation, read back from settings.json.</summary>
     static JsonNode Saved(Desk d) => JsonNode.Parse(d.SettingsText)!["Workstations"]![0]!["Layout"]!;
-
-    /// <summary>Presses a row or chip of the open menu (title menu, box menu or picker) where the
-    /// user would click it.</summary>
-    static void ClickMenu(BentoForm f, string text)
-    {
-        var menu = Desk.Get<GlassMenu>(f, "_menu");
-        var hits = (System.Collections.IList)typeof(GlassMenu).GetField("_hits", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(menu)!;
-        foreach (var h in hits)
-        {
-            var t = h.GetType();
-            var row = (MenuRow)t.GetProperty("Row")!.GetValue(h)!;
-            var chip = (Chip?)t.GetProperty("Chip")!.GetValue(h);
-            if (!string.Equals(chip?.Text ?? row.Text, text, StringComparison.OrdinalIgnoreCase)) continue;
-            var r = (Rectangle)t.GetProperty("R")!.GetValue(h)!;
-            var e = new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2 - menu.ScrollY, 0);
-            Desk.Call(menu, "OnMouseDown", e);
-            Desk.Call(menu, "OnMouseUp", e);
-            Desk.Pump(200);
-            return;
-        }
-        throw new InvalidOperationException("no menu row " + text);
-    }
 
     /// <summary>Clicks the window's title, opens its Layout section if it is closed, and clicks
     /// the row.</summary>
@@ -63,23 +23,13 @@ public class LayoutJobsTests
     {
         Desk.Pump(550);   // a title click within 500 ms of a menu closing is taken as dismissing it
         var title = (Rectangle)Desk.Call(f, "TitleHitRect")!;
-        Mouse(f, "OnMouseDown", title.X + 5, title.Y + title.Height / 2);
-        Mouse(f, "OnMouseUp", title.X + 5, title.Y + title.Height / 2);
-        Desk.Pump(200);
+        Click(f, new(title.X + 5, title.Y + title.Height / 2));
         Assert.True(Desk.Get<GlassMenu>(f, "_menu").Visible);
         try { ClickMenu(f, text); }
         catch (InvalidOperationException) { ClickMenu(f, "Layout"); ClickMenu(f, text); }
     }
 
     static int Leaves(JsonNode n) => n["Split"] == null ? 1 : Leaves(n["First"]!) + Leaves(n["Second"]!);
-
-    static void Leader(Desk d, int vk)
-    {
-        Desk.Call(d.Manager, "OnHotkey", HotkeySettings.LeaderId);
-        var m = Message.Create(d.Form().Handle, 0x0100, (IntPtr)vk, IntPtr.Zero);
-        Assert.True(d.Manager.PreFilterMessage(ref m));
-        Desk.Pump(200);
-    }
 
     [Fact]
     public void Dragging_inward_from_a_corner_splits_the_box_and_saves_it()
@@ -102,11 +52,11 @@ public class LayoutJobsTests
         using var desk = new Desk(Big);
         var f = desk.Form();
         var b = Slots(f)[0].Bounds;
-        Mouse(f, "OnMouseDown", b.Right - 3, b.Bottom - 3);
-        Mouse(f, "OnMouseMove", b.Right - 300, b.Bottom - 10);
+        Mouse(f, "OnMouseDown", new(b.Right - 3, b.Bottom - 3));
+        Mouse(f, "OnMouseMove", new(b.Right - 300, b.Bottom - 10));
         var msg = Message.Create(f.Handle, 0x0100, (IntPtr)Keys.Escape, IntPtr.Zero);
         Assert.True((bool)Desk.Call(f, "ProcessCmdKey", msg, Keys.Escape)!);
-        Mouse(f, "OnMouseUp", b.Right - 300, b.Bottom - 10);
+        Mouse(f, "OnMouseUp", new(b.Right - 300, b.Bottom - 10));
 
         Assert.Single(Slots(f));
         Assert.Null((string?)Saved(desk)["Split"]);
@@ -126,7 +76,7 @@ public class LayoutJobsTests
         Assert.True(Slots(f)[0].Bounds.Width < Slots(f)[1].Bounds.Width);
 
         gapX = (s[0].Bounds.Right + s[1].Bounds.Left) / 2;
-        Mouse(f, "OnMouseDoubleClick", gapX, y, clicks: 2);
+        Mouse(f, "OnMouseDoubleClick", new(gapX, y), clicks: 2);
         Assert.Equal(0.5, (double)Saved(desk)["Ratio"]!);
     }
 
@@ -136,7 +86,7 @@ public class LayoutJobsTests
         using var desk = new Desk(TwoBoxes());
         var f = desk.Form();
         var s = Slots(f);
-        Mouse(f, "OnMouseUp", s[1].Bounds.X + 100, s[1].Bounds.Y + 200, MouseButtons.Right);
+        Mouse(f, "OnMouseUp", new(s[1].Bounds.X + 100, s[1].Bounds.Y + 200), MouseButtons.Right);
         Desk.Pump(200);
         ClickMenu(f, "All");
         var saved = Saved(desk)["Second"]!;
@@ -145,10 +95,10 @@ public class LayoutJobsTests
 
         int gapX = (s[0].Bounds.Right + s[1].Bounds.Left) / 2, y = s[0].Bounds.Top + 200;
         Drag(f, new Point(gapX, y), new Point(gapX - 200, y));
-        Mouse(f, "OnMouseDoubleClick", gapX, y, clicks: 2);
+        Mouse(f, "OnMouseDoubleClick", new(gapX, y), clicks: 2);
         Assert.Equal(0.5, (double)Saved(desk)["Ratio"]!);
 
-        Mouse(f, "OnMouseUp", s[1].Bounds.X + 100, s[1].Bounds.Y + 200, MouseButtons.Right);
+        Mouse(f, "OnMouseUp", new(s[1].Bounds.X + 100, s[1].Bounds.Y + 200), MouseButtons.Right);
         Desk.Pump(200);
         ClickMenu(f, "Off");
         Drag(f, new Point(gapX, y), new Point(gapX - 200, y));
@@ -166,9 +116,7 @@ public class LayoutJobsTests
         Assert.Equal(3, Slots(f).Count);
 
         var x = Slots(f)[2].CloseBtn;
-        Mouse(f, "OnMouseDown", x.X + x.Width / 2, x.Y + x.Height / 2);
-        Mouse(f, "OnMouseUp", x.X + x.Width / 2, x.Y + x.Height / 2);
-        Desk.Pump();
+        Click(f, Mid(x));
         Assert.Equal(2, Slots(f).Count);
 
         var b = Slots(f)[1].Bounds;
@@ -179,7 +127,7 @@ public class LayoutJobsTests
         Desk.Call(f, "HotkeyAddBox");
         Desk.Pump();
         b = Slots(f)[1].Bounds;
-        Mouse(f, "OnMouseUp", b.X + 100, b.Y + 200, MouseButtons.Right);
+        Mouse(f, "OnMouseUp", new(b.X + 100, b.Y + 200), MouseButtons.Right);
         Desk.Pump(200);
         ClickMenu(f, "Remove box");
         Assert.Single(Slots(f));
@@ -227,9 +175,7 @@ public class LayoutJobsTests
         using var desk = new Desk(Big, null, "Notes\tNotepad\t4242\t100,100,700,500");
         var f = desk.Form();
         var b = Slots(f)[0].Bounds;
-        Mouse(f, "OnMouseDown", b.X + 300, b.Y + 300);
-        Mouse(f, "OnMouseUp", b.X + 300, b.Y + 300);
-        Desk.Pump(300);
+        Click(f, new(b.X + 300, b.Y + 300));
 
         ClickMenu(f, "Notes");
         Desk.Pump(500);
@@ -244,7 +190,6 @@ public class LayoutJobsTests
         Desk.Call(f, "ShowPicker", 0, null);
         Desk.Pump(300);
         ClickMenu(f, "Notes");
-        Desk.Pump(300);
     }
 
     [Fact]
@@ -255,7 +200,7 @@ public class LayoutJobsTests
         DockNotesInFirstBox(f);
         var h = Slots(f)[0].Header;
         var free = new Point(h.X + h.Width / 2, h.Y + h.Height / 2);
-        Mouse(f, "OnMouseDoubleClick", free.X, free.Y, clicks: 2);
+        Mouse(f, "OnMouseDoubleClick", new(free.X, free.Y), clicks: 2);
         Assert.Equal(0, Desk.Get<int>(f, "_zoomSlot"));
         Assert.True(Slots(f)[0].Bounds.Width > f.ClientSize.Width * 0.9);
 
@@ -300,11 +245,11 @@ public class LayoutJobsTests
         using var desk = new Desk(Big);
         var f = desk.Form();
         var b = Slots(f)[0].Bounds;
-        Mouse(f, "OnMouseUp", b.X + 100, b.Y + 200, MouseButtons.Right);
+        Mouse(f, "OnMouseUp", new(b.X + 100, b.Y + 200), MouseButtons.Right);
         Desk.Pump(200);
         ClickMenu(f, "Split left / right");
         b = Slots(f)[0].Bounds;
-        Mouse(f, "OnMouseUp", b.X + 100, b.Y + 200, MouseButtons.Right);
+        Mouse(f, "OnMouseUp", new(b.X + 100, b.Y + 200), MouseButtons.Right);
         Desk.Pump(200);
         ClickMenu(f, "Split top / bottom");
 

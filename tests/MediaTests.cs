@@ -23,48 +23,20 @@ public class MediaTests
 
     static string Spotify() => File.ReadAllLines(SessionsFile).First(l => l.Contains("spotify.exe"));
 
-    static void Until(Func<bool> done, string what)
-    {
-        var end = DateTime.UtcNow.AddSeconds(8);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
-            Desk.Pump(50);
-        }
-    }
-
     /// <summary>A desk with two players whose strip is open, on the Spotify session.</summary>
     static Desk OpenStrip()
     {
         TwoPlayers();
         var desk = new Desk(Wide);
-        Until(() => MediaHub.Instance.Selected is { Title: "Bohemian Rhapsody", Playing: true }
-                    && MediaHub.Instance.Sessions.Count == 2, "the sessions");
+        WaitFor(() => MediaHub.Instance.Selected is { Title: "Bohemian Rhapsody", Playing: true }
+                    && MediaHub.Instance.Sessions.Count == 2);
         var icon = (Rectangle)Desk.Call(desk.Form(), "MediaIconRect")!;
         Assert.False(icon.IsEmpty);
-        Click(desk.Form(), Center(icon));
+        Click(desk.Form(), Mid(icon));
         return desk;
     }
 
     static MediaStripLayout Strip(BentoForm f) => (MediaStripLayout)Desk.Call(f, "MediaStrip")!;
-    static Point Center(Rectangle r) => new(r.X + r.Width / 2, r.Y + r.Height / 2);
-
-    /// <summary>The Leader, then a key typed into the window, as WorkspaceManager's message filter
-    /// takes them.</summary>
-    static void Chord(Desk desk, int vk)
-    {
-        Desk.Call(desk.Manager, "ArmChord");
-        var m = Message.Create(desk.Form().Handle, 0x100, (IntPtr)vk, IntPtr.Zero);
-        Assert.True((bool)Desk.Call(desk.Manager, "PreFilterMessage", m)!);
-        Desk.Pump(150);
-    }
-
-    static void Click(BentoForm f, Point p, MouseButtons b = MouseButtons.Left)
-    {
-        Desk.Call(f, "OnMouseDown", new MouseEventArgs(b, 1, p.X, p.Y, 0));
-        Desk.Call(f, "OnMouseUp", new MouseEventArgs(b, 1, p.X, p.Y, 0));
-        Desk.Pump(50);
-    }
 
     [Fact]
     public void Note_icon_opens_the_strip_on_the_playing_player()
@@ -74,7 +46,7 @@ public class MediaTests
         Assert.True(strip.HasText && strip.HasPicker);
         Assert.Equal("Queen", MediaHub.Instance.Selected!.Artist);
         // The icon again folds it.
-        Click(desk.Form(), Center((Rectangle)Desk.Call(desk.Form(), "MediaIconRect")!));
+        Click(desk.Form(), Mid((Rectangle)Desk.Call(desk.Form(), "MediaIconRect")!));
         Assert.Null(Desk.Call(desk.Form(), "MediaStrip"));
     }
 
@@ -83,13 +55,13 @@ public class MediaTests
     {
         using var desk = OpenStrip();
         var f = desk.Form();
-        Click(f, Center(Strip(f).Play));
+        Click(f, Mid(Strip(f).Play));
         Assert.Contains("| paused |", Spotify());
-        Until(() => MediaHub.Instance.Selected is { Playing: false }, "the pause");
-        Click(f, Center(Strip(f).Next));
+        WaitFor(() => MediaHub.Instance.Selected is { Playing: false });
+        Click(f, Mid(Strip(f).Next));
         Assert.Contains("Under Pressure", Spotify());
-        Until(() => MediaHub.Instance.Selected?.Title == "Under Pressure", "the next track");
-        Click(f, Center(Strip(f).Prev));
+        WaitFor(() => MediaHub.Instance.Selected?.Title == "Under Pressure");
+        Click(f, Mid(Strip(f).Prev));
         Assert.Contains("Bohemian Rhapsody", Spotify());
     }
 
@@ -100,14 +72,11 @@ public class MediaTests
         var f = desk.Form();
         var bar = Strip(f).Progress;
         int y = bar.Y + bar.Height / 2;
-        Desk.Call(f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, bar.X + 2, y, 0));
-        Desk.Call(f, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, bar.X + bar.Width / 2, y, 0));
-        Desk.Call(f, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, bar.X + bar.Width / 2, y, 0));
-        Desk.Pump(50);
+        Drag(f, new Point(bar.X + 2, y), new Point(bar.X + bar.Width / 2, y));
         // Half of 3:30, give or take a pixel of the bar.
         var pos = TimeSpan.Parse("0:" + Spotify().Split('|')[2].Trim().Split('.')[0]);
         Assert.InRange(pos.TotalSeconds, 100, 110);
-        Until(() => MediaRules.LivePosition(MediaHub.Instance.Selected!, DateTime.UtcNow).TotalSeconds is > 100 and < 115, "the seek");
+        WaitFor(() => MediaRules.LivePosition(MediaHub.Instance.Selected!, DateTime.UtcNow).TotalSeconds is > 100 and < 115);
     }
 
     [Fact]
@@ -115,14 +84,14 @@ public class MediaTests
     {
         using var desk = OpenStrip();
         var f = desk.Form();
-        Click(f, Center((Rectangle)Desk.Call(f, "MediaIconRect")!), MouseButtons.Right);
+        Click(f, Mid((Rectangle)Desk.Call(f, "MediaIconRect")!), MouseButtons.Right);
         var menu = Desk.Get<GlassMenu>(f, "_menu");
         var rows = ((System.Collections.IEnumerable)Desk.Get<object>(menu, "_laid")).Cast<object>()
             .Select(l => (MenuRow)l.GetType().GetProperty("Row")!.GetValue(l)!).ToList();
         rows.Single(r => r.Text == "Google Chrome (paused)").Click!();
         Assert.Equal("Lecture 3", MediaHub.Instance.Selected!.Title);
         // The strip's play button now plays the picked one.
-        Click(f, Center(Strip(f).Play));
+        Click(f, Mid(Strip(f).Play));
         Assert.Contains("*chrome | playing", File.ReadAllText(SessionsFile));
     }
 
@@ -131,14 +100,14 @@ public class MediaTests
     {
         TwoPlayers();
         using var desk = new Desk(Wide);
-        Until(() => MediaHub.Instance.Selected is { Playing: true }, "the sessions");
-        Chord(desk, 'P');
+        WaitFor(() => MediaHub.Instance.Selected is { Playing: true });
+        Leader(desk, 'P');
         Assert.Contains("| paused |", Spotify());
-        Until(() => MediaHub.Instance.Selected is { Playing: false }, "the pause");
-        Chord(desk, Vk.OemPeriod);
+        WaitFor(() => MediaHub.Instance.Selected is { Playing: false });
+        Leader(desk, Vk.OemPeriod);
         Assert.Contains("Under Pressure", Spotify());
-        Until(() => MediaHub.Instance.Selected?.Title == "Under Pressure", "the next track");
-        Chord(desk, Vk.Oemcomma);
+        WaitFor(() => MediaHub.Instance.Selected?.Title == "Under Pressure");
+        Leader(desk, Vk.Oemcomma);
         Assert.Contains("Bohemian Rhapsody", Spotify());
     }
 
@@ -148,13 +117,13 @@ public class MediaTests
         TwoPlayers();
         using var desk = new Desk(Wide);
         var f = desk.Form();
-        Until(() => MediaHub.Instance.Selected is { Playing: true }, "the sessions");
-        var rows = (List<MenuRow>)Desk.Call(f, "BuildTitleMenu")!;
+        WaitFor(() => MediaHub.Instance.Selected is { Playing: true });
+        var rows = TitleMenu(f);
         rows.Single(r => r.Text == "Show media controls in top bar").Click!();
         rows.Single(r => r.Text == "Media hotkeys").Click!();
         Assert.True(((Rectangle)Desk.Call(f, "MediaIconRect")!).IsEmpty);
         Assert.Contains("\"ShowMediaControls\": false", desk.SettingsText);
-        Chord(desk, 'P');
+        Leader(desk, 'P');
         Assert.Contains("| playing |", Spotify());
     }
 }

@@ -14,12 +14,8 @@ public class MenuJobsTests : IDisposable
         Desk.Pump();
     }
 
-    static List<MenuRow> Menu(BentoForm f) => (List<MenuRow>)Desk.Call(f, "BuildTitleMenu")!;
-    static MenuRow Row(BentoForm f, string text) => Menu(f).First(r => r.Text == text);
-    static MenuRow HotkeyRow(BentoForm f, string id) => Menu(f).First(r => r.Keycap != null && r.Text == HotkeyAction.NameOf(id));
+    static MenuRow HotkeyRow(BentoForm f, string id) => TitleMenu(f).First(r => r.Keycap != null && r.Text == HotkeyAction.NameOf(id));
     static string? Url(Slot s) => s.ActiveTab!.Web?.Url ?? s.ActiveTab.SavedUrl;
-    static Chip Chip(BentoForm f, string row, string chip) =>
-        Menu(f).Where(r => r.Text == row && r.Chips != null).SelectMany(r => r.Chips!).First(c => c.Text == chip);
 
     static JsonElement Saved(Desk desk) => JsonDocument.Parse(desk.SettingsText).RootElement;
 
@@ -36,30 +32,14 @@ public class MenuJobsTests : IDisposable
         t.Start();
     }
 
-    /// <summary>Answers the next URL prompt with text.</summary>
-    static void AnswerPrompt(string text) => WhenOpen<Form>(f =>
-    {
-        f.Controls.OfType<TextBox>().Single().Text = text;
-        ((Button)f.AcceptButton!).PerformClick();
-    }, f => f.AcceptButton != null && f.Controls.OfType<TextBox>().Any());
-
     static void Key(object target, Keys keys) =>
         Desk.Call(target, "ProcessCmdKey", Message.Create(IntPtr.Zero, 0x100, (IntPtr)(int)(keys & Keys.KeyCode), IntPtr.Zero), keys);
-
-    /// <summary>The Leader as its registered hotkey reports it, then a key typed into BentoBox.</summary>
-    static void LeaderThen(Desk desk, int vk)
-    {
-        Desk.Get<Action<string>>(desk.Manager.Hotkeys, "_pressed")(HotkeySettings.LeaderId);
-        var m = Message.Create(IntPtr.Zero, 0x100, (IntPtr)vk, IntPtr.Zero);
-        Assert.True(desk.Manager.PreFilterMessage(ref m));
-        Desk.Pump(300);
-    }
 
     [Fact]
     public void Title_menu_has_every_group_and_reset_box_sizes_waits_for_a_second_box()
     {
         using var desk = new Desk();
-        var rows = Menu(desk.Form());
+        var rows = TitleMenu(desk.Form());
         Assert.Equal(["layout", "look", "integrations", "hotkeys", "extensions", "advanced"],
             rows.Where(r => r.Kind == RowKind.Section).Select(r => r.Key));
         Assert.False(rows.First(r => r.Text == "Reset box sizes").Enabled);
@@ -70,8 +50,8 @@ public class MenuJobsTests : IDisposable
     {
         using var desk = new Desk();
         var f = desk.Form();
-        Chip(f, "", "Boxes").Click!();
-        Chip(f, "Tint", "Orange").Click!();
+        ClickChip(f, "", "Boxes");
+        ClickChip(f, "Tint", "Orange");
         Assert.Equal("#FF7A14", Saved(desk).GetProperty("Theme").GetProperty("Slots").GetProperty("ColorHex").GetString());
         var opacity = Row(f, "Opacity");
         opacity.Slide!(20);
@@ -86,7 +66,7 @@ public class MenuJobsTests : IDisposable
         var s = Saved(desk);
         Assert.Equal((false, false, false, 24), (s.GetProperty("RoundedCorners").GetBoolean(), s.GetProperty("FocusHighlight").GetBoolean(),
             s.GetProperty("ShowWelcomeGuide").GetBoolean(), s.GetProperty("GapPx").GetInt32()));
-        Chip(f, "", "Reset").Click!();
+        ClickChip(f, "", "Reset");
         Assert.Equal(ThemeSettings.Default().Slots.ColorHex, Saved(desk).GetProperty("Theme").GetProperty("Slots").GetProperty("ColorHex").GetString());
     }
 
@@ -135,12 +115,12 @@ public class MenuJobsTests : IDisposable
         var (one, two) = (desk.Form(0), desk.Form(1));
         typeof(BentoForm).GetField("_activeBoxIndex", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(two, 0);
 
-        LeaderThen(desk, Vk.Space);
+        Leader(desk, Vk.Space);
         var pop = Application.OpenForms.OfType<SearchPopup>().Single(p => p.Visible);
         Desk.Get<TextBox>(pop, "_box").Text = "kittens";
         Key(pop, Keys.Enter);
         Desk.Pump(300);
-        Assert.Equal("https://duckduckgo.com/?q=kittens", Url(Desk.Get<List<Slot>>(one, "_slots")[0]));
+        Assert.Equal("https://duckduckgo.com/?q=kittens", Url(Slots(one)[0]));
 
         Desk.Call(one, "ShowQuickSearch");
         pop = Application.OpenForms.OfType<SearchPopup>().Single(p => p.Visible);
@@ -162,15 +142,15 @@ public class MenuJobsTests : IDisposable
         {
             Desk.SetWindows($"Google - Chrome\tChrome_WidgetWin_1\t{chrome.Id}\t200,200,1000,800\thwnd=0x20000010\tchild=Chrome_RenderWidgetHostHWND:8,90,8,8");
             var f = desk.Form();
-            var slots = Desk.Get<List<Slot>>(f, "_slots");
+            var slots = Slots(f);
             Assert.True((bool)Desk.Call(f, "DockWindow", (IntPtr)0x20000010, 0, true, -1)!);
             Desk.Pump(600);
             Assert.NotNull(slots[0].ActiveTab!.Docked);
 
             Desk.Call(f, "ClearAllTabs");
-            Chip(f, "Docked browser tab", "Web tab").Click!();
+            ClickChip(f, "Docked browser tab", "Web tab");
             Assert.Equal("convert", Saved(desk).GetProperty("BrowserDock").GetString());
-            AnswerPrompt("example.com");
+            Answer("example.com");
             Assert.True((bool)Desk.Call(f, "DockWindow", (IntPtr)0x20000010, 0, true, -1)!);
             Desk.Pump(3000);
             Assert.Equal("https://example.com/", Url(slots[0]));

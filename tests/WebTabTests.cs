@@ -4,15 +4,7 @@ namespace BentoBox.Tests;
 /// the BentoForm the workspace creates (pages come from the WebView2 stand-in).</summary>
 public class WebTabTests
 {
-    static List<Slot> Slots(BentoForm f) => Desk.Get<List<Slot>>(f, "_slots");
     static Settings S(BentoForm f) => Desk.Get<Settings>(f, "_settings");
-
-    static void WaitFor(Func<bool> done, int ms = 3000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!done() && DateTime.UtcNow < end) Desk.Pump(20);
-        Assert.True(done(), "timed out");
-    }
 
     static string Page(Desk desk, string name, string html)
     {
@@ -21,29 +13,12 @@ public class WebTabTests
         return new Uri(path).AbsoluteUri;
     }
 
-    /// <summary>Answers the next modal prompt (the URL dialog) with text, as a user typing it and pressing Open.</summary>
-    static void Answer(string text)
-    {
-        var t = new System.Windows.Forms.Timer { Interval = 30 };
-        t.Tick += (_, _) =>
-        {
-            var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x is not BentoForm && x.Modal);
-            if (dlg == null) return;
-            t.Dispose();
-            dlg.Controls.OfType<TextBox>().Single().Text = text;
-            dlg.DialogResult = DialogResult.OK;
-        };
-        t.Start();
-    }
-
     static BoxTab NewWeb(BentoForm f, string url, int slot = 0)
     {
         var tab = (BoxTab)Desk.Call(f, "CreateWebSlot", slot, url, false, 1.0, -1, true, true)!;
         WaitFor(() => tab.Web!.Ready && tab.Web.Url == url && tab.Web.Title.Length > 0);
         return tab;
     }
-
-    static MenuRow Row(BentoForm f, string text) => ((List<MenuRow>)Desk.Call(f, "BuildTitleMenu")!).First(r => r.Text == text);
 
     [Fact]
     public void Web_page_row_opens_a_page_or_a_search_and_refuses_an_empty_entry()
@@ -136,7 +111,7 @@ public class WebTabTests
         Assert.Equal("https://example.com/one", tabs[1].Web!.Url);
         Assert.Same(opener, tabs[1].Opener);
 
-        Row(f, "Web popups").Chips!.Single(c => c.Text == "Same box").Click!();
+        ClickChip(f, "Web popups", "Same box");
         Assert.Contains("\"WebPopups\": \"same\"", desk.SettingsText);
         Desk.Call(core, "Follow", "https://example.com/two", true);
         WaitFor(() => opener.Web.Url == "https://example.com/two");
@@ -175,10 +150,10 @@ public class WebTabTests
         Assert.Contains("example.com", S(f).SmartLoadingOff);
         Assert.Contains("example.com", desk.SettingsText);
 
-        Row(f, "example.com").Chips!.Single(c => c.Text == "Remove").Click!();   // the list's "Remove"
+        ClickChip(f, "example.com", "Remove");   // the list's "Remove"
         Assert.DoesNotContain("example.com", desk.SettingsText);
 
-        Row(f, "Docked browser tab").Chips!.Single(c => c.Text == "App window").Click!();
+        ClickChip(f, "Docked browser tab", "App window");
         Assert.Contains("\"BrowserDock\": \"app\"", desk.SettingsText);
     }
 
@@ -192,15 +167,15 @@ public class WebTabTests
         var f = desk.Form(0);
         NewWeb(f, "https://example.com/");                   // extensions load with the web boxes
 
-        Row(f, "Test Ext").Chips!.Single(c => c.Text == "Off").Click!();
+        ClickChip(f, "Test Ext", "Off");
         Assert.Contains("\"Enabled\": true", desk.SettingsText);
         WaitFor(() => BrowserExtensions.StatusOf(dir) == "Loaded");
 
-        Row(f, "Test Ext").Chips!.Single(c => c.Text == "On").Click!();
+        ClickChip(f, "Test Ext", "On");
         Assert.Contains("\"Enabled\": false", desk.SettingsText);
         WaitFor(() => BrowserExtensions.StatusOf(dir) == "Off");
 
-        Row(f, "Test Ext").Chips!.Single(c => c.Text == "Remove").Click!();
+        ClickChip(f, "Test Ext", "Remove");
         Assert.DoesNotContain("Test Ext", desk.SettingsText);
         Directory.Delete(dir, true);
     }

@@ -17,13 +17,8 @@ public class WindowStateTests
     static nint NotesHwnd => (nint)Convert.ToInt64(Notes.Split('\t').Single(f => f.StartsWith("hwnd=")).Substring(7), 16);
     static long NotesExStyle => Convert.ToInt64(Notes.Split('\t').Single(f => f.StartsWith("exstyle=")).Substring(10), 16);
 
-    static List<MenuRow> TitleMenu(BentoForm f) => (List<MenuRow>)Desk.Call(f, "BuildTitleMenu")!;
-    static void ClickRow(BentoForm f, string text) { TitleMenu(f).First(r => r.Text == text).Click!(); Desk.Pump(); }
-    static void Mouse(BentoForm f, string what, Point p, MouseButtons b = MouseButtons.Left, int clicks = 1) =>
-        Desk.Call(f, what, new MouseEventArgs(b, clicks, p.X, p.Y, 0));
     // The free middle of the top bar, off the title, the buttons and every box.
     static void DoubleClickTopBar(BentoForm f) => Mouse(f, "OnMouseDoubleClick", new Point(f.ClientSize.Width / 2, 10), MouseButtons.Left, 2);
-    static void WaitFor(Func<bool> ok) { for (int i = 0; i < 60 && !ok(); i++) Desk.Pump(50); }
     // The monitor's work area as the program asks the desktop for it.
     static Rectangle Work(BentoForm f)
     {
@@ -208,7 +203,7 @@ public class WindowStateTests
         Assert.True(Desk.Get<bool>(f, "_snipSwap"));
         Desk.Call(f, "EndSnipSwap", "test", false);
 
-        TitleMenu(f).First(r => r.Text == "Auto screenshot swap").Click!();
+        ClickRow(f, "Auto screenshot swap");
         Assert.False(Saved(desk).GetProperty("SnipSwap").GetBoolean());
         HookKey(0x2C);
         Assert.False(Desk.Get<bool>(f, "_snipSwap"));

@@ -23,11 +23,6 @@ public class WorkspaceTests
         Assert.True(desk.Form(1).Visible);
     }
 
-    // The title menu's rows and chips, as BuildTitleMenu gives them to the glass menu.
-    static List<MenuRow> TitleMenu(BentoForm f) => (List<MenuRow>)Desk.Call(f, "BuildTitleMenu")!;
-    static void ClickChip(BentoForm f, string text) => TitleMenu(f).SelectMany(r => r.Chips ?? []).First(c => c.Text == text).Click!();
-    static void ClickRow(BentoForm f, string text) => TitleMenu(f).First(r => r.Text == text).Click!();
-
     // The tray menu's rows, rebuilt as on opening.
     static void ClickTray(WorkspaceManager m, string text)
     {
@@ -47,7 +42,7 @@ public class WorkspaceTests
         string saved;
         using (var desk = new Desk())
         {
-            ClickChip(desk.Form(0), "New BentoBox");
+            ClickChip(desk.Form(0), "", "New BentoBox");
             ClickTray(desk.Manager, "New BentoBox");
             Assert.Equal(3, WorkspaceManager.Forms.Count);
             Assert.Equal(["BentoBox", "BentoBox 2", "BentoBox 3"], SavedNames(desk));
