@@ -36,6 +36,20 @@ public class IntegrationsTests
         Assert.Contains(Card(f, "Google Drive").Chips!, c => c.Text == "Favorited ★");
     }
 
+    [Fact]
+    public void A_video_sites_card_offers_the_browser_and_turns_smart_loading_off_for_its_host()
+    {
+        using var desk = new Desk();
+        var f = desk.Form(0);
+        OpenCard(f, "netflix");
+        Assert.Contains(Card(f, "Netflix").Chips!, c => c.Text == "Open in browser");
+        Assert.EndsWith("protected video (PlayReady)", Card(f, "Netflix").Sub);
+
+        ClickChip(f, "Netflix", "Disable smart loading for this site");
+        Assert.Contains("\"netflix.com\"", desk.SettingsText);
+        Assert.Contains(Card(f, "Netflix").Chips!, c => c.Text == "Smart loading off ✓");
+    }
+
     /// <summary>Picks <paramref name="dir"/> in the next folder dialog and presses OK, as a user would.</summary>
     static void PickFolder(string dir)
     {
