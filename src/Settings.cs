@@ -546,9 +546,7 @@ sealed class Settings
         catch (Exception ex) { Log.Error(ex); }
         // This is reached on a missing file or any read or parse error. Nothing is written here,
         // so an unreadable file stays on disk until the next Save replaces it.
-        Settings fresh = new();
-        fresh.EnsureWorkstations();
-        return fresh;
+        return CreateDefault();
     }
     /// <summary>
     /// This ignores case, surrounding spaces and a leading '#'; a null a counts as empty.

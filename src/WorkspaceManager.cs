@@ -421,6 +421,8 @@ internal sealed class WorkspaceManager : ApplicationContext, IMessageFilter
     {
         if (Hotkeys.Pressed(ref m)) return true;
         if (m.Msg != WM_KEYDOWN && m.Msg != WM_SYSKEYDOWN) return false;
+        // Keys typed into the hotkey recorder are its to record, the Leader too.
+        if (Control.FromHandle(m.HWnd)?.FindForm() is HotkeyRecorder) return false;
         var hk = _settings.Hotkeys;
         if (!hk.Enabled) return false;
         int vk = (int)m.WParam & 0xFF;

@@ -63,6 +63,9 @@ public class CoreRulesTests : IDisposable
         second.Layout = new LayoutState { BoxId = 1, Tabs = [new TabState { Url = "https://x.example", Zoom = 1.25 }, TabState.App(@"C:\apps\n.exe", "-a", "Notes")] };
         s.GapPx = 7;
         s.SmartLoadingOff = ["example.com"];
+        // A first start's own choices, not an old install's to move to the staged defaults.
+        s.WebPopups = "auto";
+        s.CurvedInnerOverlay = false;
         s.Save();
 
         var back = Settings.Load();
@@ -75,6 +78,8 @@ public class CoreRulesTests : IDisposable
         Assert.Equal("-a", tabs[1].Args);
         Assert.Equal(7, back.GapPx);
         Assert.Contains("example.com", back.SmartLoadingOff);
+        Assert.Equal("auto", back.WebPopups);
+        Assert.False(back.CurvedInnerOverlay);
     }
 
     [Fact]

@@ -85,15 +85,20 @@ public class MenuJobsTests : IDisposable
         var b = Saved(desk).GetProperty("Hotkeys").GetProperty("Bindings").GetProperty(HotkeyAction.ResetBoxSizes);
         Assert.Equal((2, 75), (b.GetProperty("Modifiers").GetInt32(), b.GetProperty("Key").GetInt32()));
 
-        // The Leader's own combo is refused: Save stays off and the note says why.
-        string? note = null; bool canSave = true;
+        // Keys typed into the recorder are its own, even with the Leader's chord armed; the
+        // Leader's own combo is refused: Save stays off and the note says why.
+        string? note = null; bool canSave = true, taken = true;
         WhenOpen<HotkeyRecorder>(r =>
         {
+            Desk.Call(desk.Manager, "OnHotkey", HotkeySettings.LeaderId);
+            var z = Message.Create(r.Handle, 0x100, (IntPtr)Vk.Letter('Z'), IntPtr.Zero);
+            taken = desk.Manager.PreFilterMessage(ref z);
             Key(r, Keys.Alt | Keys.Shift | Keys.B);
             (note, canSave) = (Desk.Get<Label>(r, "_note").Text, Desk.Get<Button>(r, "_save").Enabled);
             r.Close();
         });
         HotkeyRow(f, HotkeyAction.ZoomBox).Click!();
+        Assert.False(taken);
         Assert.False(canSave);
         Assert.StartsWith("That's the Leader key", note);
 
