@@ -384,6 +384,12 @@ static Display *x(void)
  * first asks about the screen. */
 __attribute__((constructor)) static void at_load(void) { LOCK; x(); UNLOCK; }
 
+/* Mono's Screen takes the monitors from Xinerama when it is active (as Xvfb's always is), with each
+ * monitor's whole rect as its work area, and reads _NET_WORKAREA above only when it is not. This
+ * library's soname is libXinerama.so.1 (build.sh), so Mono's DllImport("libXinerama"), mapped to
+ * that name, finds it already loaded: Xinerama is off, and Screen.WorkingArea is the work area. */
+API BOOL XineramaIsActive(Display *d) { (void)d; return 0; }
+
 /* Brackets Xlib calls that may fail on a bad window id, so an error is noted, not fatal. */
 static void x_begin(void) { x_error = 0; prev_handler = XSetErrorHandler(on_x_error); }
 static int x_end(void) { XSync(dpy, False); XSetErrorHandler(prev_handler); return x_error == 0; }
