@@ -14,7 +14,8 @@
  * state=normal|minimized|maximized with ",hidden" when not visible, style=0x.. and
  * exstyle=0x.. (GWL_STYLE/GWL_EXSTYLE), normal=l,t,r,b (the restore rect), region=l,t,r,b
  * (the bounds of a window region set with SetWindowRgn), affinity=N, child=CLASS:l,t,r,b (one
- * visible child window of that class, its edges that far inside the window's, handle hwnd+1).
+ * visible child window of that class, its edges that far inside the window's, handle hwnd+1),
+ * min=W,H (the smallest size SetWindowPos gives it, as a real window refuses to shrink further).
  * Lines are in Z-order, topmost first.
  *
  * Every change (SetWindowPos, ShowWindow, SetWindowLong, SetWindowPlacement, SetWindowRgn,
@@ -445,6 +446,7 @@ typedef struct {
     uint32_t affinity;
     char child[257];         /* class of the one child window, "" for none */
     RECT child_in;           /* its edges' distances inside the window rect */
+    SIZE min;                /* the smallest size it takes, 0 for none */
 } Win;
 
 static Win *wins;
@@ -496,6 +498,7 @@ static void write_table(void)
         if (w->has_rgn) fprintf(f, "\tregion=%d,%d,%d,%d", w->rgn.left, w->rgn.top, w->rgn.right, w->rgn.bottom);
         if (w->affinity) fprintf(f, "\taffinity=%u", w->affinity);
         if (w->child[0]) fprintf(f, "\tchild=%s:%d,%d,%d,%d", w->child, w->child_in.left, w->child_in.top, w->child_in.right, w->child_in.bottom);
+        if (w->min.cx || w->min.cy) fprintf(f, "\tmin=%d,%d", w->min.cx, w->min.cy);
         fputc('\n', f);
     }
     fclose(f);
@@ -549,6 +552,7 @@ static void load_table(void)
             else if (!strcmp(field[i], "region")) w->has_rgn = parse_rect(v, &w->rgn);
             else if (!strcmp(field[i], "affinity")) w->affinity = (uint32_t)strtoul(v, NULL, 0);
             else if (!strcmp(field[i], "state")) state = v;
+            else if (!strcmp(field[i], "min")) sscanf(v, "%d,%d", &w->min.cx, &w->min.cy);
             else if (!strcmp(field[i], "child") && strchr(v, ':') && parse_rect(strchr(v, ':') + 1, &w->child_in))
                 snprintf(w->child, sizeof w->child, "%.*s", (int)(strchr(v, ':') - v), v);
         }
@@ -838,7 +842,7 @@ API BOOL SetWindowPos(HWND h, HWND after, int x0, int y0, int cx, int cy, uint32
     if (w && !w->own) {
         RECT r = w->rect;
         if (!(flags & SWP_NOMOVE)) { r.right += x0 - r.left; r.bottom += y0 - r.top; r.left = x0; r.top = y0; }
-        if (!(flags & SWP_NOSIZE)) { r.right = r.left + cx; r.bottom = r.top + cy; }
+        if (!(flags & SWP_NOSIZE)) { r.right = r.left + (cx > w->min.cx ? cx : w->min.cx); r.bottom = r.top + (cy > w->min.cy ? cy : w->min.cy); }
         w->rect = r;
         if (!(w->style & (WS_MINIMIZE | WS_MAXIMIZE))) w->normal = r;
         if (flags & SWP_SHOWWINDOW) w->style |= WS_VISIBLE;
