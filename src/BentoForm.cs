@@ -314,6 +314,7 @@ internal sealed partial class BentoForm : Form
         }
         if (_rolledUp) { RenderLayered(); return; }  // rolled up: moves/resizes off-screen
         DoLayout();
+        PlaceWebViews();   // the pages follow their boxes to the new size (a maximize can land after OnShown)
         RenderLayered();
         QueueCapture();
         // During a live resize the refit is batched through the live timer instead of running on
