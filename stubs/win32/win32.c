@@ -26,7 +26,8 @@
  * Listed windows get handles 0x20000000 + 16*n, above any X resource id (29 bits), so they never
  * clash with the program's own windows: under Mono a Form's Handle is its X11 client window.
  * Those own windows get plain success, except what X can answer (rect, visibility, existence)
- * and UpdateLayeredWindow, which puts the selected DIB's pixels into the X window; SetWindowPos moves
+ * and UpdateLayeredWindow, which places and sizes the X window as it is given and puts the selected
+ * DIB's pixels into it (a Form's window rect is its top-level X window's); SetWindowPos moves
  * and sizes their top-level X window, SetForegroundWindow raises it (there is no window manager) and
  * ShowWindow(SW_SHOWNORMAL or SW_RESTORE) maps it, which brings a minimized one back.
  * A small thread does the window manager's part of maximizing and minimizing them (see wm_loop).
@@ -453,6 +454,18 @@ static Window x_top(HWND h)
     return top;
 }
 
+/* The program's window h by its top-level X window, whose rect is h's window rect: the window
+   manager's part and Mono size it first, and Mono sizes the client window in it only later. */
+static Window x_frame(HWND h, RECT *r)
+{
+    if (!x_window(h, r, NULL)) return 0;
+    x_begin();
+    Window top = x_top(h);
+    x_end();
+    x_window((HWND)top, r, NULL);
+    return top;
+}
+
 /* ---------------- the window table ---------------- */
 
 typedef struct {
@@ -789,7 +802,7 @@ API BOOL GetWindowRect(HWND h, RECT *r)
     int ok = 1;
     if (w && !w->own) *r = w->rect;
     else if (child_of(h, r)) ;
-    else if (!x_window(h, r, NULL)) ok = 0;
+    else if (!x_frame(h, r)) ok = 0;
     UNLOCK;
     if (!ok) FAIL(ERROR_INVALID_WINDOW_HANDLE, 0);
     return 1;
@@ -1313,20 +1326,28 @@ API BOOL StretchBlt(HDC dst, int xd, int yd, int wd, int hd, HDC src, int xs, in
 API BOOL UpdateLayeredWindow(HWND h, HDC dst, POINT *ptDst, SIZE *size, HDC src, POINT *ptSrc,
                              uint32_t key, void *blend, uint32_t flags)
 {
-    (void)dst; (void)ptDst; (void)key; (void)blend; (void)flags;
+    (void)dst; (void)key; (void)blend; (void)flags;
     LOCK;
     Win *w = find(h);
-    RECT wr;
+    RECT wr, tr;
     if ((w && !w->own) || !x_window(h, &wr, NULL)) { UNLOCK; FAIL(w ? ERROR_ACCESS_DENIED : ERROR_INVALID_WINDOW_HANDLE, 0); }
     Obj *s = src ? obj(src, O_DC) : NULL;
     Obj *b = s ? obj(s->selected, O_BITMAP) : NULL;
     if (!src) { UNLOCK; return 1; }   /* only moving: Mono places its own windows */
     if (!b || s->selected == stock_bitmap) { UNLOCK; FAIL(ERROR_INVALID_PARAMETER, 0); }
+    Window top = x_frame(h, &tr);
     int sx = ptSrc ? ptSrc->x : 0, sy = ptSrc ? ptSrc->y : 0;
-    int cw = size ? size->cx : wr.right - wr.left, ch = size ? size->cy : wr.bottom - wr.top;
+    int cw = size ? size->cx : tr.right - tr.left, ch = size ? size->cy : tr.bottom - tr.top;
     if (sx < 0 || sy < 0 || cw <= 0 || ch <= 0 || sx + cw > b->w || sy + ch > b->h) { UNLOCK; FAIL(ERROR_INVALID_PARAMETER, 0); }
     XWindowAttributes a;
     x_begin();
+    /* As on Windows, the window takes the place and size it is given: its top-level X window, and
+       the client window in it, which Mono would size only later (a layered window has no frame). */
+    int nx = ptDst ? ptDst->x : tr.left, ny = ptDst ? ptDst->y : tr.top;
+    if (nx != tr.left || ny != tr.top || cw != tr.right - tr.left || ch != tr.bottom - tr.top)
+        XMoveResizeWindow(dpy, top, nx, ny, (unsigned)cw, (unsigned)ch);
+    if (top != (Window)h && (cw != wr.right - wr.left || ch != wr.bottom - wr.top))
+        XResizeWindow(dpy, (Window)h, (unsigned)cw, (unsigned)ch);
     XGetWindowAttributes(dpy, (Window)h, &a);
     int ok = 0;
     if (x_end() && (a.depth == 24 || a.depth == 32)) {
