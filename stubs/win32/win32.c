@@ -1333,7 +1333,7 @@ API BOOL UpdateLayeredWindow(HWND h, HDC dst, POINT *ptDst, SIZE *size, HDC src,
     if ((w && !w->own) || !x_window(h, &wr, NULL)) { UNLOCK; FAIL(w ? ERROR_ACCESS_DENIED : ERROR_INVALID_WINDOW_HANDLE, 0); }
     Obj *s = src ? obj(src, O_DC) : NULL;
     Obj *b = s ? obj(s->selected, O_BITMAP) : NULL;
-    if (!src) { UNLOCK; return 1; }   /* only moving: Mono places its own windows */
+    if (!src) { UNLOCK; return 1; }   /* only moving, which the program never asks for */
     if (!b || s->selected == stock_bitmap) { UNLOCK; FAIL(ERROR_INVALID_PARAMETER, 0); }
     Window top = x_frame(h, &tr);
     int sx = ptSrc ? ptSrc->x : 0, sy = ptSrc ? ptSrc->y : 0;
