@@ -74,11 +74,11 @@ namespace BentoBox
                 // pre-grow size nor above the current window.
                 var req = RequiredBoxSizeAtRatios();
                 // Example: pre-grow 800x600, window 1200x900, boxes need 1000x500. Width is
-                // max(800, min(1200,1000)) = 1000, height is max(600, min(900,500)) = 600, giving
+                // min(1200, max(800,1000)) = 1000, height is min(900, max(600,500)) = 600, giving
                 // 1000x600. It can never exceed the current window.
                 var shrinkTo = new Size(
-                    Math.Max(pg.Width, Math.Min(Width, req.Width)),
-                    Math.Max(pg.Height, Math.Min(Height, req.Height)));
+                    Math.Min(Width, Math.Max(pg.Width, req.Width)),
+                    Math.Min(Height, Math.Max(pg.Height, req.Height)));
                 // Bounds are set only when at least one side actually gets smaller.
                 if (shrinkTo.Width < Width || shrinkTo.Height < Height)
                 {
@@ -443,7 +443,7 @@ namespace BentoBox
             {
                 // The rectangle is taller than the measured text, so the shadow copy drawn 2px
                 // lower isn't clipped or ellipsized.
-                var rect = new RectangleF(b.X, pen, maxW, sz.Height + sz.Height * 0.5f + Sc(4));
+                var rect = new RectangleF(b.X + Sc(20), pen, maxW, sz.Height + sz.Height * 0.5f + Sc(4));
                 using var sh = new SolidBrush(Pal.TextA(light ? 8 : 32));
                 g.DrawString(text, f, sh, new RectangleF(rect.X, rect.Y + Sc(2), rect.Width, rect.Height), sf);
                 using var br = new SolidBrush(Pal.TextA(a));

@@ -617,7 +617,7 @@ internal sealed partial class BentoForm : Form
             {
                 // Clipping to the rounded square rounds the art's corners. The previous clip is
                 // restored afterwards.
-                var oldClip = g.Clip;
+                using var oldClip = g.Clip;
                 g.SetClip(square, CombineMode.Intersect);
                 var was = g.InterpolationMode;
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;

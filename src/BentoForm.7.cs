@@ -215,7 +215,7 @@ internal sealed partial class BentoForm : Form
             return rows;
         }
         var kind = KindOf(tab);
-        rows.Add(MenuRow.Caption(Short(tab.Title, VK_SNAPSHOT)));
+        rows.Add(MenuRow.Caption(Short(tab.Title, 44)));
         foreach (var id in TabMenuModel.Items(kind, s.Tabs.Count, s.Tabs.Full, _tree.CanSplit))
             switch (id)
             {

@@ -277,7 +277,7 @@ internal sealed partial class BentoForm : Form
             {
                 if (t.Docked is not null) UndockTab(s.Index, t, restorePlacement: true);
                 else if (t.Web is not null) CloseWebTab(s.Index, t, forget: false);
-                else s.Tabs.Remove(t);                       // service-pending web tab
+                else ClosePendingTab(s, t);                  // service-pending web tab: torn down
             }
         // CloseWebTab ran with forget false, so the layout is saved once here.
         SaveLayout(true);                     // forget the closed web tabs across restart

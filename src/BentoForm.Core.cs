@@ -292,7 +292,7 @@ internal sealed partial class BentoForm
     {
         if (!IsHandleCreated || IsDisposed || WindowState != FormWindowState.Normal || _rolledUp || _preGrowBounds is not { } pg) return;
         var req = RequiredBoxSizeAtRatios();
-        var to = new Size(Math.Max(pg.Width, Math.Min(Width, req.Width)), Math.Max(pg.Height, Math.Min(Height, req.Height)));
+        var to = new Size(Math.Min(Width, Math.Max(pg.Width, req.Width)), Math.Min(Height, Math.Max(pg.Height, req.Height)));
         if (to.Width < Width || to.Height < Height)
         {
             Bounds = new Rectangle(Left, Top, to.Width, to.Height);

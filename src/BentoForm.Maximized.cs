@@ -358,9 +358,10 @@ partial class BentoForm
         _settings.Save();
         int idx = s.Tabs.IndexOf(tab);
         bool wasActive = ReferenceEquals(s.ActiveTab, tab);
-        // Inserted right after the old tab, so once that tab goes the page sits where it was.
+        // Inserted right after the old tab, so once that tab goes the page sits where it was. With
+        // no web tab (a full box), the browser tab stays.
         BoxTab? newTab = CreateWebSlot(s.Index, url, false, 1.0, at: idx + 1, activate: wasActive);
-        if (tab.Docked is {} d)
+        if (newTab != null && tab.Docked is {} d)
         {
             // The handle is kept before undocking so the window can still be closed afterwards.
             nint hw = d.Hwnd;
@@ -369,7 +370,7 @@ partial class BentoForm
             try { if (Native.IsWindow(hw)) Native.PostMessage(hw, Native.WM_CLOSE, IntPtr.Zero, IntPtr.Zero); }   // was opened for the tab, so it goes too
             catch (Exception e) { Log.Error(e); }
         }
-        else if (tab.Pending != null) ClosePendingTab(s, tab);  // asleep / still loading / never came back: drop it
+        else if (newTab != null && tab.Pending != null) ClosePendingTab(s, tab);  // asleep / still loading / never came back: drop it
         if (newTab == null) ShowAlert("Smart loading is back on for this site.", 6000);
         SaveLayout(true); DoLayout(); Invalidate();
         Trail.Add("smart loading on again: " + SmartLoading.HostOf(url));

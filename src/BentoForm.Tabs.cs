@@ -177,11 +177,12 @@ partial class BentoForm
     private void SetGap(int px, bool save = true)
     {
         px = GapRules.Clamp(px);
-        // Other workspaces are refitted only when the clamped value actually moved.
+        // Other workspaces are refitted when the clamped value actually moved, and by the final
+        // saving call even when it repeats the last live value.
         bool changed = _settings.GapPx != px;
         _settings.GapPx = px;
         // live is !save: refits during a drag are live, and the final saving call is not.
-        if (changed)
+        if (changed || save)
             foreach (var f in WorkspaceManager.Forms.Where(f => !f.IsDisposed))
                 f.GapChanged(live: !save);
         // A form missing from WorkspaceManager.Forms is not reached by the loop, so it is told

@@ -179,7 +179,7 @@ internal sealed partial class BentoForm : Form
                 for (int k = 1; k < wv.Count; k++)
                     Native.SetWindowPos(wv[k], wv[k - 1], 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER);
                 if (wv.Count > 0) Native.SetWindowPos(Handle, wv[^1], 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER);
-                foreach (var h in hidden) Native.SetWindowPos(h, Handle, 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER);
+                foreach (var h in hidden) Native.SetWindowPos(h, Handle, 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER | (Native.IsHungAppWindow(h) ? Native.SWP_ASYNCWINDOWPOS : 0));
             }
             finally { _stacking = false; PlaceCornerOverlay(); }
             return;

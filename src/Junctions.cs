@@ -44,8 +44,8 @@ internal static class Junctions
                 .Select(g => g.Index).ToList();
             // The crossing pair itself is always listed, and listed first, even when the slack
             // test above left it out.
-            if (!vs.Contains(v.Index)) vs.Insert(0, v.Index);
-            if (!hs.Contains(h.Index)) hs.Insert(0, h.Index);
+            vs.Remove(v.Index); vs.Insert(0, v.Index);
+            hs.Remove(h.Index); hs.Insert(0, h.Index);
             best = new Hit(vs, hs, z);
         }
         return best;

@@ -240,10 +240,12 @@ internal sealed class MediaHub
         // below does nothing.
         if (!_art.TryGetValue(id, out var cached) || cached.Key != key)
         {
-            cached.Art?.Dispose();
             // A missing thumbnail is cached as null under the key too, so no reload is attempted
-            // until the track changes.
-            _art[id] = (key, thumb is null ? null : await LoadArtAsync(thumb));
+            // until the track changes. The old cover is disposed only once the new one is in, so
+            // a repaint during the load never draws a disposed bitmap.
+            var art = thumb is null ? null : await LoadArtAsync(thumb);
+            cached.Art?.Dispose();
+            _art[id] = (key, art);
         }
         return new MediaSession
         {
@@ -298,11 +300,12 @@ internal sealed class MediaHub
     {
         // Start is async void and returns at its first await, so this call still sees the state
         // from before GSMTC answers.
+        bool started = Started;
         if (hotkeysOn && !Started) Start();
         var s = Selected;
         // Before Start has run, Available is still false, so "not started" is passed as available
         // here.
-        var msg = MediaRules.Note(c, s, hotkeysOn, Available || !Started);
+        var msg = MediaRules.Note(c, s, hotkeysOn, Available || !started);
         if (hotkeysOn && Available && MediaRules.Enabled(s, c))
             Run(c); // detached: the command completes in the background
         return msg;

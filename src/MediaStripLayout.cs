@@ -68,8 +68,9 @@ internal sealed record MediaStripLayout
         // With unit 1 and h 30, x is 6 + 24 art + 8, which is 38, and after the three buttons it
         // is 122 from the strip's left.
         l.Next = new Rectangle(x, cy, btn, btn); x += btn + U(8);
-        // Right block, laid out right-to-left.
+        // Right block, laid out right-to-left. The picker is shed when it would overlap Next.
         int rx = strip.Right - pad;
+        l.HasPicker &= rx - U(20) >= l.Next.Right;
         if (l.HasPicker) { l.Picker = new Rectangle(rx - U(20), cy, U(20), btn); rx = l.Picker.X - U(4); }
         if (l.HasVolume) { l.Volume = new Rectangle(rx - U(70), strip.Y + h / 2 - U(6), U(70), U(12)); rx = l.Volume.X - U(10); }
         if (l.HasTime) { l.Time = new Rectangle(rx - U(78), strip.Y, U(78), h); rx = l.Time.X - U(4); }

@@ -78,7 +78,9 @@ public class IntegrationsTests
         foreach (var _ in new[] { "add", "again" })
         {
             PickFolder(dir);
-            TitleMenu(f).Single(r => r.Text == "Add unpacked extension folder…").Click!();
+            var add = TitleMenu(f).Single(r => r.Text == "Add unpacked extension folder…");
+            Assert.True(add.Enabled);
+            add.Click!();
             Desk.Pump(400);
         }
         var s = Settings.Load();

@@ -96,6 +96,28 @@ public class MediaTests
     }
 
     [Fact]
+    public void The_cover_stays_drawable_while_the_next_track_s_cover_loads()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "bentobox-art-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string one = Path.Combine(dir, "one.png"), two = Path.Combine(dir, "two.png");
+        using (var b = new Bitmap(8, 8)) b.Save(one, System.Drawing.Imaging.ImageFormat.Png);
+        System.Diagnostics.Process.Start("mkfifo", two)!.WaitForExit();   // reading it waits until it is written below
+        MediaHub.Instance.UserPick = null;
+        File.WriteAllLines(SessionsFile, [$"*spotify.exe | playing | 0:42 | 3:30 | One | Queen | Album | {one}", $"+ 4:05 | Two | Queen | Album | {two}"]);
+        using var desk = new Desk(Wide);
+        WaitFor(() => MediaHub.Instance.Selected?.Title == "One" && MediaHub.Instance.ArtFor("spotify.exe") != null);
+        MediaHub.Instance.Run(MediaCommand.Next);
+        try
+        {
+            Desk.Pump(500);
+            Assert.Equal(96, MediaHub.Instance.ArtFor("spotify.exe")!.Width);   // the old cover; a disposed one throws
+        }
+        finally { new Thread(() => File.WriteAllBytes(two, File.ReadAllBytes(one))) { IsBackground = true }.Start(); }
+        WaitFor(() => MediaHub.Instance.Selected?.Title == "Two");
+    }
+
+    [Fact]
     public void Leader_then_P_comma_period_run_the_media_commands_while_media_hotkeys_are_on()
     {
         TwoPlayers();

@@ -62,7 +62,11 @@ public class MenuJobsTests : IDisposable
         Assert.False(Row(f, "Curved inner corners").Enabled);
         Row(f, "Focus highlight").Click!();
         Row(f, "Show welcome guide").Click!();
-        Row(f, "Gap size").Commit!(GapRules.ToSlider(24));
+        var gap = Row(f, "Gap size");
+        gap.Slide!(GapRules.ToSlider(24));
+        Desk.Pump(1500);   // the checks after earlier fits are done
+        gap.Commit!(GapRules.ToSlider(24));
+        Assert.True(Desk.Get<System.Windows.Forms.Timer>(f, "_verifyTimer").Enabled);   // the saved gap's fit is not a live one
         var s = Saved(desk);
         Assert.Equal((false, false, false, 24), (s.GetProperty("RoundedCorners").GetBoolean(), s.GetProperty("FocusHighlight").GetBoolean(),
             s.GetProperty("ShowWelcomeGuide").GetBoolean(), s.GetProperty("GapPx").GetInt32()));

@@ -155,6 +155,13 @@ public class WebTabTests
 
         ClickChip(f, "Docked browser tab", "App window");
         Assert.Contains("\"BrowserDock\": \"app\"", desk.SettingsText);
+
+        // Back on in a full box: the web tab has no room, so the browser tab stays.
+        var tabs = Slots(f)[0].Tabs;
+        for (int i = 0; i < 6; i++)
+            Desk.Call(f, "AddTab", 0, new BoxTab { ChromeUrl = "https://example.com/" + i, Pending = new PendingApp { Exe = "/bin/true" } }, -1, true);
+        Desk.Call(f, "ToggleSmart", tabs[5]);
+        Assert.Equal("https://example.com/5", tabs[5].ChromeUrl);
     }
 
     [Fact]
