@@ -708,7 +708,7 @@ namespace BentoBox
                 }
                 else
                 {
-                    s.Tabs.Remove(t);
+                    ClosePendingTab(s, t);
                 }
             }
             // Saved once after all the tabs are handled.
