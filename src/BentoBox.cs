@@ -172,13 +172,13 @@ namespace BentoBox {
 			// Clearing one instance would empty both "sides".
 			if (ReferenceEquals(a, b)) return;
 			// A's items are copied first because a is cleared before b is refilled.
-			var nextA = a._items.ToList();
+			var itemsA = a._items.ToList();
 			var activeA = a._active;
 			a._items.Clear();
 			a._items.AddRange(b._items);
 			a._active = b._active;
 			b._items.Clear();
-			b._items.AddRange(nextA);
+			b._items.AddRange(itemsA);
 			b._active = activeA;
 		}
 

@@ -56,7 +56,7 @@ static class BentoFile
         @"Software\Microsoft\Windows\CurrentVersion\Explorer\Discardable\PostSetup\ShellNew";
 
     // The keys the association owns: key, value name, and the values it may hold there.
-    public static readonly (string Key, string Root, string[] Prior)[] OwnedTrees =
+    public static readonly (string Key, string ValueName, string[] OurValues)[] OwnedTrees =
     [
         // The extension association.
         ($@"{ClassesRoot}\.bento", "", [ProgId]),

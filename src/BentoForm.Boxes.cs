@@ -217,11 +217,11 @@ namespace BentoBox
                     end = horiz ? b.Right : b.Bottom;
                 // Which side the corner sits on along the split axis: -1 is left/top, +1 is
                 // right/bottom.
-                int perp = horiz ? d.Hit.Sx : d.Hit.Sy;
+                int side = horiz ? d.Hit.Sx : d.Hit.Sy;
 
                 // Past the box's edge: an empty box dragged onto another box is removed;
                 // anything else is invalid.
-                if (perp < 0 ? along < start : along >= end)
+                if (side < 0 ? along < start : along >= end)
                 {
                     // The pointer must be over a different box for a removal.
                     int t = SlotAt(p);
@@ -248,16 +248,16 @@ namespace BentoBox
                     }
                     else
                     {
-                        // nH is the minimum for the part before the divider, oH for the part after
-                        // it. The new box, sized MinBoxSize, goes on the corner's side; the old
-                        // box keeps its own minimum.
-                        int nH = perp > 0 ? need : dim, oH = perp > 0 ? dim : need;
-                        double avail2 = avail - gap;
+                        // minBefore is the minimum for the part before the divider, minAfter for the
+                        // part after it. The new box, sized MinBoxSize, goes on the corner's side;
+                        // the old box keeps its own minimum.
+                        int minBefore = side > 0 ? need : dim, minAfter = side > 0 ? dim : need;
+                        double usable = avail - gap;
                         // The divider is also held within 15%–85% of the usable length. Example:
-                        // start 0, avail 608, gap 8: avail2 600, lo at least 4+90 = 94, hi at most
+                        // start 0, avail 608, gap 8: usable 600, lo at least 4+90 = 94, hi at most
                         // 4+510 = 514.
-                        int lo = Math.Max(start + nH + gap / 2, start + gap / 2 + (int)Math.Ceiling(avail2 * 0.15));
-                        int hi = Math.Min(end - oH - (gap - gap / 2), start + gap / 2 + (int)Math.Floor(avail2 * 0.85));
+                        int lo = Math.Max(start + minBefore + gap / 2, start + gap / 2 + (int)Math.Ceiling(usable * 0.15));
+                        int hi = Math.Min(end - minAfter - (gap - gap / 2), start + gap / 2 + (int)Math.Floor(usable * 0.85));
                         // The minimums and the 15/85 band can leave no legal position.
                         if (lo > hi)
                         {
@@ -269,16 +269,16 @@ namespace BentoBox
                             // it, so an odd gap puts the extra pixel after.
                             d.Pos = Math.Clamp(along, lo, hi);
                             d.Mode = CornerMode.Split;
-                            int sOldStart = d.Pos - gap / 2, sOldEnd = sOldStart + gap;
+                            int gapStart = d.Pos - gap / 2, gapEnd = gapStart + gap;
                             // NewArea is the part on the dragged corner's side of the divider, and
                             // the preview fills it.
                             d.NewArea = horiz
-                                ? (perp > 0
-                                    ? Rectangle.FromLTRB(sOldEnd, b.Top, b.Right, b.Bottom)
-                                    : Rectangle.FromLTRB(b.Left, b.Top, sOldStart, b.Bottom))
-                                : (perp > 0
-                                    ? Rectangle.FromLTRB(b.Left, sOldEnd, b.Right, b.Bottom)
-                                    : Rectangle.FromLTRB(b.Left, b.Top, b.Right, sOldStart));
+                                ? (side > 0
+                                    ? Rectangle.FromLTRB(gapEnd, b.Top, b.Right, b.Bottom)
+                                    : Rectangle.FromLTRB(b.Left, b.Top, gapStart, b.Bottom))
+                                : (side > 0
+                                    ? Rectangle.FromLTRB(b.Left, gapEnd, b.Right, b.Bottom)
+                                    : Rectangle.FromLTRB(b.Left, b.Top, b.Right, gapStart));
                         }
                     }
                 }
@@ -325,8 +325,8 @@ namespace BentoBox
                     // (404-100-4)/600 = 0.5.
                     double frac = (d.Pos - (horiz ? b.X : b.Y) - Gap / 2.0) / avail;
                     // True when the corner was on the left/top side.
-                    bool shift = (horiz ? d.Hit.Sx : d.Hit.Sy) < 0;
-                    SplitBox(s, d.Orientation, frac, shift);
+                    bool newFirst = (horiz ? d.Hit.Sx : d.Hit.Sy) < 0;
+                    SplitBox(s, d.Orientation, frac, newFirst);
                     break;
                 }
                 case CornerMode.Remove:
@@ -439,17 +439,17 @@ namespace BentoBox
             }
             g.TextRenderingHint = hint;
 
-            void Place(string text, Font f, SizeF sz, int a, ref float pen)
+            void Place(string text, Font f, SizeF sz, int a, ref float top)
             {
                 // The rectangle is taller than the measured text, so the shadow copy drawn 2px
                 // lower isn't clipped or ellipsized.
-                var rect = new RectangleF(b.X + Sc(20), pen, maxW, sz.Height + sz.Height * 0.5f + Sc(4));
+                var rect = new RectangleF(b.X + Sc(20), top, maxW, sz.Height + sz.Height * 0.5f + Sc(4));
                 using var sh = new SolidBrush(Pal.TextA(light ? 8 : 32));
                 g.DrawString(text, f, sh, new RectangleF(rect.X, rect.Y + Sc(2), rect.Width, rect.Height), sf);
                 using var br = new SolidBrush(Pal.TextA(a));
                 g.DrawString(text, f, br, rect, sf);
-                // The pen advances by the measured height, not the padded rectangle height.
-                pen += sz.Height;
+                // The top advances by the measured height, not the padded rectangle height.
+                top += sz.Height;
             }
         }
 

@@ -558,12 +558,12 @@ internal sealed partial class BentoForm
         int avail = Math.Max(Sc(24), _minBtn.X - (Pad + Sc(4)) - Sc(14));
         // The fitted text is reused while the name and the available width are unchanged.
         if (name == _fitName && avail == _fitAvail) return _fitText!;
-        string d = name;
+        string fitted = name;
         // Binary search for the longest prefix that still fits with "…". The upper midpoint makes
         // lo = m move forward. If no prefix fits, the result is "…" alone.
-        if (TitleWidth(name) > avail) { int lo = 0, hi = name.Length; while (lo < hi) { int m = (lo + hi + 1) / 2; if (TitleWidth(name[..m].TrimEnd() + "…") <= avail) lo = m; else hi = m - 1; } d = lo > 0 ? name[..lo].TrimEnd() + "…" : "…"; }
-        _fitName = name; _fitAvail = avail; _fitText = d;
-        return d;
+        if (TitleWidth(name) > avail) { int lo = 0, hi = name.Length; while (lo < hi) { int m = (lo + hi + 1) / 2; if (TitleWidth(name[..m].TrimEnd() + "…") <= avail) lo = m; else hi = m - 1; } fitted = lo > 0 ? name[..lo].TrimEnd() + "…" : "…"; }
+        _fitName = name; _fitAvail = avail; _fitText = fitted;
+        return fitted;
     }
 
 }

@@ -375,33 +375,33 @@ internal sealed partial class BentoForm : Form
     /// passes at radius r, and writes it opaque into a bitmap, reusing `reuse` when
     /// its size still fits.
     /// </summary>
-    private Bitmap? BlurCapture(int r, Bitmap? reuse, ref CaptureFrame a)
+    private Bitmap? BlurCapture(int r, Bitmap? reuse, ref CaptureFrame frame)
     {
         // The buffers only grow and never shrink. Both are replaced together, so _tmpBuf is always
-        // at least as long as _capBuf. _rawBuf must already hold at least a.n pixels.
-        if (_capBuf.Length < a.n) { _capBuf = new int[a.n]; _tmpBuf = new int[a.n]; }
-        Array.Copy(_rawBuf, _capBuf, a.n);
+        // at least as long as _capBuf. _rawBuf must already hold at least frame.Pixels pixels.
+        if (_capBuf.Length < frame.Pixels) { _capBuf = new int[frame.Pixels]; _tmpBuf = new int[frame.Pixels]; }
+        Array.Copy(_rawBuf, _capBuf, frame.Pixels);
         if (r > 0)
         {
             // Two box-blur passes at the same radius give a smoother, tent-shaped falloff than one
             // pass. A radius of 0 or less skips blurring and only copies.
-            BoxBlur(_capBuf, _tmpBuf, a.bw, a.bh, r);
-            BoxBlur(_capBuf, _tmpBuf, a.bw, a.bh, r);
+            BoxBlur(_capBuf, _tmpBuf, frame.Width, frame.Height, r);
+            BoxBlur(_capBuf, _tmpBuf, frame.Width, frame.Height, r);
         }
         // A bitmap of the wrong size is disposed here. The caller must switch to the returned
         // bitmap and stop using the one it passed in.
-        if (reuse is null || reuse.Width != a.bw || reuse.Height != a.bh)
+        if (reuse is null || reuse.Width != frame.Width || reuse.Height != frame.Height)
         {
             reuse?.Dispose();
-            reuse = new Bitmap(a.bw, a.bh, PixelFormat.Format32bppPArgb);
+            reuse = new Bitmap(frame.Width, frame.Height, PixelFormat.Format32bppPArgb);
         }
-        var bd = reuse.LockBits(new Rectangle(0, 0, a.bw, a.bh), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
+        var bd = reuse.LockBits(new Rectangle(0, 0, frame.Width, frame.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
         try
         {
             // The reused output buffer goes out opaque: every pixel gets A=255.
-            for (int i = 0; i < a.n; i++) _capBuf[i] |= unchecked((int)0xFF000000);
-            for (int row = 0; row < a.bh; row++)
-                Marshal.Copy(_capBuf, row * a.bw, bd.Scan0 + row * bd.Stride, a.bw);
+            for (int i = 0; i < frame.Pixels; i++) _capBuf[i] |= unchecked((int)0xFF000000);
+            for (int row = 0; row < frame.Height; row++)
+                Marshal.Copy(_capBuf, row * frame.Width, bd.Scan0 + row * bd.Stride, frame.Width);
         }
         finally { reuse.UnlockBits(bd); }
         return reuse;

@@ -235,8 +235,8 @@ internal sealed partial class BentoForm
             {
                 // The saved index may exceed the rebuilt tab count when some tabs failed to
                 // restore; clamp it into range.
-                var a = slot.Tabs.Activate(Math.Clamp(slot.RestoreActive, 0, slot.Tabs.Count - 1));
-                if (a != null) HideTab(a);
+                var oldTab = slot.Tabs.Activate(Math.Clamp(slot.RestoreActive, 0, slot.Tabs.Count - 1));
+                if (oldTab != null) HideTab(oldTab);
                 PlaceWebViews();
             }
         }

@@ -412,7 +412,7 @@ internal sealed partial class BentoForm : Form
         if (tab >= 0 && onClose) { CloseOrUndockTab(slot, tab); return; }
         if (tab >= 0 && tab != s.Tabs.ActiveIndex) { ActivateTab(slot, tab); return; }
         if (s.Web != null && !onClose
-            && (tab == s.Tabs.ActiveIndex || tab < 0 && TabAt(p, false)?.Item3 == true))
+            && (tab == s.Tabs.ActiveIndex || tab < 0 && TabAt(p, false)?.singleTitle == true))
         {
             // The active tab is captured now, so the deferred call targets the tab that was
             // clicked.

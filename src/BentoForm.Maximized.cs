@@ -295,7 +295,7 @@ partial class BentoForm
                         CompletePending(tab, hw);
                     // Whichever tab holds the window now gets the URL, whether or not this attempt
                     // docked it, and the layout is saved with it.
-                    if (TabOf(hw) is {} now) { now.Item2.ChromeUrl = url; SaveLayout(true); }
+                    if (TabOf(hw) is {} holder) { holder.tab.ChromeUrl = url; SaveLayout(true); }
                 });
             }
             else if (sw.ElapsedMilliseconds >= 15000)

@@ -37,8 +37,8 @@ internal sealed partial class BentoForm : Form
             g.DrawLine(pen, sx, by + Sc(4), sx, by + Sc(5.5f));
             g.DrawLine(pen, sx + sw, by + Sc(4), sx + sw, by + Sc(5.5f));
         }
-        using (var body_path = RoundedRect(Rectangle.Round(body), Math.Max(1, Sc(1.5))))
-        using (var bf = new SolidBrush(c)) g.FillPath(bf, body_path);
+        using (var bodyPath = RoundedRect(Rectangle.Round(body), Math.Max(1, Sc(1.5))))
+        using (var bf = new SolidBrush(c)) g.FillPath(bf, bodyPath);
         if (leaf.LockMode is SizeLockMode.Horizontal or SizeLockMode.Vertical)
         {
             string tag = leaf.LockMode == SizeLockMode.Horizontal ? "H" : "V";

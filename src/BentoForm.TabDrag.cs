@@ -493,8 +493,8 @@ namespace BentoBox
                 if (child != null)
                 {
                     // Indexes are read again because creating the split box can renumber slots.
-                    int from2 = _slots.IndexOf(m.Box), tab2 = m.Box.Tabs.IndexOf(m.Tab);
-                    if (from2 >= 0 && tab2 >= 0 && child.Index >= 0) MoveTabToBox(from2, tab2, child.Index);
+                    int srcBox = _slots.IndexOf(m.Box), srcTab = m.Box.Tabs.IndexOf(m.Tab);
+                    if (srcBox >= 0 && srcTab >= 0 && child.Index >= 0) MoveTabToBox(srcBox, srcTab, child.Index);
                 }
                 return true;
             }

@@ -59,8 +59,8 @@ partial class BentoForm
         using (GraphicsPath rr = RoundedRect(s.RelaunchBtn, bh / 2))
         {
             using (var b = new SolidBrush(Pal.HeaderAccentA(112))) g.FillPath(b, rr);
-            using var p2 = new Pen(Pal.HeaderAccentA(208), 1f);
-            g.DrawPath(p2, rr);
+            using var border = new Pen(Pal.HeaderAccentA(208), 1f);
+            g.DrawPath(border, rr);
         }
         DrawText(g, "Relaunch", _smallFont, s.RelaunchBtn, Color.FromArgb(0xF6, 0xF8, 0xFA), flags);
     }
@@ -248,14 +248,14 @@ partial class BentoForm
         _settings.FocusHighlight = on;
         _settings.Save();
         // The switch is shared, so every open workspace refreshes.
-        foreach (var f in WorkspaceManager.Forms.Where(f => !f.IsDisposed)) f.UpdateFocusBoxPublic();
+        foreach (var f in WorkspaceManager.Forms.Where(f => !f.IsDisposed)) f.RefreshFocusBox();
         UpdateFocusBox();
     }
 
     /// <summary>
     /// Always repaints, unlike UpdateFocusBox, which repaints only on a change.
     /// </summary>
-    internal void UpdateFocusBoxPublic() { UpdateFocusBox(); Invalidate(); }
+    internal void RefreshFocusBox() { UpdateFocusBox(); Invalidate(); }
 
     // Every tab in this workspace, for the quick search. The Tag is (form, tab).
     internal IEnumerable<QuickSearchModel.Entry> QuickEntries()
@@ -297,7 +297,7 @@ partial class BentoForm
         at.Y = Math.Clamp(at.Y, wa.Top, Math.Max(wa.Top, wa.Bottom - Sc(420)));
         var pop = new SearchPopup("Jump to a tab, or search the web / type an address", "", DeviceDpi, Pal.HeaderAccentA(255),
             q => QuickSearchModel.Filter(all, q, SearchEngines.Prefix(_settings.SearchEngine), 30),
-            (e, text, _) => RunQuickPick(e, text), MaxRows: 8);
+            (e, text, _) => RunQuickPick(e, text), maxRows: 8);
         pop.ShowAt(this, at, w);
         Trail.Add($"quick search: {all.Count} tab(s)");
     }

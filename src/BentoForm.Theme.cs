@@ -205,8 +205,8 @@ sealed partial class BentoForm : Form
                     var outer = new Rectangle(r.X + k, r.Y + k, r.Width - 1 - 2 * k, r.Height - 1 - 2 * k);
                     if (outer.Width < 2 || outer.Height < 2) break;
                     using var gp = RoundedRect(outer, Math.Max(1, radius - k));
-                    using var gp2 = new Pen(sp.Highlight(alpha), 1f);
-                    g.DrawPath(gp2, gp);
+                    using var ringPen = new Pen(sp.Highlight(alpha), 1f);
+                    g.DrawPath(ringPen, gp);
                 }
             }
             using var inset = RoundedRect(new Rectangle(r.X, r.Y, r.Width - 1, r.Height - 1), radius);

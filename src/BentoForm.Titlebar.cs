@@ -26,11 +26,11 @@ internal sealed partial class BentoForm
             { Glyph = "plus", Tip = "New BentoBox" },
             new("Rename…", ShowRename, false, true, false) { Bold = true },
         ]));
-        int totalBoxes = WorkspaceManager.Forms.Count;
+        int windowCount = WorkspaceManager.Forms.Count;
         // OrderIndex is zero-based: OrderIndex 1 with 3 forms reads "BentoBox 2 of 3". With a
         // single form only the name is shown.
-        rows.Add(MenuRow.Caption(totalBoxes > 1
-            ? $"“{Short(_ws.Name, 30)}” · BentoBox {_ws.OrderIndex + 1} of {totalBoxes}" : $"“{Short(_ws.Name, 30)}”"));
+        rows.Add(MenuRow.Caption(windowCount > 1
+            ? $"“{Short(_ws.Name, 30)}” · BentoBox {_ws.OrderIndex + 1} of {windowCount}" : $"“{Short(_ws.Name, 30)}”"));
         rows.Add(MenuRow.Sep());
         rows.Add(MenuRow.Section("layout", "Layout"));
         rows.Add(MenuRow.Item(_rolledUp ? "Unroll" : maxed ? "Restore size" : "Maximize",

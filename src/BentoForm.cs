@@ -627,22 +627,22 @@ internal sealed partial class BentoForm : Form
         bool grewMax = false;
         if (!zoomed && offSlot && Native.GetWindowRect(dw.Hwnd, out var grown))
         {
-            var a = grown.ToRectangle();
+            var actual = grown.ToRectangle();
             // compare against the window rect we fit, not the content rect
             var exp = dw.ExpectedWindowRect(content);
-            bool sameOrigin = Math.Abs(a.X - exp.X) <= 2 && Math.Abs(a.Y - exp.Y) <= 2;
-            if (dw.TrackFullscreen(a)) sameOrigin = false;   // just entered/left F11: the box rect isn't a grant
-            bool bigger = a.Width > exp.Width + 2 || a.Height > exp.Height + 2;
+            bool sameOrigin = Math.Abs(actual.X - exp.X) <= 2 && Math.Abs(actual.Y - exp.Y) <= 2;
+            if (dw.TrackFullscreen(actual)) sameOrigin = false;   // just entered/left F11: the box rect isn't a grant
+            bool bigger = actual.Width > exp.Width + 2 || actual.Height > exp.Height + 2;
             // Growth is adopted only when the top-left stayed within 2 px of the fitted window
             // rect, width or height grew by more than 2 px, and NoteOversize accepts it; any other
             // off-slot position is snapped back below.
-            if (sameOrigin && bigger && dw.NoteOversize(exp, a))
+            if (sameOrigin && bigger && dw.NoteOversize(exp, actual))
             {
                 grewMax = true;   // app asking for more — adopted
                 if (dw.MinChanged) ScheduleResolve();
             }
             // (otherwise a genuine move: the re-fit below snaps it back)
-            if (!grewMax) Trail.Add($"{why}: '{Shorten(dw.Title)}' off-slot: actual {R(a)} expected {R(exp)}");
+            if (!grewMax) Trail.Add($"{why}: '{Shorten(dw.Title)}' off-slot: actual {R(actual)} expected {R(exp)}");
         }
         dw.EnsureRegion(content, why == "event");
 

@@ -4,5 +4,5 @@ namespace BentoBox;
 /// and height in pixels and their product.</summary>
 internal struct CaptureFrame
 {
-    public int bw, bh, n;
+    public int Width, Height, Pixels;
 }

@@ -35,8 +35,8 @@ internal static class CornerMask
     }
 
     /// <summary>Radii scaled for a window whose region coordinates run at another DPI.</summary>
-    public static (int tl, int tr) Scale((int tl, int tr) radii, double s)
-        => s == 1.0 ? radii : ((int)Math.Round(radii.tl * s), (int)Math.Round(radii.tr * s));
+    public static (int Top, int Bottom) Scale((int Top, int Bottom) radii, double s)
+        => s == 1.0 ? radii : ((int)Math.Round(radii.Top * s), (int)Math.Round(radii.Bottom * s));
 
     /// <summary>The rectangle with its top corners rounded by <paramref name="top"/> and its
     /// bottom corners by <paramref name="bottom"/>, as a polygon on whole pixels.</summary>

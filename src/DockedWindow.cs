@@ -51,8 +51,8 @@ sealed class DockedWindow
         // WPF_RESTORETOMAXIMIZED (2), so it is re-maximised on release.
         WasMaximized = Native.IsZoomed(hwnd) || (Native.IsIconic(hwnd) && (OrigPlacement.flags & 2) != 0);
         Title = Native.GetWindowText(hwnd);
-        var (l, tb, r, b) = Native.GetFrameMargins(hwnd);
-        _margins = new Inset(l, tb, r, b);
+        var (l, t, r, b) = Native.GetFrameMargins(hwnd);
+        _margins = new Inset(l, t, r, b);
         HasRenderChild = FindRenderChild(out _);
     }
 
@@ -173,8 +173,8 @@ sealed class DockedWindow
         return Rectangle.FromLTRB(left, top, (int)Math.Round((i.L + target.Width) * s), (int)Math.Round((i.T + target.Height) * s));
     }
 
-    public (int tl, int tr) CornerRadii { get; set; }
-    public bool RegionRounded => !RegionFailed && !RegionUnreliable && _appliedRegion != Rectangle.Empty && (_appliedRadii.tl > 0 || _appliedRadii.tr > 0);
+    public (int Top, int Bottom) CornerRadii { get; set; }
+    public bool RegionRounded => !RegionFailed && !RegionUnreliable && _appliedRegion != Rectangle.Empty && (_appliedRadii.Top > 0 || _appliedRadii.Bottom > 0);
 
     public void ApplyRegion(Rectangle target)
     {
@@ -182,7 +182,7 @@ sealed class DockedWindow
         var radii = CornerMask.Scale(CornerRadii, RegionScale());
         // Hung windows are skipped without touching _appliedRegion, so a later call retries.
         if ((r == _appliedRegion && radii == _appliedRadii) || Native.IsHungAppWindow(Hwnd)) return;
-        IntPtr rgn = (radii.tl > 0 || radii.tr > 0) ? Native.PolygonRegion(CornerMask.Outline(r, radii.tl, radii.tr)) : IntPtr.Zero;
+        IntPtr rgn = (radii.Top > 0 || radii.Bottom > 0) ? Native.PolygonRegion(CornerMask.Outline(r, radii.Top, radii.Bottom)) : IntPtr.Zero;
         // Falls back to a plain rectangle when there are no radii or the polygon fails; radii are
         // zeroed so _appliedRadii records square corners.
         if (rgn == IntPtr.Zero) { radii = (0, 0); rgn = Native.CreateRectRgn(r.Left, r.Top, r.Right, r.Bottom); }
@@ -527,6 +527,6 @@ sealed class DockedWindow
     public void ResetMinCandidate() { _minCandidate = Size.Empty; _minCandidateHits = 0; }
 
     Rectangle _appliedRegion = Rectangle.Empty;
-    (int tl, int tr) _appliedRadii;
+    (int Top, int Bottom) _appliedRadii;
     public bool RegionUnreliable { get; private set; }
 }

@@ -265,7 +265,7 @@ internal sealed class GlassMenu : Form
             using (var hp = BentoForm.RoundedRect(r, S(6)))
             using (var hb = new SolidBrush(p.MenuHover(_press != null ? 56 : 36)))
                 g.FillPath(hb, hp);
-        var text = row.Enabled ? p.MenuText : p.MenuDim;
+        var textColor = row.Enabled ? p.MenuText : p.MenuDim;
         switch (row.Kind)
         {
             case RowKind.Separator:
@@ -278,14 +278,14 @@ internal sealed class GlassMenu : Form
                 bool open = _expanded.Contains(row.Key ?? "");
                 var f = row.Kind == RowKind.Section ? _head : _bold;
                 string t = row.Kind == RowKind.Section ? row.Text.ToUpperInvariant() : row.Text;
-                Str(g, t, f, row.Kind == RowKind.Section ? p.MenuHead : text, inner, false);
+                Str(g, t, f, row.Kind == RowKind.Section ? p.MenuHead : textColor, inner, false);
                 if (row.Kind == RowKind.Group)
                     Str(g, row.Count.ToString(), _small, p.MenuSub, new Rectangle(inner.X, r.Y, inner.Width - S(20), r.Height), false, StringAlignment.Far);
                 Str(g, open ? "▾" : "▸", _font, p.MenuSub, inner, false, StringAlignment.Far);
                 break;
             }
             case RowKind.Label:
-                Str(g, row.Text, row.Subtle ? _small : row.Bold ? _bold : _font, row.Subtle ? p.MenuSub : text,
+                Str(g, row.Text, row.Subtle ? _small : row.Bold ? _bold : _font, row.Subtle ? p.MenuSub : textColor,
                     new Rectangle(inner.X, r.Y + S(4), inner.Width, r.Height - S(4)), true, StringAlignment.Near, StringAlignment.Near);
                 break;
             case RowKind.Chips:
@@ -298,7 +298,7 @@ internal sealed class GlassMenu : Form
                     lx += S(14);
                 }
                 if (row.Text.Length > 0)
-                    Str(g, row.Text, _font, text, new Rectangle(lx, r.Y + S(4), inner.Width, S(26)), false);
+                    Str(g, row.Text, _font, textColor, new Rectangle(lx, r.Y + S(4), inner.Width, S(26)), false);
                 DrawChips(g, p, row);
                 break;
             }
@@ -324,7 +324,7 @@ internal sealed class GlassMenu : Form
             }
             case RowKind.Slider:
             {
-                Str(g, row.Text, _font, text, new Rectangle(inner.X, r.Y + S(2), inner.Width, S(22)), false);
+                Str(g, row.Text, _font, textColor, new Rectangle(inner.X, r.Y + S(2), inner.Width, S(22)), false);
                 Str(g, row.ValueText?.Invoke(row.Value) ?? row.Value.ToString(), _small, p.MenuSub,
                     new Rectangle(inner.X, r.Y + S(2), inner.Width, S(22)), false, StringAlignment.Far);
                 var tr = Track(r);
@@ -368,10 +368,10 @@ internal sealed class GlassMenu : Form
                 }
                 var tf = row.Bold ? _bold : _font;
                 if (row.Sub == null)
-                    Str(g, row.Text, tf, text, new Rectangle(tl, r.Y, trt - tl - kw, r.Height), false);
+                    Str(g, row.Text, tf, textColor, new Rectangle(tl, r.Y, trt - tl - kw, r.Height), false);
                 else
                 {
-                    Str(g, row.Text, tf, text, new Rectangle(tl, r.Y + S(5), trt - tl - kw, tf.Height), false);
+                    Str(g, row.Text, tf, textColor, new Rectangle(tl, r.Y + S(5), trt - tl - kw, tf.Height), false);
                     Str(g, row.Sub, _small, row.Enabled ? p.MenuSub : p.MenuDim,
                         new Rectangle(tl, r.Y + S(5) + tf.Height, trt - tl - kw, r.Height - S(5) - tf.Height), row.Keycap == null,
                         StringAlignment.Near, StringAlignment.Near);

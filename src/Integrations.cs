@@ -117,7 +117,7 @@ internal static class Integrations
             // A live window's cookie manager is used first, and the hidden probe is built only
             // when none exists.
             if (core != null) return core.CookieManager;
-            if (!WebSlot.RuntimeAvailable(out string? missing))
+            if (!WebSlot.RuntimeAvailable(out _))
             {
                 LastError = "WebView2 Runtime missing"; return null;
             }

@@ -217,14 +217,14 @@ internal static class MediaRules
         if (low is "308046b0af4a39cb" || low.Contains("firefox")) return new[] { "firefox" };
         if (low.Contains("webview2") || low.StartsWith("bentobox")) return new[] { "msedgewebview2" };
         // Fallback: the AUMID's basename (drop a UWP "PackageFamily!App" bang and a ".exe").
-        string bang = aumid.Replace('/', '\\');
+        string baseName = aumid.Replace('/', '\\');
         // The path is cut first and then the bang, working on the untrimmed aumid.
-        if (bang.Contains('\\')) bang = bang[(bang.LastIndexOf('\\') + 1)..];
-        if (bang.Contains('!')) bang = bang[(bang.LastIndexOf('!') + 1)..];
-        if (bang.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) bang = bang[..^4];
+        if (baseName.Contains('\\')) baseName = baseName[(baseName.LastIndexOf('\\') + 1)..];
+        if (baseName.Contains('!')) baseName = baseName[(baseName.LastIndexOf('!') + 1)..];
+        if (baseName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) baseName = baseName[..^4];
         // Both the raw basename and the friendly name are offered; "C:\\Apps\\vlc.exe" yields
         // "vlc" and "VLC", which collapse into one "vlc".
-        return new[] { bang.ToLowerInvariant(), AppName(aumid).ToLowerInvariant() }
+        return new[] { baseName.ToLowerInvariant(), AppName(aumid).ToLowerInvariant() }
             .Where(x => x.Length > 0).Distinct().ToArray();
     }
 

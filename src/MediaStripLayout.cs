@@ -111,13 +111,13 @@ internal sealed record MediaStripLayout
         // left.
         if (!Progress.IsEmpty && Rectangle.Inflate(Progress, 0, slop).Contains(p)) return 4;
         // The volume bar is padded sideways as well, by half the slop and never negatively.
-        if (HasVolume && Rectangle.Inflate(Volume, U0(slop), slop).Contains(p)) return 5;
+        if (HasVolume && Rectangle.Inflate(Volume, HalfSlop(slop), slop).Contains(p)) return 5;
         if (HasPicker && Picker.Contains(p)) return 6;
         if (HasArt && Art.Contains(p)) return 7;
         return 0;
     }
 
-    private static int U0(int v) => Math.Max(0, v / 2); // the volume bar is narrow; pad it half as much
+    private static int HalfSlop(int slop) => Math.Max(0, slop / 2); // the volume bar is narrow; pad it half as much
 
     /// <summary>Progress bar → seek fraction for a pointer x, clamped into the bar.</summary>
     public static double Fraction(Rectangle bar, int x)

@@ -2,7 +2,7 @@ namespace BentoBox;
 
 /// <summary>
 /// A small borderless top-most box to type into: the address box of a web tab and the quick
-/// search. With a filter, what is typed lists its matches below (up to MaxRows), the arrows pick
+/// search. With a filter, what is typed lists its matches below (up to maxRows), the arrows pick
 /// one and a click or Enter hands it over; without one, Enter hands over the text. Alt+Enter says
 /// "in a new tab". Esc, or a click anywhere else, closes it.
 /// </summary>
@@ -20,12 +20,12 @@ internal sealed class SearchPopup : Form
     private ClickAway? _clickAway;
 
     public SearchPopup(string hint, string initial, int dpi, Color accent,
-        Func<string, List<QuickSearchModel.Entry>>? filter, Action<QuickSearchModel.Entry?, string, bool> pick, int MaxRows)
+        Func<string, List<QuickSearchModel.Entry>>? filter, Action<QuickSearchModel.Entry?, string, bool> pick, int maxRows)
     {
         _k = dpi / 96f;
         _filter = filter;
         _pick = pick;
-        _maxRows = Math.Max(1, MaxRows);
+        _maxRows = Math.Max(1, maxRows);
         _accent = accent;
         _rowH = S(40);
         _boxH = S(40);

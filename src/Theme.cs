@@ -114,12 +114,12 @@ internal sealed class ThemePalette
         // Paper cards lean toward the base tint from a 0.7 start; darker cards start at 0.35. Both
         // reach the base at full opacity.
         var sf = Mix(Slots.Deep, cc, (paperCard ? 0.7f : 0.35f) + (paperCard ? 0.3f : 0.65f) * (float)Math.Pow(Slots.O, 1.6));
-        var lightCard = paperCard ? sf : Mix(Color.FromArgb(24, 24, 26), sf, 0.35f + 0.65f * (float)Math.Pow(Slots.O, 1.6));
+        var menuCard = paperCard ? sf : Mix(Color.FromArgb(24, 24, 26), sf, 0.35f + 0.65f * (float)Math.Pow(Slots.O, 1.6));
         // Card alpha rises from 148 to 230 as Lum goes from 0.45 to 0.80, and never drops below
         // opacity*255. For example, Lum 0.62 gives 188.
         int cardA = Math.Max((int)Math.Round(148 + 82 * Math.Clamp((Lum(cc) - 0.45) / 0.35, 0, 1)), (int)Math.Round(Slots.O * 255));
-        MenuBg = Color.FromArgb(cardA, lightCard);
-        MenuLight = Lum(Mix(Color.FromArgb(64, 64, 68), lightCard, cardA / 255f)) > 0.55;
+        MenuBg = Color.FromArgb(cardA, menuCard);
+        MenuLight = Lum(Mix(Color.FromArgb(64, 64, 68), menuCard, cardA / 255f)) > 0.55;
         var a = AccentOf(cc);
         // Near-gray slots get a fixed neutral accent chosen for contrast with the menu. Bright
         // accents on a light menu are dimmed to 72%.
@@ -162,7 +162,7 @@ internal sealed class ThemePalette
         MenuBevelLight = MenuLight ? Color.FromArgb(Curve(g, 80, 160, 240), 255, 255, 255) : Slots.Highlight(Curve(g, 20, 58, 160));
         MenuBevelDark = MenuLight ? Color.FromArgb(56, 18, 22, 29) : Color.FromArgb(89, 0, 0, 0);
         MenuGrainMax = Slots.GrainMax;
-        TooltipBg = MenuLight ? Color.FromArgb(240, lightCard) : Color.FromArgb(230, Mix(Color.FromArgb(28, 28, 32), lightCard, .6f));
+        TooltipBg = MenuLight ? Color.FromArgb(240, menuCard) : Color.FromArgb(230, Mix(Color.FromArgb(28, 28, 32), menuCard, .6f));
     }
 
     private static SurfacePalette Surface(SurfaceTheme st, float tintBevel)
