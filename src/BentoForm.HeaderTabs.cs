@@ -40,8 +40,8 @@ internal sealed partial class BentoForm : Form
         string cap = (_slots.Count > 1 ? $"Box {d.Box.Index + 1}" : "Box") + " · " + d.Box.ActiveTab?.Title;
         // DragPreviewGeometry keeps the lifted tab under the cursor even when the pill is narrower than the header.
         var ghost = DragPreviewGeometry.GhostPill(
-            new Rectangle(d.Start.X - (int)Sc(85), d.Box.Header.Y + (int)Sc(4), (int)Sc(170), (int)Sc(20)),
-            d.Start, d.Cur, (int)Sc(170));
+            new Rectangle(d.Start.X - Sc(85), d.Box.Header.Y + Sc(4), Sc(170), Sc(20)),
+            d.Start, d.Cur, Sc(170));
         using (var ghostPath = RoundedRect(ghost, ghost.Height / 2))
         {
             using (var fill = new SolidBrush(Pal.HeaderAccentA(0x90)))
@@ -53,7 +53,7 @@ internal sealed partial class BentoForm : Form
         // uses dark text.
         bool lightGhost = ThemePalette.Lum(Color.FromArgb(255, Pal.HeaderAccentA(255))) > 0.55;
         DrawText(g, cap, _smallFont,
-            Rectangle.FromLTRB(ghost.X + (int)Sc(8), ghost.Y, ghost.Right - (int)Sc(6), ghost.Bottom),
+            Rectangle.FromLTRB(ghost.X + Sc(8), ghost.Y, ghost.Right - Sc(6), ghost.Bottom),
             lightGhost ? Color.FromArgb(0xF4, 16, 18, 22) : Color.FromArgb(0xF4, 246, 248, 250),
             TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
@@ -63,8 +63,8 @@ internal sealed partial class BentoForm : Form
     void DrawHintPill(Graphics g, Slot s, string text, Color fill)
     {
         SizeF sz = g.MeasureString(text, _smallFont);
-        int w = (int)Math.Ceiling(sz.Width) + (int)Sc(18);
-        int h = (int)Sc(20);
+        int w = (int)Math.Ceiling(sz.Width) + Sc(18);
+        int h = Sc(20);
         // In an occupied box the pill centres in the header row; in an empty box it centres in the
         // whole box.
         int y = s.Occupied ? s.Bounds.Y + (SlotHeader - h) / 2 : s.Bounds.Y + (s.Bounds.Height - h) / 2;
@@ -325,18 +325,18 @@ internal sealed partial class BentoForm : Form
     void LayoutHeader(Slot s)
     {
         var h = s.Bounds;
-        int hh = SlotHeader, bs = (int)Sc(22), z = CornerZone, gap = (int)Sc(2);
+        int hh = SlotHeader, bs = Sc(22), z = CornerZone, gap = Sc(2);
         int y = h.Y + (hh - bs) / 2;
         // Insets are at least CornerZone, so header buttons never sit inside a corner zone.
-        int left = h.X + Math.Max((int)Sc(8), z), right = h.Right - Math.Max((int)Sc(6), z);
+        int left = h.X + Math.Max(Sc(8), z), right = h.Right - Math.Max(Sc(6), z);
 
         // Rebuilt every call: a tab removed since the last layout must not keep its state.
         s.TabPills.Clear(); s.TabCloses.Clear();
         s.BackBtn = s.FwdBtn = s.ReloadBtn = s.AddBtn = s.LockIcon = Rectangle.Empty;
 
         s.Eject = new Rectangle(right - bs, y, bs, bs);
-        s.ZoomBtn = new Rectangle(s.Eject.X - (int)Sc(4) - bs, y, bs, bs);
-        right = s.ZoomBtn.X - (int)Sc(4);
+        s.ZoomBtn = new Rectangle(s.Eject.X - Sc(4) - bs, y, bs, bs);
+        right = s.ZoomBtn.X - Sc(4);
         // An empty box gets only its eject and zoom buttons; everything else stays empty from the
         // reset above.
         if (!s.Occupied) { s.TitleArea = Rectangle.Empty; return; }
@@ -347,38 +347,38 @@ internal sealed partial class BentoForm : Form
         // icon.
         if (leaf is not null && leaf.LockMode != SizeLockMode.None && right - left > Sc(90))
         {
-            int iw = leaf.LockMode == SizeLockMode.All ? (int)Sc(12) : (int)Sc(22);
-            s.LockIcon = new Rectangle(left, h.Y + (hh - (int)Sc(14)) / 2, iw, (int)Sc(14));
-            left += iw + (int)Sc(6);
+            int iw = leaf.LockMode == SizeLockMode.All ? Sc(12) : Sc(22);
+            s.LockIcon = new Rectangle(left, h.Y + (hh - Sc(14)) / 2, iw, Sc(14));
+            left += iw + Sc(6);
         }
 
         // Back / forward / reload for a web tab, then an add button while the box can take another
         // tab — each is dropped, widest first, once the title would drop below 60px.
         bool wantNav = s.Web is not null;
         bool wantAdd = !s.Tabs.Full;
-        int needNav = (int)Sc(60), navW = 3 * bs + 2 * gap + (int)Sc(4), addW = bs + (int)Sc(4);
+        int needNav = Sc(60), navW = 3 * bs + 2 * gap + Sc(4), addW = bs + Sc(4);
         // Worked example at scale 1: bs 22, gap 2, so navW = 66 + 4 + 4 = 74 and addW = 26. Nav
         // buttons stay beside an add button only if right − left ≥ 74 + 26 + 60 = 160.
         if (wantNav && right - left - navW - (wantAdd ? addW : 0) < needNav) wantNav = false;
         // The add button survives only while at least 40 px remain after it.
-        if (wantAdd && right - left - addW < (int)Sc(40)) wantAdd = false;
+        if (wantAdd && right - left - addW < Sc(40)) wantAdd = false;
         if (wantNav)
         {
             s.ReloadBtn = new Rectangle(right - bs, y, bs, bs);
             s.FwdBtn = new Rectangle(s.ReloadBtn.X - gap - bs, y, bs, bs);
             s.BackBtn = new Rectangle(s.FwdBtn.X - gap - bs, y, bs, bs);
-            right = s.BackBtn.X - (int)Sc(4);
+            right = s.BackBtn.X - Sc(4);
         }
-        if (wantAdd) { s.AddBtn = new Rectangle(right - bs, y, bs, bs); right = s.AddBtn.X - (int)Sc(4); }
+        if (wantAdd) { s.AddBtn = new Rectangle(right - bs, y, bs, bs); right = s.AddBtn.X - Sc(4); }
         s.TitleArea = new Rectangle(left, h.Y, Math.Max(0, right - left), hh);
 
         int n = s.Tabs.Count;
         // With fewer than two tabs there are no pills, only the plain title.
         if (n < 2 || s.TitleArea.Width < Sc(40)) return;           // 1 tab: plain title, add button only
-        int gapTab = (int)Sc(4), ph = (int)Sc(20), ptp = h.Y + (hh - ph) / 2;
+        int gapTab = Sc(4), ph = Sc(20), ptp = h.Y + (hh - ph) / 2;
         // Pills share the title width, capped at 170. Example: 400 px and 3 tabs gives (400 − 8) /
         // 3 = 130; 6 tabs gives (400 − 20) / 6 = 63.
-        int pillW = Math.Min((int)Sc(170), (s.TitleArea.Width - (n - 1) * gapTab) / n);
+        int pillW = Math.Min(Sc(170), (s.TitleArea.Width - (n - 1) * gapTab) / n);
         // Returning here leaves TabPills empty, which DrawHeaderTabs takes as the plain-title
         // layout.
         if (pillW < Sc(18)) return;                                // too narrow for pills: plain title
@@ -386,11 +386,11 @@ internal sealed partial class BentoForm : Form
         {
             var pill = new Rectangle(left + i * (pillW + gapTab), ptp, pillW, ph);
             s.TabPills.Add(pill);
-            int cs = (int)Sc(14);
+            int cs = Sc(14);
             // An empty rectangle keeps TabCloses index-aligned with TabPills; Contains on it is
             // always false.
             s.TabCloses.Add(pillW >= Sc(56)
-                ? new Rectangle(pill.Right - (int)Sc(4) - cs, pill.Y + (ph - cs) / 2, cs, cs)
+                ? new Rectangle(pill.Right - Sc(4) - cs, pill.Y + (ph - cs) / 2, cs, cs)
                 : Rectangle.Empty);
         }
     }
@@ -404,15 +404,15 @@ internal sealed partial class BentoForm : Form
             // the title keeps the space the pill row would take.
             string mailCount = s.ActiveTab is { } one ? MailBadgeText(one) : "";
             int badgeW = MailBadgeWidth(g, mailCount);
-            var tr = Rectangle.FromLTRB(s.TitleArea.X + (int)Sc(4), s.TitleArea.Y,
-                s.TitleArea.Right - (badgeW > 0 ? badgeW + (int)Sc(6) : 0), s.TitleArea.Bottom);
+            var tr = Rectangle.FromLTRB(s.TitleArea.X + Sc(4), s.TitleArea.Y,
+                s.TitleArea.Right - (badgeW > 0 ? badgeW + Sc(6) : 0), s.TitleArea.Bottom);
             DrawText(g, s.ActiveTab?.Title ?? "", _smallFont, tr, Color.White,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             if (badgeW > 0)
             {
                 int textW = Math.Min(tr.Width, (int)Math.Ceiling(g.MeasureString(s.ActiveTab!.Title, _smallFont).Width) + Sc(2));
-                DrawMailBadge(g, new Rectangle(tr.X + textW + (int)Sc(4),
-                    s.TitleArea.Y + (s.TitleArea.Height - Sc(16)) / 2, badgeW, (int)Sc(16)), mailCount);
+                DrawMailBadge(g, new Rectangle(tr.X + textW + Sc(4),
+                    s.TitleArea.Y + (s.TitleArea.Height - Sc(16)) / 2, badgeW, Sc(16)), mailCount);
             }
         }
         else
@@ -440,7 +440,7 @@ internal sealed partial class BentoForm : Form
                 // The close glyph shows only on the active or hovered pill, and only if layout
                 // gave it room.
                 bool showClose = s.TabCloses[i].IsEmpty == false && (isActive || pillHover);
-                int right = showClose ? s.TabCloses[i].X - (int)Sc(2) : pill.Right - (int)Sc(8);
+                int right = showClose ? s.TabCloses[i].X - Sc(2) : pill.Right - Sc(8);
                 string title = s.Tabs[i].Title;
                 if (s.Tabs[i].Docked is { } dp && dp.Title.Length == 0) title = "(untitled)";
                 string mailCount = MailBadgeText(s.Tabs[i]);
@@ -448,11 +448,11 @@ internal sealed partial class BentoForm : Form
                 int badgeW = pill.Width >= Sc(70) ? MailBadgeWidth(g, mailCount) : 0;   // keep the title when the pill is narrow
                 if (badgeW > 0)
                 {
-                    right -= badgeW + (int)Sc(3);
-                    DrawMailBadge(g, new Rectangle(right + (int)Sc(2), pill.Y + (pill.Height - Sc(14)) / 2, badgeW, (int)Sc(14)), mailCount);
+                    right -= badgeW + Sc(3);
+                    DrawMailBadge(g, new Rectangle(right + Sc(2), pill.Y + (pill.Height - Sc(14)) / 2, badgeW, Sc(14)), mailCount);
                 }
                 using (var f = new SolidBrush(isActive ? Color.FromArgb(0xF4, 0xF6, 0xF8, 0xFA) : Color.FromArgb(pillHover ? 0xD8 : 0xA8, 0xD6, 0xD6, 0xDA)))
-                    g.DrawString(title, _smallFont, f, new RectangleF(pill.X + (int)Sc(8), pill.Y, Math.Max(0, right - pill.X - (int)Sc(8)), pill.Height), pf);
+                    g.DrawString(title, _smallFont, f, new RectangleF(pill.X + Sc(8), pill.Y, Math.Max(0, right - pill.X - Sc(8)), pill.Height), pf);
 
                 if (showClose)
                 {
@@ -486,7 +486,7 @@ internal sealed partial class BentoForm : Form
             g.DrawPath(pen, path);
         string text = "Max 6 tabs";
         SizeF sz = g.MeasureString(text, _smallFont);
-        int w = (int)Math.Ceiling(sz.Width) + (int)Sc(18), h = (int)Sc(20);
+        int w = (int)Math.Ceiling(sz.Width) + Sc(18), h = Sc(20);
         var r = new Rectangle(s.Bounds.X + (s.Bounds.Width - w) / 2, s.Bounds.Y + (SlotHeader - h) / 2, w, h);
         using (var path = RoundedRect(r, h / 2))
         using (var brush = new SolidBrush(Color.FromArgb(224, 138, 34, 28)))

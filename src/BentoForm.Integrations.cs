@@ -168,7 +168,7 @@ internal sealed partial class BentoForm : Form
         if (!ExtensionRules.Add(_settings.Extensions, dir)) { ShowAlert("That extension is already added.", 6000); return; }
         // If the manifest is missing or unreadable, the entry stays unnamed and the menu row falls
         // back to the folder name.
-        try { var e = _settings.Extensions; e[^1].Name = ExtensionRules.DisplayName(File.ReadAllText(Path.Combine(dir, "manifest.json")), dir); } catch { /* unnamed is fine */ }
+        try { _settings.Extensions[^1].Name = ExtensionRules.DisplayName(File.ReadAllText(Path.Combine(dir, "manifest.json")), dir); } catch { /* unnamed is fine */ }
         // Settings are saved after the name is set, so the name is stored too.
         ExtensionsChanged();
         ShowAlert("Added “" + _settings.Extensions[^1].Name + "”. It runs in every web box (reload open pages).", 6000);

@@ -229,7 +229,7 @@ internal sealed partial class BentoForm
             var delay = 400;
             // Relaunches start 400ms after restore, then every 250ms: three apps start at 400, 650
             // and 900ms.
-            foreach (var t in relaunches) { var tab = t; Later(delay, () => StartRelaunch(tab, adopt: true)); delay += 250; }
+            foreach (var t in relaunches) { Later(delay, () => StartRelaunch(t, adopt: true)); delay += 250; }
             // restore which tab was showing
             if (slot.Tabs.Count > 1)
             {

@@ -432,7 +432,7 @@ internal sealed partial class BentoForm : Form
             else if (s.Header.Contains(p))
             {
                 s.Web.Host.Activate();
-                ((Control)s.Web.View).Focus();
+                s.Web.View.Focus();
             }
             return;
         }

@@ -276,7 +276,7 @@ partial class BentoForm
             try
             {
                 foreach (var (w, c) in RelaunchCandidates(p.Exe, before))
-                    cands.Add(new SmartLoading.Candidate((long)w, Native.GetClassName(w), c.Title, c.IsNew));
+                    cands.Add(new SmartLoading.Candidate(w, Native.GetClassName(w), c.Title, c.IsNew));
             }
             catch (Exception e) { Log.Error(e); }
             long? pick = SmartLoading.PickNewWindow(cands, host);

@@ -155,10 +155,9 @@ internal sealed partial class BentoForm : Form
             f.Location = new Point(Math.Clamp(p0.X, wa.Left, Math.Max(wa.Left, wa.Right - f.Width)),
                                    Math.Clamp(p0.Y, wa.Top, Math.Max(wa.Top, wa.Bottom - f.Height)));
             DialogTop.Prepare(f, this, true);
-            bool ok_res = f.ShowDialog(this) == DialogResult.OK;
             // null means the dialog was cancelled or closed, and the caller then leaves the name
             // unchanged.
-            return ok_res ? tb.Text : null;
+            return f.ShowDialog(this) == DialogResult.OK ? tb.Text : null;
         }
         finally
         {

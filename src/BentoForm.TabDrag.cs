@@ -90,9 +90,8 @@ namespace BentoBox
             // With no sites listed, the browser-detection text would say nothing useful, so a hint
             // is shown instead.
             rows.Add(MenuRow.Caption(off.Count == 0 ? "No sites. Right-click a web tab › Disable smart loading." : how));
-            foreach (string site in off)
+            foreach (string host in off)
             {
-                string host = site;
                 rows.Add(MenuRow.ChipRow(host, new[] { new Chip("Remove", () => RemoveSmartLoadingSite(host), true, true) }));
             }
         }

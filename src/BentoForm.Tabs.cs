@@ -239,7 +239,7 @@ partial class BentoForm
         // and kept at least 1.5 px thick.
         if (!_settings.FocusHighlight || s.Index != _focusBox || _slots.Count < 2 || s.Hidden || TabDragging) return;
         using GraphicsPath path = RoundedRect(Rectangle.Inflate(s.Bounds, -1, -1), SlotRadius);
-        using var pen = new Pen(Pal.HeaderAccentA(168), Math.Max(1.5f, (float)Sc(1.6)));
+        using var pen = new Pen(Pal.HeaderAccentA(168), Math.Max(1.5f, Sc(1.6)));
         g.DrawPath(pen, path);
     }
 

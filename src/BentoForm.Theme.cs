@@ -321,8 +321,7 @@ sealed partial class BentoForm : Form
             foreach (var (name, hex) in ThemePalette.Swatches)
             {
                 ThemePalette.TryParseHex(hex, out var c);
-                string h = hex;
-                chips.Add(new Chip(name, () => SetTint(h), on: curHex == hex) { Swatch = c });
+                chips.Add(new Chip(name, () => SetTint(hex), on: curHex == hex) { Swatch = c });
             }
             ThemePalette.TryParseHex(curHex, out var custom);
             // The Custom chip shows a swatch only when the tint matches no preset.

@@ -407,8 +407,7 @@ internal sealed partial class BentoForm
                 KeycapStyle style = !b.IsBound || !hk.Enabled ? KeycapStyle.Unbound
                                   : broken ? KeycapStyle.Broken : KeycapStyle.Bound;
                 string keycap = hk.Keycap(id);
-                string action = id;
-                rows.Add(MenuRow.Hotkey(HotkeyAction.NameOf(id), keycap, style, () => EditHotkey(action)));
+                rows.Add(MenuRow.Hotkey(HotkeyAction.NameOf(id), keycap, style, () => EditHotkey(id)));
             }
         }
 

@@ -715,7 +715,7 @@ internal sealed partial class BentoForm : Form
         int slot = SlotOf(Native.GetForegroundWindow());
         if (slot < 0) slot = SlotOf(_lastFocused);
         // Falls back to the box whose web view holds keyboard focus.
-        if (slot < 0) slot = _slots.FirstOrDefault(s => s.Web != null && ((Control)s.Web.View).ContainsFocus)?.Index ?? -1;
+        if (slot < 0) slot = _slots.FirstOrDefault(s => s.Web != null && s.Web.View.ContainsFocus)?.Index ?? -1;
         if (slot < 0) slot = _slots.FirstOrDefault(s => s.Occupied)?.Index ?? -1;
         if (slot >= 0) SetZoom(slot);
     }

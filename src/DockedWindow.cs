@@ -320,13 +320,13 @@ sealed class DockedWindow
                 new() { type = Native.INPUT_KEYBOARD, U = new() { ki = new() { wVk = Native.VK_F11, wScan = Native.SCAN_F11 } } },
                 new() { type = Native.INPUT_KEYBOARD, U = new() { ki = new() { wVk = Native.VK_F11, wScan = Native.SCAN_F11, dwFlags = Native.KEYEVENTF_KEYUP } } },
             };
-            if ((ulong)Native.SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<Native.INPUT>()) == (ulong)inputs.Length)
+            if (Native.SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<Native.INPUT>()) == inputs.Length)
             { Trail.Add("F11 sent (SendInput) to '" + Title + "'"); return; }
         }
         Native.PostMessage(Hwnd, Native.WM_KEYDOWN, (nint)Native.VK_F11, (nint)(1 | (Native.SCAN_F11 << 16)));
         // The key-up lParam holds repeat count 1, the scan code in bits 16–23, and bits 30 and 31
         // set for key-up.
-        Native.PostMessage(Hwnd, Native.WM_KEYUP, (nint)Native.VK_F11, unchecked((nint)unchecked((int)(0xC0000000u | (Native.SCAN_F11 << 16) | 1))));
+        Native.PostMessage(Hwnd, Native.WM_KEYUP, (nint)Native.VK_F11, (nint)unchecked((int)(0xC0000000u | (Native.SCAN_F11 << 16) | 1)));
         Trail.Add("F11 posted (PostMessage) to '" + Title + "'");
     }
 

@@ -113,7 +113,7 @@ internal static class Integrations
         {
             // A live window's cookie manager is preferred; the hidden probe is only built
             // when there is none.
-            var core = AnyCore?.Invoke() ?? _open.Select(w => (CoreWebView2?)w.Core).FirstOrDefault(c => c != null);
+            var core = AnyCore?.Invoke() ?? _open.Select(w => w.Core).FirstOrDefault(c => c != null);
             // A live window's cookie manager is used first, and the hidden probe is built only
             // when none exists.
             if (core != null) return core.CookieManager;

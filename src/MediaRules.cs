@@ -207,8 +207,7 @@ internal static class MediaRules
     public static string[] ProcessNames(string aumid)
     {
         if (string.IsNullOrWhiteSpace(aumid)) return Array.Empty<string>();
-        string id = aumid.Trim();
-        string low = id.ToLowerInvariant();
+        string low = aumid.Trim().ToLowerInvariant();
         if (low.Contains("spotify")) return new[] { "spotify" };
         // This check runs before the Edge check, so an id starting with "chrome" is never treated
         // as Edge.
