@@ -44,7 +44,7 @@ namespace BentoBox {
 			return _items.Count;
 		}}
 		public bool Full {get {
-			return _items.Count >= 6;
+			return _items.Count >= Max;
 		}}
 		public bool Empty {get {
 			return _items.Count == 0;

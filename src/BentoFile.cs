@@ -59,7 +59,7 @@ static class BentoFile
     public static readonly (string Key, string ValueName, string[] OurValues)[] OwnedTrees =
     [
         // The extension association.
-        ($@"{ClassesRoot}\.bento", "", [ProgId]),
+        ($@"{ClassesRoot}\{Extension}", "", [ProgId]),
         // The type: current and legacy type names.
         ($@"{ClassesRoot}\{ProgId}", "", [TypeName, LegacyTypeName]),
         ($@"{ClassesRoot}\Directory\Background\shell\{MenuName}", "MUIVerb", [BackgroundVerbText]),
@@ -68,10 +68,10 @@ static class BentoFile
     // Values earlier versions wrote; registration is complete only once all of them are gone.
     public static readonly (string SubKey, string Name)[] StaleValues =
     [
-        ($@"{ClassesRoot}\.bento\ShellNew", "ItemName"),
-        ($@"{ClassesRoot}\.bento\ShellNew", "NullFile"),
-        ($@"{ClassesRoot}\.bento\ShellNew", "FileName"),
-        ($@"{ClassesRoot}\.bento\ShellNew", "Data"),
+        ($@"{ClassesRoot}\{Extension}\ShellNew", "ItemName"),
+        ($@"{ClassesRoot}\{Extension}\ShellNew", "NullFile"),
+        ($@"{ClassesRoot}\{Extension}\ShellNew", "FileName"),
+        ($@"{ClassesRoot}\{Extension}\ShellNew", "Data"),
         // The same under the older nested ProgID key.
         ($@"{StaleNestedKey}\ShellNew", "ItemName"),
         ($@"{StaleNestedKey}\ShellNew", "NullFile"),

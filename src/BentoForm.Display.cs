@@ -52,12 +52,11 @@ internal sealed partial class BentoForm
         // The list is copied first because entries are removed from _madeTopmost inside the loop.
         foreach (nint h in _madeTopmost.Where(h => !want.Contains(h)).ToList())
         {
-            // A closed window is skipped but still dropped from the record. Flags: 0x1 + 0x2 +
-            // 0x10 + 0x200 = 0x213, so the zero position and size are ignored.
+            // A closed window is skipped but still dropped from the record. RestackFlags keep
+            // position and size, so the zeros are ignored.
             if (Native.IsWindow(h))
             {
-                // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_NOOWNERZORDER
-                Native.SetWindowPos(h, Native.HWND_NOTOPMOST, 0, 0, 0, 0, 0x0213u);
+                Native.SetWindowPos(h, Native.HWND_NOTOPMOST, 0, 0, 0, 0, RestackFlags);
             }
 
             _madeTopmost.Remove(h);
@@ -67,8 +66,7 @@ internal sealed partial class BentoForm
         {
             if (!IsTopmost(h))
             {
-                // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_NOOWNERZORDER
-                Native.SetWindowPos(h, Native.HWND_TOPMOST, 0, 0, 0, 0, 0x0213u);
+                Native.SetWindowPos(h, Native.HWND_TOPMOST, 0, 0, 0, 0, RestackFlags);
             }
 
             // A window that was already topmost is recorded as well, so it is demoted to
@@ -80,8 +78,7 @@ internal sealed partial class BentoForm
         StackDocked(_lastFocused);
     }
 
-    // GWL_EXSTYLE, WS_EX_TOPMOST.
-    private static bool IsTopmost(nint h) => (Native.GetWindowLong(h, -20) & 0x8L) != 0L;
+    private static bool IsTopmost(nint h) => (Native.GetWindowLong(h, Native.GWL_EXSTYLE) & Native.WS_EX_TOPMOST) != 0L;
 
     /// <summary>
     /// By default only hosts that are visible and in a box that isn't hidden.

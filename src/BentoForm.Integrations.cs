@@ -29,7 +29,7 @@ internal sealed partial class BentoForm : Form
     {
         // Out-of-range slots are ignored without any message.
         if (slot < 0 || slot >= _slots.Count) return;
-        if (_slots[slot].Tabs.Full) { ShowAlert($"That box already has {6} tabs. Close one first (Ctrl+W).", 6000); return; }
+        if (_slots[slot].Tabs.Full) { ShowAlert($"That box already has {TabList<BoxTab>.Max} tabs. Close one first (Ctrl+W).", 6000); return; }
         // A null result means no tab was created, so no opener is recorded and no address box is
         // shown.
         var t = CreateWebSlot(slot, SearchEngines.Home(_settings.SearchEngine), false, 1.0, at);
@@ -47,7 +47,7 @@ internal sealed partial class BentoForm : Form
     {
         // The same range guard as in NewWebTab. The tab-count check comes after it.
         if (slot < 0 || slot >= _slots.Count) return;
-        if (_slots[slot].Tabs.Full) { ShowAlert($"That box already has {6} tabs.", 6000); return; }
+        if (_slots[slot].Tabs.Full) { ShowAlert($"That box already has {TabList<BoxTab>.Max} tabs.", 6000); return; }
         CreateWebSlot(slot, url, false, 1.0);
         Trail.Add("email box: " + url);
     }
@@ -182,7 +182,7 @@ internal sealed partial class BentoForm : Form
         // If the active box is out of range or full, the first box with room is used. FindIndex
         // gives -1 when every box is full.
         if (slot < 0 || slot >= _slots.Count || _slots[slot].Tabs.Full) slot = _slots.FindIndex(x => !x.Tabs.Full);
-        if (slot < 0) { ShowAlert($"Every box has {6} tabs. Close one first.", 6000); return; }
+        if (slot < 0) { ShowAlert($"Every box has {TabList<BoxTab>.Max} tabs. Close one first.", 6000); return; }
         // url is the options page that BrowserExtensions.OptionsUrl returned for the extension.
         CreateWebSlot(slot, url);
     }

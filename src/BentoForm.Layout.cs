@@ -19,7 +19,7 @@ internal sealed partial class BentoForm
             sb.AppendLine($"Box bounds {R(Bounds)} client {ClientSize.Width}x{ClientSize.Height} "
                 + $"state {WindowState} min {MinimumSize.Width}x{MinimumSize.Height} "
                 + $"required {RequiredBoxSize().Width}x{RequiredBoxSize().Height}");
-            sb.AppendLine($"Layout {_tree} ({_slots.Count} of {6} boxes); required at ratios "
+            sb.AppendLine($"Layout {_tree} ({_slots.Count} of {LayoutTree.MaxBoxes} boxes); required at ratios "
                 + $"{RequiredBoxSizeAtRatios().Width}x{RequiredBoxSizeAtRatios().Height}; "
                 + $"pre-growth {(_preGrowBounds is { } g ? R(g) : "-")}; zoom slot {_zoomSlot}; hide title bars {_settings.HideTitleBars}");
             sb.Append(ZOrderReport());

@@ -126,13 +126,12 @@ internal sealed partial class BentoForm : Form
             if (_altDirY < 0) top = Math.Min(start.Top + dy, start.Bottom - minH);
             else bottom = Math.Max(start.Bottom + dy, start.Top + minH);
             var r = new Native.RECT { Left = left, Top = top, Right = right, Bottom = bottom };
-            // WMSZ_TOPLEFT / TOPRIGHT / BOTTOMLEFT / BOTTOMRIGHT
             int edge = (_altDirX, _altDirY) switch
             {
-                (-1, -1) => 4,
-                (1, -1) => 5,
-                (-1, 1) => 7,
-                _ => 8
+                (-1, -1) => Native.WMSZ_TOPLEFT,
+                (1, -1) => Native.WMSZ_TOPRIGHT,
+                (-1, 1) => Native.WMSZ_BOTTOMLEFT,
+                _ => Native.WMSZ_BOTTOMRIGHT
             };
             SnapSizingRect(ref r, edge);
             Bounds = r.ToRectangle();
@@ -460,12 +459,11 @@ internal sealed partial class BentoForm : Form
         FitMaximized();
     }
 
-    // 作業領域へ広げ直す — 既に最大化状態でも必ず通す
+    // Fits the window to the work area again; runs even when it is already maximized.
     private void FitMaximized()
     {
-        const uint MONITOR_DEFAULTTONEAREST = 2, SWP_NOZORDER = 0x0004, SWP_NOACTIVATE = 0x0010, SWP_NOOWNERZORDER = 0x0200;
         if (IsDisposed || !IsHandleCreated || WindowState != FormWindowState.Maximized) return;
-        nint m = Native.MonitorFromWindow(Handle, MONITOR_DEFAULTTONEAREST);
+        nint m = Native.MonitorFromWindow(Handle, Native.MONITOR_DEFAULTTONEAREST);
         var mi = new Native.MONITORINFO { cbSize = Marshal.SizeOf<Native.MONITORINFO>() };
         // cbSize must be set before GetMonitorInfo. If no monitor or no info is found, the window
         // is left as it is.
@@ -479,7 +477,7 @@ internal sealed partial class BentoForm : Form
             + $"(was {cur.Width}x{cur.Height} at {cur.X},{cur.Y})");
         // The flags leave z-order, owner order and activation unchanged.
         Native.SetWindowPos(Handle, IntPtr.Zero, work.X, work.Y, work.Width, work.Height,
-            SWP_NOZORDER | SWP_NOACTIVATE | SWP_NOOWNERZORDER);
+            Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER);
     }
     protected override void OnMouseDoubleClick(MouseEventArgs e)
     {
@@ -529,7 +527,7 @@ internal sealed partial class BentoForm : Form
     internal int SlotAtScreen(Point screen)
     {
         if (Dormant || !Visible || IsDisposed) return -1;
-        // 自分より前面に別ボックスがあればそちらが優先するので、通知も出さない
+        // A BentoBox window in front of this one takes precedence, so this one reports no box.
         var front = WorkspaceManager.FormAt(screen);
         if (front != null && front != this) return -1;
         return SlotAt(PointToClient(screen));
@@ -639,11 +637,11 @@ internal sealed partial class BentoForm : Form
         if (Native.GetAncestor(h, 2u) != h) return false;                 // GA_ROOT
         Native.GetWindowThreadProcessId(h, out uint pid);
         if (pid == _ourPid) return false;
-        long style = Native.GetWindowLong(h, -16);                        // GWL_STYLE
-        long exStyle = Native.GetWindowLong(h, -20);                      // GWL_EXSTYLE
+        long style = Native.GetWindowLong(h, Native.GWL_STYLE);
+        long exStyle = Native.GetWindowLong(h, Native.GWL_EXSTYLE);
         if ((style & 0x40000000L) != 0) return false;                     // WS_CHILD
         // Tool windows are skipped unless they also set WS_EX_APPWINDOW.
-        if ((exStyle & 0x80L) != 0 && (exStyle & 0x40000L) == 0) return false;   // WS_EX_TOOLWINDOW without WS_EX_APPWINDOW
+        if ((exStyle & Native.WS_EX_TOOLWINDOW) != 0 && (exStyle & 0x40000L) == 0) return false;   // WS_EX_TOOLWINDOW without WS_EX_APPWINDOW
         if (ShellClasses.Contains(Native.GetClassName(h))) return false;
         if (Native.IsCloaked(h)) return false;
         if (strict)

@@ -310,9 +310,9 @@ internal sealed partial class BentoForm : Form
 
     private int MediaHitAt(Point p)
     {
-        if (p.Y < 0 || p.Y >= TopBar) return 0;
+        if (p.Y < 0 || p.Y >= TopBar) return MediaHitPart.None;
         var iconR = MediaIconRect();
-        if (iconR.IsEmpty) return 0;
+        if (iconR.IsEmpty) return MediaHitPart.None;
         if (iconR.Contains(p)) return MediaIconPart;
         return MediaStrip()?.HitTest(p, Sc(5)) ?? MediaHitPart.None;
     }

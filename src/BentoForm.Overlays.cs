@@ -7,7 +7,7 @@ namespace BentoBox;
 internal sealed partial class BentoForm : Form
 {
     /// <summary>SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_NOOWNERZORDER: a pure Z-order change.</summary>
-    private const uint RestackFlags = 0x0213;
+    private const uint RestackFlags = Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER;
     private const uint GwHwndPrev = 3;
 
     /// <summary>Lock-state glyph on a box's titlebar: lock body + shackle, plus an H/V tag when the box
@@ -113,7 +113,7 @@ internal sealed partial class BentoForm : Form
         try
         {
             var title = new Label { Text = "RENAME BOX", Font = head, ForeColor = fg, BackColor = bg, AutoSize = true, Left = Sc(16), Top = Sc(14) };
-            tb = new TextBox { Text = current, Font = bodyFont, ForeColor = fg, BackColor = fieldBg, BorderStyle = BorderStyle.None, Left = Sc(24), Top = Sc(48), Width = Sc(292), MaxLength = 60 };
+            tb = new TextBox { Text = current, Font = bodyFont, ForeColor = fg, BackColor = fieldBg, BorderStyle = BorderStyle.None, Left = Sc(24), Top = Sc(48), Width = Sc(292), MaxLength = Settings.MaxBoxName };
             var hint = new Label { Text = "Enter to save · Esc to cancel · empty = BentoBox", Font = small, ForeColor = muted, BackColor = bg, AutoSize = true, Left = Sc(16), Top = Sc(86) };
             var ok = MakeDialogButton("Save", DialogResult.OK, true, Sc(16));
             var cancel = MakeDialogButton("Cancel", DialogResult.Cancel, false, Sc(16) + Sc(72) + Sc(8));

@@ -140,7 +140,7 @@ namespace BentoBox
                     int vk = Marshal.ReadInt32(lParam);
                     string? kind = null;
                     if (vk == VK_SNAPSHOT) kind = "PrintScreen";
-                    else if (vk == VK_S && (GetAsyncKeyState(0x10) & 0x8000) != 0
+                    else if (vk == VK_S && (GetAsyncKeyState(Vk.Shift) & 0x8000) != 0
                         && ((GetAsyncKeyState(VK_LWIN) & 0x8000) != 0 || (GetAsyncKeyState(VK_RWIN) & 0x8000) != 0))
                         kind = "Win+Shift+S";
                     if (kind != null)

@@ -242,9 +242,9 @@ sealed partial class BentoForm : Form
             var wa = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1920, 1080);
             uint dpm = 96;
             try {
-                // Flag 2 picks the nearest monitor; DPI type 0 is the effective DPI, and 0 is
-                // success. On any failure dpm stays 96.
-                var hm = Native.MonitorFromPoint(new Native.POINT { X = wa.X + wa.Width / 2, Y = wa.Y + wa.Height / 2 }, 2);
+                // MONITOR_DEFAULTTONEAREST picks the nearest monitor; DPI type 0 is the effective
+                // DPI, and 0 is success. On any failure dpm stays 96.
+                var hm = Native.MonitorFromPoint(new Native.POINT { X = wa.X + wa.Width / 2, Y = wa.Y + wa.Height / 2 }, Native.MONITOR_DEFAULTTONEAREST);
                 if (hm != IntPtr.Zero && Native.GetDpiForMonitor(hm, 0, out uint mdx, out _) == 0 && mdx > 0) dpm = mdx;
             } catch { }
             // At 144 DPI the width is 1350, capped at 90% of the working width, e.g. 1728 on a

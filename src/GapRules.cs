@@ -13,5 +13,5 @@ static class GapRules
     /// Inverse of FromSlider, and every px value round-trips. For example, 7 px maps to 29 and back
     /// to 7, and 12 px maps to 50.
     /// </summary>
-    public static int ToSlider(int px) => (int)Math.Round(Clamp(px) * 100.0 / 24);
+    public static int ToSlider(int px) => (int)Math.Round(Clamp(px) * 100.0 / Max);
 }

@@ -1,7 +1,7 @@
 namespace BentoBox;
 
 /// <summary>
-/// 起動時にどの窓を再開するかを決める純関数。
+/// Pure functions that decide which windows to reopen at startup.
 /// </summary>
 internal static class LaunchRules {
     public readonly record struct Saved(bool Placed, bool Blank);
@@ -24,7 +24,7 @@ internal static class LaunchRules {
     public static bool IsBlank(LayoutState? layout)
         => layout is null || (layout.Split is null && layout.TabsOrLegacy().Count == 0);
 
-    // 重複時の自動命名「BentoBox1」(合体) を現在の命名「BentoBox 1」に直す。
+    // The automatic name for a duplicate was once squashed ("BentoBox1"); it is now "BentoBox 1".
     private static readonly System.Text.RegularExpressions.Regex Squashed =
         new(@"^BentoBox(\d+)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 

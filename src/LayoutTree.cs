@@ -141,7 +141,7 @@ internal sealed class LayoutTree {
         now.Parent = p;
     }
 
-    // ---- サイズ固定 ----
+    // ---- size locks ----
 
     /// <summary>
     /// Set a box's size lock. Locking an axis stores the box's current pixel size
@@ -468,7 +468,7 @@ internal sealed class LayoutState {
     /// <summary>The leaf's tab list (web or app tabs, at most six), falling back to
     /// the legacy single-page fields when no tabs were saved.</summary>
     public List<TabState> TabsOrLegacy()
-        => Tabs is { Count: > 0 } t ? t.Where(x => x is { IsWeb: true } or { IsApp: true }).Take(6).ToList()
+        => Tabs is { Count: > 0 } t ? t.Where(x => x is { IsWeb: true } or { IsApp: true }).Take(TabList<BoxTab>.Max).ToList()
            : string.IsNullOrWhiteSpace(WebUrl) ? []
            : [new TabState { Url = WebUrl, Zoom = WebZoom > 0 ? WebZoom : 1.0 }];
     public int NextId { get; set; }

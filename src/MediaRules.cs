@@ -236,9 +236,9 @@ internal static class MediaRules
     /// <summary>Maps a media action id to its transport command; null for non-media ids.</summary>
     public static MediaCommand? CommandFor(string actionId) => actionId switch
     {
-        "MediaPlayPause" => MediaCommand.PlayPause,
-        "MediaPrevious" => MediaCommand.Previous,
-        "MediaNext" => MediaCommand.Next,
+        HotkeyAction.MediaPlayPause => MediaCommand.PlayPause,
+        HotkeyAction.MediaPrevious => MediaCommand.Previous,
+        HotkeyAction.MediaNext => MediaCommand.Next,
         _ => null
     };
 

@@ -103,18 +103,18 @@ internal sealed record MediaStripLayout
     public int HitTest(Point p, int slop)
     {
         // Buttons are tested first, so they win over any padded bar that overlaps them.
-        if (Strip.IsEmpty) return 0;
-        if (Prev.Contains(p)) return 1;
-        if (Play.Contains(p)) return 2;
-        if (Next.Contains(p)) return 3;
+        if (Strip.IsEmpty) return MediaHitPart.None;
+        if (Prev.Contains(p)) return MediaHitPart.Prev;
+        if (Play.Contains(p)) return MediaHitPart.Play;
+        if (Next.Contains(p)) return MediaHitPart.Next;
         // The bar is padded only vertically, so the slop never reaches into the buttons to its
         // left.
-        if (!Progress.IsEmpty && Rectangle.Inflate(Progress, 0, slop).Contains(p)) return 4;
+        if (!Progress.IsEmpty && Rectangle.Inflate(Progress, 0, slop).Contains(p)) return MediaHitPart.Progress;
         // The volume bar is padded sideways as well, by half the slop and never negatively.
-        if (HasVolume && Rectangle.Inflate(Volume, HalfSlop(slop), slop).Contains(p)) return 5;
-        if (HasPicker && Picker.Contains(p)) return 6;
-        if (HasArt && Art.Contains(p)) return 7;
-        return 0;
+        if (HasVolume && Rectangle.Inflate(Volume, HalfSlop(slop), slop).Contains(p)) return MediaHitPart.Volume;
+        if (HasPicker && Picker.Contains(p)) return MediaHitPart.Picker;
+        if (HasArt && Art.Contains(p)) return MediaHitPart.Art;
+        return MediaHitPart.None;
     }
 
     private static int HalfSlop(int slop) => Math.Max(0, slop / 2); // the volume bar is narrow; pad it half as much

@@ -40,9 +40,9 @@ internal static class NewWindowRules
         if (!web) return Target.Default;
         switch (mode)
         {
-            case "same": return Target.SameView;
-            case "browser": return Target.Browser;
-            case "auto":
+            case SameView: return Target.SameView;
+            case Browser: return Target.Browser;
+            case Auto:
                 // In auto mode a same-site request stays in the view even when it is a sign-in.
                 if (sameSite) return Target.SameView;
                 return signIn ? Target.Popup : Target.Browser;

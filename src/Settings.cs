@@ -338,8 +338,8 @@ sealed class Settings
         settings.EnsureWorkstations();
         // This marks the staged defaults as already applied, so NormalizeQol leaves a new file's
         // values alone.
-        settings.WebDefaultsVersion = 1;
-        settings.CornerDefaultsVersion = 1;
+        settings.WebDefaultsVersion = CurrentWebDefaults;
+        settings.CornerDefaultsVersion = CurrentCornerDefaults;
         return settings;
     }
 
@@ -373,16 +373,16 @@ sealed class Settings
             .Select(g => g.First()).ToList();
 
         // Staged defaults: existing installs are one-time moved to the values below.
-        if (WebDefaultsVersion < 1)
+        if (WebDefaultsVersion < CurrentWebDefaults)
         {
             // Only an existing "auto" is moved; other choices stay as they are.
             if (WebPopups == "auto") WebPopups = "tab";
-            WebDefaultsVersion = 1;
+            WebDefaultsVersion = CurrentWebDefaults;
         }
-        if (CornerDefaultsVersion < 1)
+        if (CornerDefaultsVersion < CurrentCornerDefaults)
         {
             CurvedInnerOverlay = true;
-            CornerDefaultsVersion = 1;
+            CornerDefaultsVersion = CurrentCornerDefaults;
         }
         // Any value outside the four known modes, including null, becomes "tab".
         if (WebPopups is not ("tab" or "auto" or "same" or "browser")) WebPopups = "tab";
@@ -585,7 +585,7 @@ sealed class IpcWindow : System.Windows.Forms.NativeWindow, IDisposable
         // FindWindowEx finds it only under that same parent.
         CreateHandle(new System.Windows.Forms.CreateParams
         {
-            Caption = "BentoBox.IPC.v1",
+            Caption = BentoFile.IpcWindowTitle,
             Parent = HWND_MESSAGE,
         });
     }
@@ -658,7 +658,7 @@ static class SingleInstance
         {
             // This must match the caption in IpcWindow exactly. Parent -3 (HWND_MESSAGE) limits
             // the search to message-only windows.
-            IntPtr h = FindWindowEx(new IntPtr(-3), IntPtr.Zero, null, "BentoBox.IPC.v1");
+            IntPtr h = FindWindowEx(new IntPtr(-3), IntPtr.Zero, null, BentoFile.IpcWindowTitle);
             if (h != IntPtr.Zero)
             {
                 // Without this, SetForegroundWindow on the receiving side is

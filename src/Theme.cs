@@ -40,7 +40,7 @@ internal sealed class ThemePalette
     public const string GlassHex = "#14161A";
     public const string WhiteHex = "#E6EDF5";
     public static readonly (string Name, string Hex)[] Swatches =
-        { ("Blue", "#0A84FF"), ("Orange", "#FF7A14"), ("Glass", "#14161A"), ("White", "#E6EDF5") };
+        { ("Blue", "#0A84FF"), ("Orange", "#FF7A14"), ("Glass", GlassHex), ("White", WhiteHex) };
 
     public static int Version { get; private set; }               // bumped per Apply
     public static ThemePalette Current { get; private set; } = new(ThemeSettings.Default());
