@@ -178,7 +178,7 @@ namespace BentoBox
             var d = _cornerDrag;
             // Escape is polled on every move, on top of ProcessCmdKey. 0x8000 is the key-down bit
             // of the async key state.
-            if ((AsyncKey((int)Keys.Escape) & unchecked((short)0x8000)) != 0)
+            if ((AsyncKey((int)Keys.Escape) & 0x8000) != 0)
             {
                 EndCornerDrag(false);
                 return;

@@ -506,7 +506,7 @@ internal sealed partial class BentoForm : Form
 
     // full window rect; empty if it can't be read
     static Rectangle WinRect(IntPtr h) =>
-        Native.GetWindowRect(h, out var r) ? Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom) : Rectangle.Empty;
+        Native.GetWindowRect(h, out var r) ? r.ToRectangle() : Rectangle.Empty;
 
     // keeps web slots' config in the workspace
     void SaveWebSlots() => SaveLayout(true);

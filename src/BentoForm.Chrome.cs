@@ -195,7 +195,7 @@ internal sealed partial class BentoForm
         var bmp = new Bitmap(n, n, PixelFormat.Format32bppPArgb);
         var data = bmp.LockBits(new Rectangle(0, 0, n, n), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
         // Copied row by row because Stride may differ from n * 4.
-        for (int y = 0; y < n; y++) System.Runtime.InteropServices.Marshal.Copy(px, y * n, data.Scan0 + y * data.Stride, n);
+        for (int y = 0; y < n; y++) Marshal.Copy(px, y * n, data.Scan0 + y * data.Stride, n);
         bmp.UnlockBits(data);
         _grainTiles[(max, DeviceDpi)] = bmp;
         return bmp;
@@ -265,7 +265,7 @@ internal sealed partial class BentoForm
         // 600 becomes 501 x 300.
         int cw = (w + 1) / 2, ch = (h + 1) / 2;
 
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         EnsureCap(cw, ch);
         if (_capDC == IntPtr.Zero) return;
         var screen = GetDC(IntPtr.Zero);
@@ -388,15 +388,15 @@ internal sealed partial class BentoForm
     string BlurInfo() => $"{_affinityInfo}; blur {(BlurOn ? (_blurBmp != null ? $"{_blurBmp.Width}x{_blurBmp.Height} half-res, radius border {_blurR} / slots {_blurRS} (half-res px)" : "waiting for first capture") : "not used (plain tint)")}; captures {_captures}, unchanged skips {_capSkips}, last {_capMs:0.0} ms";
 
     /// <summary>Title font family from the embedded <c>Montserrat-ExtraBold.ttf</c>; null if it cannot be loaded.</summary>
-    internal static FontFamily TitleFamily()
+    internal static FontFamily? TitleFamily()
     {
         // Only one load attempt is made. After a failure every call returns null.
-        if (_fontTried) return _titleFamily!;
+        if (_fontTried) return _titleFamily;
         _fontTried = true;
         try
         {
             using var s = typeof(BentoForm).Assembly.GetManifestResourceStream("BentoBox.Montserrat-ExtraBold.ttf");
-            if (s == null) return null!;
+            if (s == null) return null;
             var data = new byte[s.Length];
             s.ReadExactly(data);
             // The block is not freed here, and it stays allocated while the collection uses it.
@@ -407,7 +407,7 @@ internal sealed partial class BentoForm
             _titleFamily = _pfc.Families.Length > 0 ? _pfc.Families[0] : null;
         }
         catch (Exception ex) { Log.Error(ex); _titleFamily = null; }
-        return _titleFamily!;
+        return _titleFamily;
     }
 
     /// <summary>Tab labels and title: ExtraBold Montserrat, else Segoe UI Black / Arial Black, else generic sans bold.</summary>
@@ -547,7 +547,7 @@ internal sealed partial class BentoForm
         }
         var bmp = new Bitmap(w, h, PixelFormat.Format32bppPArgb);
         var data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
-        for (int y = 0; y < h; y++) System.Runtime.InteropServices.Marshal.Copy(px, y * w, data.Scan0 + y * data.Stride, w);
+        for (int y = 0; y < h; y++) Marshal.Copy(px, y * w, data.Scan0 + y * data.Stride, w);
         bmp.UnlockBits(data);
         return bmp;
     }

@@ -152,7 +152,7 @@ internal sealed partial class BentoForm
             // Reopening goes through the manager's UndoCloseTab hotkey, so nothing happens without
             // a manager. Commands not listed here are ignored.
             case "reopen":
-                (WorkspaceManager.Current)?.RunHotkey("UndoCloseTab");
+                WorkspaceManager.Current?.RunHotkey("UndoCloseTab");
                 return;
         }
     }

@@ -439,7 +439,7 @@ internal sealed partial class BentoForm : Form
 
                 // The close glyph shows only on the active or hovered pill, and only if layout
                 // gave it room.
-                bool showClose = s.TabCloses[i].IsEmpty == false && (isActive || pillHover);
+                bool showClose = !s.TabCloses[i].IsEmpty && (isActive || pillHover);
                 int right = showClose ? s.TabCloses[i].X - Sc(2) : pill.Right - Sc(8);
                 string title = s.Tabs[i].Title;
                 if (s.Tabs[i].Docked is { } dp && dp.Title.Length == 0) title = "(untitled)";

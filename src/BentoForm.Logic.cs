@@ -468,9 +468,9 @@ internal sealed partial class BentoForm : Form
         // cbSize must be set before GetMonitorInfo. If no monitor or no info is found, the window
         // is left as it is.
         if (m == IntPtr.Zero || !Native.GetMonitorInfo(m, ref mi)) return;
-        var work = Rectangle.FromLTRB(mi.rcWork.Left, mi.rcWork.Top, mi.rcWork.Right, mi.rcWork.Bottom);
+        var work = mi.rcWork.ToRectangle();
         Rectangle cur = Native.GetWindowRect(Handle, out Native.RECT r)
-            ? Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom) : Rectangle.Empty;
+            ? r.ToRectangle() : Rectangle.Empty;
         // If the window already fills the work area, SetWindowPos is skipped.
         if (cur == work) return;
         Trail.Add($"maximized box re-fit to work area {work.Width}x{work.Height} at {work.X},{work.Y} "

@@ -541,7 +541,7 @@ internal sealed partial class BentoForm : Form
 
     private void MediaMouseLeave()
     {
-        if (_mediaHover != MediaHitPart.None) _mediaHover = MediaHitPart.None;
+        _mediaHover = MediaHitPart.None;
         if (_mediaTipText != null) { _mediaTip.Hide(this); _mediaTipText = null; }
     }
 

@@ -185,7 +185,7 @@ internal sealed partial class BentoForm : Form
         // scratch.
         if (masked.Count == 0) { _corners?.HideNow(); _cornerKey = ""; return; }
         if (!Native.GetWindowRect(Handle, out var rc)) return;
-        var frame = Rectangle.FromLTRB(rc.Left, rc.Top, rc.Right, rc.Bottom);
+        var frame = rc.ToRectangle();
         if (_corners == null || _corners.IsDisposed)
         {
             _corners = new CornerOverlayWindow(Handle);
@@ -395,7 +395,7 @@ internal sealed partial class BentoForm : Form
     {
         if (IsDisposed || !IsHandleCreated || _closing || !DragPreviewWanted) { HideDragPreview(); return; }
         if (!Native.GetWindowRect(Handle, out var rc)) return;
-        var bounds = DragPreviewGeometry.WindowBounds(Rectangle.FromLTRB(rc.Left, rc.Top, rc.Right, rc.Bottom));
+        var bounds = DragPreviewGeometry.WindowBounds(rc.ToRectangle());
         if (bounds.IsEmpty) { HideDragPreview(); return; }
         if (_dragPreview == null || _dragPreview.IsDisposed)
         {

@@ -449,7 +449,6 @@ namespace BentoBox
                 // reordering.
                 return s != m.Box;
             }
-            // A box too small for the chosen orientation may still fit the other one.
             Rectangle r = s.Bounds;
             // A box too small for one direction may still fit the other, so the other one is tried
             // before giving up.

@@ -384,28 +384,26 @@ internal sealed partial class BentoForm : Form
             initial ?? ws.Url ?? "", DeviceDpi, Pal.HeaderAccentA(255), null,
             (_, text, alt) =>
             {
+                text = text.Trim();
+                if (text.Length == 0 || IsDisposed) return;
+                var target = SearchEngines.Resolve(text, _settings.SearchEngine);
+                var current = _slots.FindIndex(x => x.Tabs.Contains(tab));
+                // A new tab is opened on Alt+Enter, or when the tab has left every box or no
+                // longer holds a page.
+                if (alt || current < 0 || tab.Web == null)
                 {
-                    text = text.Trim();
-                    if (text.Length == 0 || IsDisposed) return;
-                    var target = SearchEngines.Resolve(text, _settings.SearchEngine);
-                    var current = _slots.FindIndex(x => x.Tabs.Contains(tab));
-                    // A new tab is opened on Alt+Enter, or when the tab has left every box or no
-                    // longer holds a page.
-                    if (alt || current < 0 || tab.Web == null)
-                    {
-                        // The tab's own box if it has room, otherwise the first box with room.
-                        var ni = current >= 0 && !_slots[current].Tabs.Full ? current : _slots.FindIndex(x => !x.Tabs.Full);
-                        if (ni < 0) { ShowAlert("Every box has 6 tabs."); return; }
-                        // Placed right after the original tab when in the same box; -1 otherwise.
-                        var nt = CreateWebSlot(ni, target, false, 1, current == ni ? _slots[current].Tabs.IndexOf(tab) + 1 : -1, true, true);
-                        if (nt != null && ni == current) nt.Opener = tab; // may close back to this one
-                    }
-                    else
-                    {
-                        tab.Web.Navigate(target);
-                        // Focus failures are ignored; the navigation has already started.
-                        try { tab.Web.Host.Activate(); tab.Web.View.Focus(); } catch { }
-                    }
+                    // The tab's own box if it has room, otherwise the first box with room.
+                    var ni = current >= 0 && !_slots[current].Tabs.Full ? current : _slots.FindIndex(x => !x.Tabs.Full);
+                    if (ni < 0) { ShowAlert("Every box has 6 tabs."); return; }
+                    // Placed right after the original tab when in the same box; -1 otherwise.
+                    var nt = CreateWebSlot(ni, target, false, 1, current == ni ? _slots[current].Tabs.IndexOf(tab) + 1 : -1, true, true);
+                    if (nt != null && ni == current) nt.Opener = tab; // may close back to this one
+                }
+                else
+                {
+                    tab.Web.Navigate(target);
+                    // Focus failures are ignored; the navigation has already started.
+                    try { tab.Web.Host.Activate(); tab.Web.View.Focus(); } catch { }
                 }
             }, 8);
         popup.ShowAt(this, at, width);

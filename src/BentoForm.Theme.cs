@@ -32,7 +32,7 @@ sealed partial class BentoForm : Form
                     g.DrawString(text, font, b, new RectangleF(r.X, r.Y, r.Width, r.Height), sf);
                 g.TextRenderingHint = qual;
             }
-            finally { sf?.Dispose(); }
+            finally { sf.Dispose(); }
         }
         private static float[] MaskFromPath(System.Drawing.Drawing2D.GraphicsPath path, int w, int h)
         {

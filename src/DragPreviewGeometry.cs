@@ -10,7 +10,7 @@ static class DragPreviewGeometry
     /// </summary>
     public static bool Visible(bool cornerDrag, bool splitDrag, bool hasCapture, bool tabDragging, bool formVisible, bool minimized)
         => formVisible && !minimized &&
-           ((cornerDrag || (splitDrag && hasCapture)) || tabDragging);
+           (cornerDrag || (splitDrag && hasCapture) || tabDragging);
 
     public static Rectangle WindowBounds(Rectangle ownerScreen)
         => ownerScreen.Width > 0 && ownerScreen.Height > 0 ? ownerScreen : Rectangle.Empty;

@@ -174,7 +174,7 @@ namespace BentoBox
 
         /// <summary>Chord when a capture has no Ctrl, Alt or Win; Direct otherwise.</summary>
         public static HotkeyKind SuggestKind(HotkeyMods mods) =>
-            0 == (mods & (HotkeyMods.Alt | HotkeyMods.Ctrl | HotkeyMods.Win))
+            (mods & (HotkeyMods.Alt | HotkeyMods.Ctrl | HotkeyMods.Win)) == 0
                 ? HotkeyKind.Chord
                 : HotkeyKind.Direct;
 
@@ -191,7 +191,6 @@ namespace BentoBox
             if (!b.IsBound) b = HotkeyBinding.Unbound();
             // AlsoNumpad is kept only where a twin exists. For Q, for example, it is cleared.
             if (b.IsBound && !HasNumpadTwin(b.Key)) b.AlsoNumpad = false;
-            string demoted;
             if (actionId == LeaderId)
             {
                 // The leader is ALWAYS a Direct.
@@ -204,7 +203,7 @@ namespace BentoBox
                 var bad = Problem(b);
                 if (bad != null) throw new ArgumentException(bad);
             }
-            demoted = null;
+            string demoted = null;
             // Unbinds one rival per pass, because a key with AlsoNumpad can hit one action on 7
             // and another on Num 7. Leader and Reserved are found before any action, so those
             // throws come on the first pass with nothing unbound. An unbound rival is not found

@@ -111,8 +111,6 @@ internal static class Integrations
     {
         try
         {
-            // A live window's cookie manager is preferred; the hidden probe is only built
-            // when there is none.
             var core = AnyCore?.Invoke() ?? _open.Select(w => w.Core).FirstOrDefault(c => c != null);
             // A live window's cookie manager is used first, and the hidden probe is built only
             // when none exists.

@@ -18,8 +18,7 @@ internal static class MediaRules
     /// now, or it was opened/changing/stopped/paused within <paramref name="now"/>'s recent window.</summary>
     public static bool IsActive(MediaSession s, DateTime now) =>
         s.Status == MediaStatus.Playing
-        || ((s.Status is MediaStatus.Opened or MediaStatus.Changing or MediaStatus.Stopped
-             || s.Status == MediaStatus.Paused)
+        || (s.Status is MediaStatus.Opened or MediaStatus.Changing or MediaStatus.Stopped or MediaStatus.Paused
             && now - s.LastActive <= RecentPause);
 
     /// <summary>Sessions that deserve the icon, in the order the caller passed them.</summary>

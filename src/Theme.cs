@@ -293,5 +293,5 @@ internal sealed class ThemePalette
     }
 
     public string Describe(SurfacePalette p) =>
-        $"tint {ThemePalette.ToHex(p.Base)} opacity {p.Opacity}% (fill #{p.FillTop.ToArgb():X8}->#{p.FillBottom.ToArgb():X8}) gloss {p.Gloss}% (bevel {p.HighlightA}, sheen {p.SheenA}) grain {p.Grain}% (max {p.GrainMax}) blur {p.Blur}% ({p.BlurPx96} px @96)";
+        $"tint {ToHex(p.Base)} opacity {p.Opacity}% (fill #{p.FillTop.ToArgb():X8}->#{p.FillBottom.ToArgb():X8}) gloss {p.Gloss}% (bevel {p.HighlightA}, sheen {p.SheenA}) grain {p.Grain}% (max {p.GrainMax}) blur {p.Blur}% ({p.BlurPx96} px @96)";
 }
