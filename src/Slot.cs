@@ -35,4 +35,7 @@ sealed class Slot
     /// Index of the active tab within RestoreTabs.
     /// </summary>
     public int RestoreActive;
+
+    /// <summary>How an alert names the box, as "box 2".</summary>
+    public override string ToString() => $"box {Index + 1}";
 }
