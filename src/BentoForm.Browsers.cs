@@ -27,6 +27,7 @@ internal sealed partial class BentoForm : Form
         // the form has a window handle.
         if (IsDisposed || !IsHandleCreated)
             return;
+        PlaceWebViews();
         RefitAll(false);
         // Brings the zoomed slot's docked window to the top. When unzooming, or when the slot
         // holds no docked window, the last focused window is used instead.

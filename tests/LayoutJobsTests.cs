@@ -198,15 +198,19 @@ public class LayoutJobsTests
         using var desk = new Desk(TwoBoxes(), null, "Notes\tNotepad\t4242\t100,100,700,500");
         var f = desk.Form();
         DockNotesInFirstBox(f);
+        var page = ((BoxTab)Desk.Call(f, "CreateWebSlot", 1, "https://example.com/", false, 1.0, -1, true, true)!).Web!.Host;
+        WaitFor(() => page.Visible);
         var h = Slots(f)[0].Header;
         var free = new Point(h.X + h.Width / 2, h.Y + h.Height / 2);
         Mouse(f, "OnMouseDoubleClick", new(free.X, free.Y), clicks: 2);
         Assert.Equal(0, Desk.Get<int>(f, "_zoomSlot"));
         Assert.True(Slots(f)[0].Bounds.Width > f.ClientSize.Width * 0.9);
+        Assert.False(page.Visible);   // the hidden box's page goes with it
 
         TitleMenuRow(f, "Exit zoom");
         Assert.Equal(-1, Desk.Get<int>(f, "_zoomSlot"));
         Assert.True(Slots(f)[0].Bounds.Width < f.ClientSize.Width / 2);
+        Assert.True(page.Visible);
     }
 
     [Fact]
