@@ -129,16 +129,17 @@ public class WebTabTests
             tab.Web!.View.ZoomFactor = 1.25;                  // Ctrl+wheel in the page
             WaitFor(() => desk.SettingsText.Contains("\"example.com\": 1.25"), 3000);
 
-            var other = NewWeb(f, "https://example.com/b");   // same site, opened at 100 %
+            var other = NewWeb(f, "https://example.com/b?q=a%20b");   // same site, opened at 100 %
             WaitFor(() => other.Web!.Zoom == 1.25);
             Desk.Call(f, "ActivateTab", 0, 0);
             saved = desk.SettingsText;
         }
         using var again = new Desk(saved);
         var tabs = Slots(again.Form(0))[0].Tabs;
-        Assert.Equal(["https://www.example.com/a", "https://example.com/b"], tabs.Items.Select(t => t.Web!.Url));
         Assert.Equal(0, tabs.ActiveIndex);
-        WaitFor(() => tabs[0].Web!.Ready && tabs[0].Web!.Zoom == 1.25);
+        WaitFor(() => tabs[0].Web!.Ready && tabs[0].Web!.Zoom == 1.25 && tabs[1].Web!.Title.Length > 0);
+        // The address comes back escaped, as it was saved, so the next start restores it again.
+        Assert.Equal(["https://www.example.com/a", "https://example.com/b?q=a%20b"], tabs.Items.Select(t => t.Web!.Url));
     }
 
     [Fact]

@@ -139,10 +139,11 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
-            if (!System.Uri.TryCreate(uri, UriKind.Absolute, out _)) throw new ArgumentException("Not an absolute URI: " + uri, nameof(uri));
+            if (!System.Uri.TryCreate(uri, UriKind.Absolute, out var to)) throw new ArgumentException("Not an absolute URI: " + uri, nameof(uri));
             // A new address drops the forward history.
             if (_at < _history.Count - 1) _history.RemoveRange(_at + 1, _history.Count - _at - 1);
-            _history.Add(uri);
+            // Source is the absolute, escaped address, as the engine reports it.
+            _history.Add(to.AbsoluteUri);
             _at = _history.Count - 1;
             Load();
         }
